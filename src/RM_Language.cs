@@ -1,0 +1,7 @@
+/// <summary>UI の表示言語。</summary>
+public enum RM_Language
+{
+    Japanese,
+    English,
+    ChineseSimplified,
+}
