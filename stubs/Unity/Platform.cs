@@ -74,16 +74,8 @@ namespace UnityEngine
             get { var p = Path.Combine(persistentDataPath, "..", Path.GetFileName(persistentDataPath) + "-cache"); Directory.CreateDirectory(p); return Path.GetFullPath(p); }
         }
 
-        // The application's own scripts folder (src/), found above the running program.
-        public static string dataPath
-        {
-            get
-            {
-                for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                    if (File.Exists(Path.Combine(dir.FullName, "src", "App.csproj"))) return Path.Combine(dir.FullName, "src");
-                return Path.Combine(Directory.GetCurrentDirectory(), "src");
-            }
-        }
+        // The application's own scripts folder (src/) of the checkout this stand-in was built from.
+        public static string dataPath => Path.Combine(typeof(Application).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value, "src");
         public static string streamingAssetsPath
         {
             get { var env = Environment.GetEnvironmentVariable("RM_STREAMING_ASSETS_PATH"); return !string.IsNullOrEmpty(env) ? env : Path.Combine(dataPath, "StreamingAssets"); }
@@ -151,7 +143,7 @@ namespace UnityEngine
                 for (var t = objectType; t != null && t != typeof(object); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsNotSerialized || f.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute))) continue;
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || f.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute))) continue;
                         if (!f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
                         var ft = f.FieldType;
                         if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(Dictionary<,>)) continue;
