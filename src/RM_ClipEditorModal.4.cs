@@ -477,7 +477,7 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         return go;
     }
 
-    private GameObject CreateHRow(string name, Transform parent, float spacing, float height)
+    private GameObject CreateHRow(string name, Transform parent, float spacing = 0f, float preferredHeight = 0f)
     {
         var go = new GameObject(name, typeof(RectTransform), typeof(HorizontalLayoutGroup));
         go.transform.SetParent(parent, false);
@@ -488,11 +488,11 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         layout.childControlHeight = true;
         layout.childForceExpandWidth = false;
         layout.childForceExpandHeight = false;
-        if (height > 0f) AddLayoutElement(go, -1f, height);
+        if (preferredHeight > 0f) AddLayoutElement(go, -1f, preferredHeight);
         return go;
     }
 
-    private TMP_Text CreateText(string name, Transform parent, string content, float fontSize, Color color, FontStyles style = FontStyles.Normal, TextAlignmentOptions align = TextAlignmentOptions.Left, float height = 0f)
+    private TextMeshProUGUI CreateText(string name, Transform parent, string content, float fontSize, Color color, FontStyles style = FontStyles.Normal, TextAlignmentOptions align = TextAlignmentOptions.Left, float preferredHeight = 0f)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
@@ -504,12 +504,13 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         txt.alignment = align;
         txt.text = content ?? string.Empty;
         txt.raycastTarget = false;
-        if (height > 0f) AddLayoutElement(go, -1f, height);
+        if (preferredHeight > 0f) AddLayoutElement(go, -1f, preferredHeight);
         return txt;
     }
 
-    private Button CreateButton(string name, Transform parent, string label, Color bg, Color textColor, float width, float height, Action onClick, bool flex = false)
+    private Button CreateButton(string name, Transform parent, string label, Color bg, Color textColor, float width, float height, Action onClick, bool flex = false, bool autoTextContrast = false)
     {
+        if (autoTextContrast) textColor = bg.r * 0.299f + bg.g * 0.587f + bg.b * 0.114f > 0.6f ? TextDark : Color.white;
         TMP_Text txt;
         return CreateButton(name, parent, label, bg, textColor, width, height, onClick, out txt, flex);
     }

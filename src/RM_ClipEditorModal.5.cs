@@ -18,7 +18,7 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
     /// zero or less leaves that axis to the parent layout; a positive one pins both the preferred
     /// and the minimum size.
     /// </summary>
-    TMP_InputField CreateInputField(string name, Transform parent, string placeholder, float width, float height)
+    TMP_InputField CreateInputField(string name, Transform parent, string placeholder, float preferredWidth, float preferredHeight)
     {
         var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(TMP_InputField));
         go.transform.SetParent(parent, false);
@@ -27,8 +27,8 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         bg.type = Image.Type.Sliced;
         bg.color = Color.white;
         var layout = go.AddComponent<LayoutElement>();
-        if (width > 0) { layout.preferredWidth = width; layout.minWidth = width; }
-        if (height > 0) { layout.preferredHeight = height; layout.minHeight = height; }
+        if (preferredWidth > 0) { layout.preferredWidth = preferredWidth; layout.minWidth = preferredWidth; }
+        if (preferredHeight > 0) { layout.preferredHeight = preferredHeight; layout.minHeight = preferredHeight; }
 
         // RectMask2D clips typed text to the field, inset 12 px left/right and 6 px top/bottom.
         var viewport = new GameObject("TextArea", typeof(RectTransform), typeof(RectMask2D));

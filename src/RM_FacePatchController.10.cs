@@ -575,4 +575,41 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
     {
         ApplyPatchPose(true);
     }
+
+    /// <summary>
+    /// Last geometric source before the fallback: the model faces its root's forward, and the box
+    /// is the posed head-weighted vertices in that basis, sized like the marker path.
+    /// </summary>
+    private bool TryComputePatchPoseFromSkinning()
+    {
+        if (headBone == null || modelRoot == null || _headWeightsUnreliable)
+        {
+            AppendDebugLog("TryComputePatchPoseFromSkinning skipped: missing headBone/modelRoot or unreliable weights");
+            return false;
+        }
+
+        var forward = modelRoot.forward;
+        var up = Vector3.ProjectOnPlane(modelRoot.up, forward).normalized;
+        if (up.sqrMagnitude < 0.0001f) up = Vector3.up;
+        var right = Vector3.Cross(up, forward).normalized;
+        if (!TryGetHeadBoundsInBasis(headBone.position, right, up, forward,
+                out var minRight, out var maxRight, out var minUp, out var maxUp, out var minForward, out var maxForward))
+        {
+            return false;
+        }
+
+        var centerForward = (minForward + maxForward) * 0.5f;
+        var centerWorld = headBone.position + right * ((minRight + maxRight) * 0.5f) + up * Mathf.Lerp(minUp, maxUp, 0.56f) + forward * centerForward;
+        var patchMargin = Mathf.Max(0.008f, (maxForward - minForward) * 0.06f);
+        patchForwardLocal = modelRoot.InverseTransformDirection(forward).normalized;
+        patchUpLocal = modelRoot.InverseTransformDirection(up).normalized;
+        patchCenterLocal = modelRoot.InverseTransformPoint(centerWorld);
+        patchFrontZ = maxForward - centerForward + patchMargin;
+        patchBackZ = centerForward - minForward + patchMargin;
+        patchSize = new Vector2(
+            Mathf.Max(0.09f, (maxRight - minRight) * 0.86f),
+            Mathf.Max(0.11f, (maxUp - minUp) * 0.9f));
+        AppendDebugLog($"TryComputePatchPoseFromSkinning pose center={FormatVector(patchCenterLocal)} size={FormatVector2(patchSize)} frontZ={patchFrontZ:F4} backZ={patchBackZ:F4}");
+        return true;
+    }
 }

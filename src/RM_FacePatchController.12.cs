@@ -7,25 +7,6 @@ using UnityEngine;
 
 public sealed partial class RM_FacePatchController : MonoBehaviour
 {
-    private const float BlankPatchArtifactRatio = 0.08f;
-    [SerializeField] private SkinnedMeshRenderer sourceRenderer;
-    [SerializeField] private MeshRenderer patchRenderer;
-    private const float LegacyHeadFrameMaxOffsetRatio = 0.20f;
-
-    private Camera _resolvedViewCamera;
-    private Mesh _neutralBakedMesh;
-    private const int WideAlignmentCoarseSize = 32;
-
-    [SerializeField] private bool flipPatchTextureX;
-    [SerializeField] private bool flipPatchTextureY;
-    [SerializeField, Range(0f, 0.12f)] private float adaptiveLateralOffsetMax;
-    [SerializeField, Range(0f, 1f)] private float adaptiveLateralBlend;
-    [SerializeField, Range(0f, 1f)] private float hideBeyondSideDot;
-
-    private bool VerboseDebugLoggingEnabled { get; } = true;
-
-    private string _debugLogPath;
-
     /// <summary>
     /// Measures the scale and offset that map the target onto the neutral reference. The search
     /// starts from the ratio of content bounds, then runs a 9-step scale sweep over an integer
@@ -1181,5 +1162,79 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         }
 
         return allTransforms.FirstOrDefault(t => t.name.IndexOf("head", StringComparison.OrdinalIgnoreCase) >= 0);
+    }
+
+    /// <summary>
+    /// Bilinear sample at u, v in 0..1 over the (size - 1) span, the convention WarpPixels and
+    /// ScoreAlignmentFast share. Rows are bottom-up, as GetPixels32 returns them.
+    /// </summary>
+    private static Color SamplePixelsBilinear(Color32[] pixels, int width, int height, float u, float v)
+    {
+        float x = Mathf.Clamp01(u) * (width - 1);
+        float y = Mathf.Clamp01(v) * (height - 1);
+        int x0 = (int)x;
+        int y0 = (int)y;
+        int x1 = Mathf.Min(x0 + 1, width - 1);
+        int y1 = Mathf.Min(y0 + 1, height - 1);
+        float fx = x - x0;
+        float fy = y - y0;
+        Color bottom = Color.Lerp(pixels[y0 * width + x0], pixels[y0 * width + x1], fx);
+        Color top = Color.Lerp(pixels[y1 * width + x0], pixels[y1 * width + x1], fx);
+        return Color.Lerp(bottom, top, fy);
+    }
+
+    /// <summary>
+    /// Nearest flag at u, v in 0..1 over the (size - 1) span. A missing mask selects nothing.
+    /// </summary>
+    private static bool SampleMaskNearest(bool[] mask, int width, int height, float u, float v)
+    {
+        if (mask == null || mask.Length != width * height)
+        {
+            return false;
+        }
+
+        int x = Mathf.Clamp(Mathf.RoundToInt(u * (width - 1)), 0, width - 1);
+        int y = Mathf.Clamp(Mathf.RoundToInt(v * (height - 1)), 0, height - 1);
+        return mask[y * width + x];
+    }
+
+    /// <summary>
+    /// Puts a texture on the patch's own material instance, flipped as the patch needs.
+    /// </summary>
+    private void ApplyTexture(Texture2D texture)
+    {
+        if (patchRenderer == null || texture == null)
+        {
+            return;
+        }
+
+        Material material = patchRenderer.material;
+        SetMaterialMainTexture(material, texture);
+        ApplyTextureTransform(material);
+        _patchTextureAssigned = true;
+    }
+
+    /// <summary>
+    /// In the flat patch mode the patch is shown once it has a texture, and ApplyPatchPose fades it
+    /// by view angle. In projection modes it is shown only as the projected patch overlay, or when
+    /// keepFacePatchVisibleInTextureMode asks for it.
+    /// </summary>
+    private void UpdatePatchVisibility()
+    {
+        if (patchRenderer == null)
+        {
+            return;
+        }
+
+        if (!UsesTextureProjection)
+        {
+            if (!_patchTextureAssigned)
+            {
+                patchRenderer.enabled = false;
+            }
+            return;
+        }
+
+        patchRenderer.enabled = _patchTextureAssigned && (UsesProjectedPatchOverlay || keepFacePatchVisibleInTextureMode);
     }
 }

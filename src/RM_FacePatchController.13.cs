@@ -721,4 +721,34 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             _originalProjectionTextureReadable = null;
         }
     }
+
+    /// <summary>
+    /// Creates the curved patch under the head bone once; ApplyPatchPose poses it. A patch lost
+    /// with an earlier model is built again.
+    /// </summary>
+    private void EnsurePatchObjects()
+    {
+        if (patchRoot == null)
+        {
+            patchRoot = new GameObject("RuntimeFacePatch").transform;
+            patchFilter = null;
+            patchRenderer = null;
+        }
+        patchRoot.SetParent(headBone, false);
+
+        if (patchFilter == null)
+        {
+            patchFilter = patchRoot.gameObject.AddComponent<MeshFilter>();
+            patchFilter.sharedMesh = BuildCurvedPatchMesh();
+        }
+
+        if (patchRenderer == null)
+        {
+            patchRenderer = patchRoot.gameObject.AddComponent<MeshRenderer>();
+            patchRenderer.sharedMaterial = BuildPatchMaterial();
+            patchRenderer.shadowCastingMode = ShadowCastingMode.Off;
+            patchRenderer.receiveShadows = false;
+            _patchTextureAssigned = false;
+        }
+    }
 }

@@ -321,4 +321,63 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         }));
         return true;
     }
+
+    /// <summary>
+    /// A capture needs the patch objects, the model and a face renderer that is drawn.
+    /// </summary>
+    private bool CanRenderNeutralCapture()
+    {
+        return patchRenderer != null
+            && modelRoot != null
+            && sourceRenderer != null
+            && sourceRenderer.enabled
+            && sourceRenderer.gameObject.activeInHierarchy
+            && captureResolution > 0;
+    }
+
+    /// <summary>
+    /// Expression images were aligned, colour-matched and masked against the old neutral, so their
+    /// in-memory copies are dropped. The files stay and are processed again against the new neutral
+    /// when they are next loaded.
+    /// </summary>
+    private void DropProcessedExpressionTexturesForNeutralRefresh()
+    {
+        foreach (string key in new List<string>(_textureCache.Keys))
+        {
+            if (!string.Equals(key, "neutral", StringComparison.OrdinalIgnoreCase))
+            {
+                RemoveCachedTexture(key, false);
+            }
+        }
+        _neutralReferenceCache = null;
+    }
+
+    /// <summary>
+    /// Like the forced path of CaptureNeutralAndApplyAsync, bounded by retrySeconds and
+    /// NeutralCaptureMaxAttempts, and without applying the result. Null means no capture in time or
+    /// a cancellation.
+    /// </summary>
+    private async UniTask<Texture2D> CaptureNeutralWithRetryAsync(CancellationToken ct, float retrySeconds)
+    {
+        var deadline = Time.realtimeSinceStartup + retrySeconds;
+        var attempts = 0;
+        while (attempts < NeutralCaptureMaxAttempts)
+        {
+            if (CanRenderNeutralCapture())
+            {
+                attempts++;
+                Texture2D captured = await CaptureNeutralTextureAsync(ct);
+                if (captured != null)
+                {
+                    _pendingNeutralCapture = false;
+                    _deferredNeutralCaptureFailures = 0;
+                    return captured;
+                }
+            }
+
+            if (Time.realtimeSinceStartup >= deadline) break;
+            if (!await UniTaskCancelHelpers.YieldOrCanceled(PlayerLoopTiming.Update, ct)) break;
+        }
+        return null;
+    }
 }

@@ -354,7 +354,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         }
         if (NeutralTexture == null)
         {
-            if (!await CaptureNeutralAndApplyAsync(ct, false, false))
+            if (!await CaptureNeutralAndApplyAsync(false, false, ct))
             {
                 return string.Empty;
             }
@@ -640,5 +640,33 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             return File.Exists(path) ? path : string.Empty;
         }
         return string.Empty;
+    }
+
+    private bool CachedTextureFileHasMeaningfulVisiblePixels(string path, string expressionKey)
+    {
+        var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false);
+        try
+        {
+            if (!texture.LoadImage(File.ReadAllBytes(path)))
+            {
+                return false;
+            }
+
+            bool meaningful = HasMeaningfulVisiblePixels(texture, out int visiblePixels, out int coloredPixels);
+            if (!meaningful)
+            {
+                AppendDebugLog($"CachedTextureFileHasMeaningfulVisiblePixels blank key={expressionKey} visible={visiblePixels} colored={coloredPixels} path={path}");
+            }
+            return meaningful;
+        }
+        catch (Exception ex)
+        {
+            AppendDebugLog($"CachedTextureFileHasMeaningfulVisiblePixels failed key={expressionKey} error={ex.Message}");
+            return false;
+        }
+        finally
+        {
+            Destroy(texture);
+        }
     }
 }

@@ -954,4 +954,70 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
     {
         return HasExpressionCache(key) || HasExpressionCache(GetLipSyncCloseExpressionKey(key)) || _cloudExpressionKeys.Contains(key) || _cloudExpressionKeys.Contains(GetLipSyncCloseExpressionKey(key));
     }
+
+    /// <summary>
+    /// Loads every expression that has a local image into memory after Initialize, so the first
+    /// switch does not wait on the disk. In projection mode an image without a projected cache is
+    /// baked now; that slower part is reported as foreground work through the preparation counts.
+    /// Cancellation ends it quietly.
+    /// </summary>
+    private async UniTask WarmCachedExpressionTexturesAsync(CancellationToken ct)
+    {
+        var keys = new List<string>();
+        foreach ((string key, string _) in GetAvailableExpressionPaletteEntries(true))
+        {
+            string family = ResolveExpressionFamilyKey(key);
+            foreach (string candidate in new[] { family, GetLipSyncCloseExpressionKey(family) }.Concat(EnumerateLipSyncVariantKeys(family)))
+            {
+                if (HasExpressionCache(candidate) && !keys.Contains(candidate, StringComparer.OrdinalIgnoreCase))
+                {
+                    keys.Add(candidate);
+                }
+            }
+        }
+
+        _isWarmingExpressionCaches = true;
+        ExpressionCachePreparationTotal = keys.Count;
+        ExpressionCachePreparationCompleted = 0;
+        try
+        {
+            foreach (string key in keys)
+            {
+                if (ct.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                bool needsBake = UsesTextureProjection && !UsesFaceShellOverlay && AllowProjectionBake
+                    && !File.Exists(GetProjectedTextureCachePath(key));
+                _isWarmingForegroundActive = needsBake;
+                if (needsBake)
+                {
+                    Texture2D texture = _textureCache.TryGetValue(key, out Texture2D cached) && cached != null
+                        ? cached
+                        : await TryLoadCachedTextureAsync(key, ct);
+                    TryBakeAndSaveProjectedTexture(key, texture);
+                }
+                else
+                {
+                    await PreloadBaseExpressionTextureAsync(key, ct);
+                }
+                ExpressionCachePreparationCompleted++;
+                await UniTask.Yield(PlayerLoopTiming.Update, ct);
+            }
+            AppendDebugLog($"WarmCachedExpressionTextures warmed={ExpressionCachePreparationCompleted}/{ExpressionCachePreparationTotal}");
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            AppendDebugLog("WarmCachedExpressionTextures failed error=" + ex.Message);
+        }
+        finally
+        {
+            _isWarmingExpressionCaches = false;
+            _isWarmingForegroundActive = false;
+        }
+    }
 }

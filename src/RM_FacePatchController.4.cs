@@ -204,7 +204,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             // path.
             if (NeutralTexture == null)
             {
-                return await CaptureNeutralAndApplyAsync(ct, false, false);
+                return await CaptureNeutralAndApplyAsync(false, false, ct);
             }
 
             // With projection modes the neutral face is the original projection texture, so it is
@@ -399,7 +399,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                 RemoveCachedTexture("neutral", true);
             }
 
-            if (NeutralTexture == null && !await CaptureNeutralAndApplyAsync(ct, false, false))
+            if (NeutralTexture == null && !await CaptureNeutralAndApplyAsync(false, false, ct))
             {
                 return null;
             }
@@ -432,7 +432,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
 
         // Neutral is captured before the source texture is resolved, because a source left blank
         // falls back to it.
-        if (NeutralTexture == null && !await CaptureNeutralAndApplyAsync(ct, false, false))
+        if (NeutralTexture == null && !await CaptureNeutralAndApplyAsync(false, false, ct))
         {
             return null;
         }
@@ -983,5 +983,82 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         ApplyProjectionFrameData(data);
         AppendDebugLog($"TryApplyPersistedProjectionFrame applied center={FormatVector(patchCenterLocal)} forward={FormatVector(patchForwardLocal)} up={FormatVector(patchUpLocal)} size={FormatVector2(patchSize)} frontZ={patchFrontZ:F5} backZ={patchBackZ:F5} res={captureResolution} flip={facingFlipped}");
         return true;
+    }
+
+    /// <summary>
+    /// Reads on the thread pool. A failed read is logged and gives null; cancellation propagates.
+    /// </summary>
+    private async UniTask<byte[]> ReadFileBytesAsync(string path, CancellationToken ct, string logContext)
+    {
+        try
+        {
+            return await UniTask.RunOnThreadPool(() => File.ReadAllBytes(path), cancellationToken: ct);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            AppendDebugLog($"{logContext} read failed path={path} error={ex.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Expression images are kept at the capture size so they line up pixel for pixel with
+    /// neutral. A texture already at that size comes back as it is; otherwise a bilinear resample
+    /// replaces it and the input is destroyed.
+    /// </summary>
+    private Texture2D NormalizeExpressionTextureResolution(Texture2D texture, string key)
+    {
+        int size = captureResolution;
+        if (texture == null || size <= 0 || (texture.width == size && texture.height == size))
+        {
+            return texture;
+        }
+
+        Color32[] source = texture.GetPixels32();
+        Color32[] resized = new Color32[size * size];
+        float span = Mathf.Max(1, size - 1);
+        for (int y = 0; y < size; y++)
+        {
+            for (int x = 0; x < size; x++)
+            {
+                resized[y * size + x] = SamplePixelsBilinear(source, texture.width, texture.height, x / span, y / span);
+            }
+        }
+
+        Texture2D normalized = new Texture2D(size, size, TextureFormat.RGBA32, false, false)
+        {
+            name = texture.name
+        };
+        normalized.SetPixels32(resized);
+        normalized.Apply(false, false);
+        AppendDebugLog($"NormalizeExpressionTextureResolution key={key} {texture.width}x{texture.height} -> {size}x{size}");
+        UnityEngine.Object.Destroy(texture);
+        return normalized;
+    }
+
+    /// <summary>
+    /// Frees every cached texture and puts the face's original texture back first, so the material
+    /// never holds a destroyed texture.
+    /// </summary>
+    private void ClearAllCachedTextures()
+    {
+        RestoreOriginalProjectionTexture();
+        foreach (Texture2D texture in _textureCache.Values.Concat(_projectedTextureCache.Values))
+        {
+            if (texture != null)
+            {
+                UnityEngine.Object.Destroy(texture);
+            }
+        }
+
+        _textureCache.Clear();
+        _projectedTextureCache.Clear();
+        _appliedProjectionTexture = null;
+        _neutralReferenceCache = null;
+        _currentExpressionKey = "neutral";
     }
 }

@@ -858,4 +858,94 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
 
         return selected;
     }
+
+    /// <summary>
+    /// URP materials keep the base map in _BaseMap, built-in ones in _MainTex. Null-safe.
+    /// </summary>
+    private static Texture GetMaterialMainTexture(Material material)
+    {
+        if (material == null)
+        {
+            return null;
+        }
+        return material.HasProperty("_BaseMap") && material.GetTexture("_BaseMap") != null
+            ? material.GetTexture("_BaseMap")
+            : material.mainTexture;
+    }
+
+    private static Vector2 GetMaterialMainTextureScale(Material material)
+    {
+        if (material == null)
+        {
+            return Vector2.one;
+        }
+        return material.HasProperty("_BaseMap") ? material.GetTextureScale("_BaseMap") : material.mainTextureScale;
+    }
+
+    private static Vector2 GetMaterialMainTextureOffset(Material material)
+    {
+        if (material == null)
+        {
+            return Vector2.zero;
+        }
+        return material.HasProperty("_BaseMap") ? material.GetTextureOffset("_BaseMap") : material.mainTextureOffset;
+    }
+
+    private static void SetMaterialMainTexture(Material material, Texture texture)
+    {
+        if (material == null)
+        {
+            return;
+        }
+        if (material.HasProperty("_BaseMap"))
+        {
+            material.SetTexture("_BaseMap", texture);
+        }
+        if (material.HasProperty("_MainTex"))
+        {
+            material.SetTexture("_MainTex", texture);
+        }
+    }
+
+    /// <summary>
+    /// A new CPU-readable RGBA32 copy owned by the caller, or null. A texture the CPU cannot read
+    /// is copied through a temporary render target.
+    /// </summary>
+    private static Texture2D CloneReadableTexture(Texture source)
+    {
+        if (source == null)
+        {
+            return null;
+        }
+
+        try
+        {
+            Texture2D copy = new Texture2D(source.width, source.height, TextureFormat.RGBA32, false, false)
+            {
+                name = source.name + "_Readable"
+            };
+            if (source is Texture2D readable && readable.isReadable)
+            {
+                copy.SetPixels32(readable.GetPixels32());
+            }
+            else
+            {
+                RenderTexture temporary = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32);
+                RenderTexture previous = RenderTexture.active;
+                Graphics.Blit(source, temporary);
+                RenderTexture.active = temporary;
+                copy.ReadPixels(new Rect(0, 0, source.width, source.height), 0, 0);
+                RenderTexture.active = previous;
+                RenderTexture.ReleaseTemporary(temporary);
+            }
+            copy.Apply(false, false);
+            copy.wrapMode = source.wrapMode;
+            copy.filterMode = source.filterMode;
+            return copy;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
 }

@@ -7,7 +7,6 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using NoOpArmy.Core.AITuber;
 
 public sealed partial class RM_FacePatchController : MonoBehaviour
 {
@@ -940,6 +939,128 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         catch (Exception ex)
         {
             AppendDebugLog("SafeSaveProjectedTexture failed key=" + key + " error=" + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Shows an expression in the current mode. Projection mode reuses a bake already made for the
+    /// key (import, preload) and bakes otherwise; the projected patch overlay and the flat patch
+    /// show the image on the patch.
+    /// </summary>
+    private bool ApplyExpressionTexture(Texture2D texture, string expressionKey)
+    {
+        if (texture == null)
+        {
+            return false;
+        }
+
+        if (UsesProjectedPatchOverlay)
+        {
+            RestoreOriginalProjectionTexture();
+            SetFaceShellVisible(false);
+            ApplyTexture(texture);
+            UpdatePatchVisibility();
+            return true;
+        }
+
+        if (!UsesTextureProjection)
+        {
+            ApplyTexture(texture);
+            return true;
+        }
+
+        if (!UsesFaceShellOverlay
+            && !string.IsNullOrWhiteSpace(expressionKey)
+            && _projectedTextureCache.TryGetValue(expressionKey, out Texture2D projectedTexture)
+            && projectedTexture != null
+            && ApplyProjectedTexture(projectedTexture, expressionKey))
+        {
+            SetFaceShellVisible(false);
+            UpdatePatchVisibility();
+            return true;
+        }
+
+        return ApplyProjectedExpressionTexture(expressionKey, texture);
+    }
+
+    /// <summary>
+    /// A different texture already stored for the key is released first, which puts the original
+    /// back if it was on the face, so replaced bakes do not leak.
+    /// </summary>
+    private void StoreProjectedTexture(string expressionKey, Texture2D texture)
+    {
+        if (string.IsNullOrWhiteSpace(expressionKey) || texture == null)
+        {
+            return;
+        }
+
+        if (_projectedTextureCache.TryGetValue(expressionKey, out Texture2D existing) && existing != null && !ReferenceEquals(existing, texture))
+        {
+            ReleaseProjectedTexture(expressionKey);
+        }
+        _projectedTextureCache[expressionKey] = texture;
+    }
+
+    private async UniTask<Texture2D> DecodePngTextureAsync(string path, CancellationToken ct, string logContext)
+    {
+        byte[] bytes = await ReadFileBytesAsync(path, ct, logContext);
+        if (bytes == null || bytes.Length == 0)
+        {
+            return null;
+        }
+
+        Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false);
+        if (!texture.LoadImage(bytes))
+        {
+            Destroy(texture);
+            AppendDebugLog(logContext + " decode failed path=" + path);
+            return null;
+        }
+        return texture;
+    }
+
+    /// <summary>
+    /// The largest channel difference, as a 0..1 fraction, must exceed expressionDiffThreshold.
+    /// </summary>
+    private bool HasMeaningfulDelta(Color32 expressionPixel, Color32 neutralPixel)
+    {
+        int delta = Mathf.Max(
+            Mathf.Abs(expressionPixel.r - neutralPixel.r),
+            Mathf.Max(Mathf.Abs(expressionPixel.g - neutralPixel.g), Mathf.Abs(expressionPixel.b - neutralPixel.b)));
+        return delta / 255f > expressionDiffThreshold;
+    }
+
+    /// <summary>
+    /// Inside the face mask ellipse. A lip-sync variant changes only the mouth, so for those the
+    /// upper half of the ellipse (viewport v runs bottom-up) is left out.
+    /// </summary>
+    private bool IsInsideExpressionFeatureMask(string expressionKey, int width, int height, int x, int y)
+    {
+        float u = (x + 0.5f) / Mathf.Max(1, width);
+        float v = (y + 0.5f) / Mathf.Max(1, height);
+        if (!IsInsideExpandedProjectionFaceMask(u, v, 1f))
+        {
+            return false;
+        }
+        return !TryParseLipSyncVariantKey(expressionKey, out _, out _) || v <= projectionFaceMaskCenter.y;
+    }
+
+    private void SafeSaveTexture(Texture2D texture, string key)
+    {
+        string path = GetTextureCachePath(key);
+        if (texture == null || string.IsNullOrWhiteSpace(path))
+        {
+            return;
+        }
+
+        // As with projected textures, a failed write is logged and the in-memory copy stays.
+        try
+        {
+            File.WriteAllBytes(path, texture.EncodeToPNG());
+        }
+        catch (Exception ex)
+        {
+            AppendDebugLog("SafeSaveTexture failed key=" + key + " error=" + ex.Message);
         }
     }
 }

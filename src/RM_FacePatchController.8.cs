@@ -544,7 +544,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                 AppendDebugLog($"CaptureNeutral rejected blank patch artifact pureWhite={pureWhiteFraction:P1}");
                 Debug.LogWarning($"[FacePatch] 撮影に真っ白の板が写り込んだため破棄しました(純白 {pureWhiteFraction:P1})。debugLog={_debugLogPath}");
                 Destroy(tex);
-                RemoveCachedTexture("neutral", removeFile: true);
+                RemoveCachedTexture("neutral", deleteOnDisk: true);
                 return null;
             }
 
@@ -555,7 +555,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                     $"CaptureNeutral rejected blank render visible={visiblePixels} colored={coloredPixels} camera={cameraDescription}");
                 Debug.LogWarning($"[FacePatch] Neutral capture was blank; cache will not be saved. renderer={cameraDescription} debugLog={_debugLogPath}");
                 Destroy(tex);
-                RemoveCachedTexture("neutral", removeFile: true);
+                RemoveCachedTexture("neutral", deleteOnDisk: true);
                 return null;
             }
 
@@ -797,7 +797,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             if (!TryMeasureAlignment(
                 neutral,
                 frameProbe,
-                invertCoverage: true,
+                refine: true,
                 out var offsetX,
                 out var offsetY,
                 out var scale,
@@ -814,6 +814,43 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             // The probe is owned here and always destroyed. The neutral texture belongs to the
             // caller and is left alone.
             Destroy(frameProbe);
+        }
+    }
+
+    /// <summary>
+    /// Poses an orthographic camera in front of the patch frame, looking back along the face normal
+    /// with the frame's up as image up. Image x then runs along Cross(up, -normal), as
+    /// CreateExpressionImageRegion and TryApplyMeasuredFrameCorrection assume, and the half extent
+    /// is max(patchSize) * 0.62, the value CaptureViewWorldSizeFor doubles.
+    /// </summary>
+    private void ConfigureCaptureCamera(Camera camera)
+    {
+        if (camera == null)
+        {
+            return;
+        }
+
+        GetPatchFrameWorldBasis(out Vector3 center, out Vector3 forward, out Vector3 up);
+        Vector3 faceNormal = facingFlipped ? -forward : forward;
+        float orthoSize = GetCaptureViewWorldSize() * 0.5f;
+        // The camera stands well clear of the face front and sees the whole head behind it.
+        float reach = Mathf.Max(Mathf.Abs(patchFrontZ) + Mathf.Abs(patchBackZ), orthoSize) * 2f;
+        camera.orthographic = true;
+        camera.orthographicSize = orthoSize;
+        camera.aspect = 1f;
+        camera.transform.SetPositionAndRotation(center + faceNormal * reach, Quaternion.LookRotation(-faceNormal, up));
+        camera.nearClipPlane = reach * 0.01f;
+        camera.farClipPlane = reach * 4f;
+    }
+
+    /// <summary>
+    /// The built-in pipeline renders a disabled camera at once into its target texture.
+    /// </summary>
+    private static void RenderCaptureCamera(Camera camera)
+    {
+        if (camera != null)
+        {
+            camera.Render();
         }
     }
 }

@@ -47,7 +47,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                 if (!TryMeasureAlignment(
                         neutralReference,
                         probeTexture,
-                        requireStableIdentityMeasurement: true,
+                        refine: true,
                         out measuredScale,
                         out measuredDx,
                         out measuredDy,
@@ -122,7 +122,7 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                     if (TryMeasureAlignment(
                             neutralReference,
                             verifyProbe,
-                            requireStableIdentityMeasurement: true,
+                            refine: true,
                             out correctedScale,
                             out correctedDx,
                             out correctedDy,
@@ -959,5 +959,278 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         // the same way.
         v = originV + _headBottomWorldOffsetFromHeadOrigin.Value / GetCaptureViewWorldSize();
         return v > -1f && v < 2f;
+    }
+
+    /// <summary>
+    /// Maps a mesh UV0 into the projection texture with the material's tiling and offset. With a
+    /// repeating texture, UVs outside 0..1 fold back in; other wrap modes leave them to the callers'
+    /// clamps.
+    /// </summary>
+    private Vector2 TransformProjectionUv(Vector2 meshUv)
+    {
+        Vector2 uv = new Vector2(
+            meshUv.x * _projectionUvScale.x + _projectionUvOffset.x,
+            meshUv.y * _projectionUvScale.y + _projectionUvOffset.y);
+        if (_projectionWrapMode == TextureWrapMode.Repeat)
+        {
+            if (uv.x < 0f || uv.x > 1f) uv.x -= Mathf.Floor(uv.x);
+            if (uv.y < 0f || uv.y > 1f) uv.y -= Mathf.Floor(uv.y);
+        }
+        return uv;
+    }
+
+    /// <summary>
+    /// Weights of a, b and c for p. False for a degenerate triangle.
+    /// </summary>
+    private static bool TryComputeBarycentric(Vector2 p, Vector2 a, Vector2 b, Vector2 c, out Vector3 barycentric)
+    {
+        float denominator = (b.y - c.y) * (a.x - c.x) + (c.x - b.x) * (a.y - c.y);
+        if (Mathf.Abs(denominator) < 1e-8f)
+        {
+            barycentric = Vector3.zero;
+            return false;
+        }
+
+        float weightA = ((b.y - c.y) * (p.x - c.x) + (c.x - b.x) * (p.y - c.y)) / denominator;
+        float weightB = ((c.y - a.y) * (p.x - c.x) + (a.x - c.x) * (p.y - c.y)) / denominator;
+        barycentric = new Vector3(weightA, weightB, 1f - weightA - weightB);
+        return true;
+    }
+
+    /// <summary>
+    /// Writes one expression pixel into the atlas at the texel MarkProjectedTarget picks, widened to
+    /// a disc of projectionBrushRadius. The pixel is blended by its alpha unless
+    /// projectionUseOpaqueReplace is set, and the atlas keeps its own alpha so cut-out edges stay.
+    /// Returns the number of texels written.
+    /// </summary>
+    private int SplatProjectedPixel(Color32[] basePixels, int width, int height, bool[] targetSelected, Vector2 uv, Color32 pixel)
+    {
+        Vector2 transformedUv = TransformProjectionUv(uv);
+        int centerX = Mathf.Clamp(Mathf.RoundToInt(transformedUv.x * (width - 1)), 0, width - 1);
+        int centerY = Mathf.Clamp(Mathf.RoundToInt(transformedUv.y * (height - 1)), 0, height - 1);
+        int radius = Mathf.Max(0, projectionBrushRadius);
+        float alpha = projectionUseOpaqueReplace ? 1f : pixel.a / 255f;
+        int written = 0;
+        for (int dy = -radius; dy <= radius; dy++)
+        {
+            for (int dx = -radius; dx <= radius; dx++)
+            {
+                int x = centerX + dx;
+                int y = centerY + dy;
+                if (dx * dx + dy * dy > radius * radius || x < 0 || y < 0 || x >= width || y >= height)
+                {
+                    continue;
+                }
+
+                int index = y * width + x;
+                Color32 target = basePixels[index];
+                basePixels[index] = new Color32(
+                    (byte)Mathf.RoundToInt(Mathf.Lerp(target.r, pixel.r, alpha)),
+                    (byte)Mathf.RoundToInt(Mathf.Lerp(target.g, pixel.g, alpha)),
+                    (byte)Mathf.RoundToInt(Mathf.Lerp(target.b, pixel.b, alpha)),
+                    target.a);
+                if (targetSelected != null)
+                {
+                    targetSelected[index] = true;
+                }
+                written++;
+            }
+        }
+        return written;
+    }
+
+    /// <summary>
+    /// Texels covered in UV space by triangles the projection rejected, at the same texel
+    /// convention as MarkProjectedTarget. The mask is cached; the key folds in the allowed set,
+    /// which changes with the pose and the facing filter.
+    /// </summary>
+    private bool[] GetOrBuildNonAllowedTriangleUvMask(Mesh sharedMesh, int[] triangles, bool[] allowedTriangles, int width, int height)
+    {
+        Vector2[] uvs = sharedMesh != null ? sharedMesh.uv : null;
+        if (uvs == null || triangles == null || allowedTriangles == null || width <= 0 || height <= 0)
+        {
+            return null;
+        }
+
+        int allowedHash = 17;
+        for (int i = 0; i < allowedTriangles.Length; i++)
+        {
+            if (allowedTriangles[i]) allowedHash = unchecked(allowedHash * 31 + i);
+        }
+        string cacheKey = $"{sharedMesh.GetInstanceID()}|{triangles.Length}|{width}x{height}|{allowedHash}|{FormatVector2(_projectionUvScale)}|{FormatVector2(_projectionUvOffset)}|{_projectionWrapMode}";
+        if (_nonFaceUvMaskCache != null && string.Equals(cacheKey, _nonFaceUvMaskCacheKey, StringComparison.Ordinal))
+        {
+            return _nonFaceUvMaskCache;
+        }
+
+        bool[] mask = new bool[width * height];
+        for (int t = 0; t < triangles.Length / 3; t++)
+        {
+            int i0 = triangles[t * 3];
+            int i1 = triangles[t * 3 + 1];
+            int i2 = triangles[t * 3 + 2];
+            if ((t < allowedTriangles.Length && allowedTriangles[t]) || i0 < 0 || i1 < 0 || i2 < 0 || i0 >= uvs.Length || i1 >= uvs.Length || i2 >= uvs.Length)
+            {
+                continue;
+            }
+
+            Vector2 scale = new Vector2(width - 1, height - 1);
+            Vector2 a = Vector2.Scale(TransformProjectionUv(uvs[i0]), scale);
+            Vector2 b = Vector2.Scale(TransformProjectionUv(uvs[i1]), scale);
+            Vector2 c = Vector2.Scale(TransformProjectionUv(uvs[i2]), scale);
+            int minX = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.x, Mathf.Min(b.x, c.x))), 0, width - 1);
+            int maxX = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.x, Mathf.Max(b.x, c.x))), 0, width - 1);
+            int minY = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.y, Mathf.Min(b.y, c.y))), 0, height - 1);
+            int maxY = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.y, Mathf.Max(b.y, c.y))), 0, height - 1);
+            for (int y = minY; y <= maxY; y++)
+            {
+                for (int x = minX; x <= maxX; x++)
+                {
+                    if (TryComputeBarycentric(new Vector2(x, y), a, b, c, out Vector3 weights)
+                        && weights.x >= -0.0001f && weights.y >= -0.0001f && weights.z >= -0.0001f)
+                    {
+                        mask[y * width + x] = true;
+                    }
+                }
+            }
+        }
+
+        _nonFaceUvMaskCacheKey = cacheKey;
+        _nonFaceUvMaskCache = mask;
+        return mask;
+    }
+
+    /// <summary>
+    /// Grows the written texels outward one ring at a time, up to projectionSeamPaddingRadius, each
+    /// new texel taking the mean colour of its already written neighbours. This closes gaps between
+    /// splats and keeps bilinear sampling at UV island edges from picking up the old face. Texels the
+    /// visible surface maps to but that were left on purpose (candidates), and texels of rejected
+    /// triangles, are never filled. Returns the number of padded texels.
+    /// </summary>
+    private int PadProjectedTextureSeams(Color32[] basePixels, int width, int height, bool[] outputSelected, bool[] targetCandidateSelected, bool[] nonAllowedUvMask)
+    {
+        int texelCount = width * height;
+        if (projectionSeamPaddingRadius <= 0 || basePixels == null || basePixels.Length != texelCount || outputSelected == null || outputSelected.Length != texelCount)
+        {
+            return 0;
+        }
+
+        bool[] filled = (bool[])outputSelected.Clone();
+        bool[] queued = new bool[texelCount];
+        System.Collections.Generic.List<int> frontier = new System.Collections.Generic.List<int>();
+        for (int i = 0; i < texelCount; i++)
+        {
+            if (filled[i]) frontier.Add(i);
+        }
+
+        int padded = 0;
+        for (int ring = 0; ring < projectionSeamPaddingRadius && frontier.Count > 0; ring++)
+        {
+            System.Collections.Generic.List<int> next = new System.Collections.Generic.List<int>();
+            foreach (int index in frontier)
+            {
+                int x = index % width;
+                int y = index / width;
+                for (int ny = Mathf.Max(0, y - 1); ny <= Mathf.Min(height - 1, y + 1); ny++)
+                {
+                    for (int nx = Mathf.Max(0, x - 1); nx <= Mathf.Min(width - 1, x + 1); nx++)
+                    {
+                        int neighbour = ny * width + nx;
+                        if (filled[neighbour] || queued[neighbour]
+                            || (targetCandidateSelected != null && targetCandidateSelected[neighbour])
+                            || (nonAllowedUvMask != null && nonAllowedUvMask[neighbour]))
+                        {
+                            continue;
+                        }
+                        queued[neighbour] = true;
+                        next.Add(neighbour);
+                    }
+                }
+            }
+
+            // Colours are taken from earlier rings only, so the order inside a ring does not matter.
+            Color32[] ringColors = new Color32[next.Count];
+            for (int n = 0; n < next.Count; n++)
+            {
+                int x = next[n] % width;
+                int y = next[n] / width;
+                int r = 0, g = 0, b = 0, count = 0;
+                for (int ny = Mathf.Max(0, y - 1); ny <= Mathf.Min(height - 1, y + 1); ny++)
+                {
+                    for (int nx = Mathf.Max(0, x - 1); nx <= Mathf.Min(width - 1, x + 1); nx++)
+                    {
+                        int neighbour = ny * width + nx;
+                        if (!filled[neighbour]) continue;
+                        r += basePixels[neighbour].r;
+                        g += basePixels[neighbour].g;
+                        b += basePixels[neighbour].b;
+                        count++;
+                    }
+                }
+                Color32 own = basePixels[next[n]];
+                ringColors[n] = new Color32((byte)(r / count), (byte)(g / count), (byte)(b / count), own.a);
+            }
+            for (int n = 0; n < next.Count; n++)
+            {
+                basePixels[next[n]] = ringColors[n];
+                filled[next[n]] = true;
+            }
+            padded += next.Count;
+            frontier = next;
+        }
+        return padded;
+    }
+
+    /// <summary>
+    /// Near-white pixels are the flat backdrop of generated images, not face content.
+    /// </summary>
+    private static bool IsNearlyWhiteBackground(Color32 pixel)
+    {
+        return pixel.r >= 245 && pixel.g >= 245 && pixel.b >= 245;
+    }
+
+    /// <summary>
+    /// Keeps the head part of a content mask (rows bottom-up, as in the capture). Rows below the
+    /// chin are neck and body: with a known head bottom the cut sits just under it, otherwise the
+    /// head is the top sourceHeadVerticalFraction of the content. The lowest third of what is left
+    /// narrows to sourceHeadBottomWidthFraction of its width, keeping the jaw but not what lies
+    /// beside it.
+    /// </summary>
+    private bool[] RestrictSourceSelectionToHead(bool[] selected, int width, int height)
+    {
+        if (selected == null || !TryGetMaskBounds(selected, width, height, out Rect content))
+        {
+            return selected;
+        }
+
+        float bottomRow = content.yMax - content.height * sourceHeadVerticalFraction;
+        if (!_bustMode && TryGetHeadBottomNormalizedV(out float headBottomV))
+        {
+            bottomRow = (headBottomV - 0.02f) * height;
+        }
+
+        bool[] restricted = new bool[selected.Length];
+        for (int y = Mathf.Max(0, Mathf.CeilToInt(bottomRow - 0.5f)); y < height; y++)
+        {
+            Array.Copy(selected, y * width, restricted, y * width, width);
+        }
+        if (!TryGetMaskBounds(restricted, width, height, out Rect head))
+        {
+            return restricted;
+        }
+
+        float taperTop = head.yMin + head.height / 3f;
+        for (int y = (int)head.yMin; y < Mathf.CeilToInt(taperTop); y++)
+        {
+            float halfWidth = head.width * 0.5f * Mathf.Lerp(sourceHeadBottomWidthFraction, 1f, (y + 0.5f - head.yMin) / (taperTop - head.yMin));
+            for (int x = 0; x < width; x++)
+            {
+                if (Mathf.Abs(x + 0.5f - head.center.x) > halfWidth)
+                {
+                    restricted[y * width + x] = false;
+                }
+            }
+        }
+        return restricted;
     }
 }

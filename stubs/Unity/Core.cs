@@ -194,6 +194,9 @@ namespace UnityEngine
                 if (type == typeof(RectTransform) && !(_transform is RectTransform)) ReplaceTransform(new RectTransform());
                 return _transform;
             }
+            // [RequireComponent] types are added first, as Unity does (a UI Graphic turns the Transform into a RectTransform).
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var t in new[] { r.m_Type0, r.m_Type1 }) if (t != null && GetComponent(t) == null) AddComponent(t);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);

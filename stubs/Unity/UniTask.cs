@@ -270,6 +270,10 @@ namespace Cysharp.Threading.Tasks
         public static UniTask Timeout(this UniTask task, TimeSpan timeout) => new UniTask(task.Task.WaitAsync(timeout));
         public static UniTask<T> Timeout<T>(this UniTask<T> task, TimeSpan timeout) => new UniTask<T>(task.Task.WaitAsync(timeout));
 
+        // Cancels the source once the delay has passed; disposing the handle stops the timer.
+        public static IDisposable CancelAfterSlim(this CancellationTokenSource cts, TimeSpan delayTimeSpan, DelayType delayType = DelayType.DeltaTime, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update) =>
+            new Timer(_ => { try { cts.Cancel(); } catch (ObjectDisposedException) { } }, null, delayTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
+
         public static CancellationToken GetCancellationTokenOnDestroy(this MonoBehaviour component) => component.destroyCancellationToken;
         public static CancellationToken GetCancellationTokenOnDestroy(this Component component) =>
             component is MonoBehaviour mb ? mb.destroyCancellationToken : component.gameObject.GetCancellationTokenOnDestroy();

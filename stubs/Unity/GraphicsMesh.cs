@@ -1,0 +1,497 @@
+// Engine stand-in: meshes, mesh/skinned renderers (linear-blend skinning for BakeMesh), cameras with a plain unlit software rasteriser, Screen.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public struct BoneWeight : IEquatable<BoneWeight>
+    {
+        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public bool Equals(BoneWeight o) => weight0 == o.weight0 && weight1 == o.weight1 && weight2 == o.weight2 && weight3 == o.weight3
+            && boneIndex0 == o.boneIndex0 && boneIndex1 == o.boneIndex1 && boneIndex2 == o.boneIndex2 && boneIndex3 == o.boneIndex3;
+        public override bool Equals(object other) => other is BoneWeight b && Equals(b);
+        public override int GetHashCode() => HashCode.Combine(boneIndex0, boneIndex1, weight0, weight1);
+        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
+        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
+    }
+
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+        public static float dpi => 96f;
+    }
+
+    public sealed class Mesh : Object
+    {
+        internal Vector3[] verts = Array.Empty<Vector3>(), norms = Array.Empty<Vector3>();
+        internal Vector4[] tans = Array.Empty<Vector4>();
+        internal Vector2[] uv0 = Array.Empty<Vector2>(), uv1 = Array.Empty<Vector2>();
+        internal Color[] cols = Array.Empty<Color>();
+        internal BoneWeight[] weights = Array.Empty<BoneWeight>();
+        internal Matrix4x4[] binds = Array.Empty<Matrix4x4>();
+        internal List<int[]> subs = new List<int[]> { Array.Empty<int>() };
+        List<MeshTopology> _topo = new List<MeshTopology> { MeshTopology.Triangles };
+
+        public Mesh() { }
+        protected override Object CloneForInstantiate()
+        {
+            var m = (Mesh)base.CloneForInstantiate();
+            m.subs = new List<int[]>(subs); m._topo = new List<MeshTopology>(_topo);
+            return m;
+        }
+
+        static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
+        public IndexFormat indexFormat { get; set; }
+        public bool isReadable => true;
+        public int vertexCount => verts.Length;
+        public Vector3[] vertices { get => Copy(verts); set { verts = Copy(value); } }
+        public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
+        public Vector4[] tangents { get => Copy(tans); set => tans = Copy(value); }
+        public Vector2[] uv { get => Copy(uv0); set => uv0 = Copy(value); }
+        public Vector2[] uv2 { get => Copy(uv1); set => uv1 = Copy(value); }
+        public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
+        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => cols = value?.Select(c => (Color)c).ToArray() ?? Array.Empty<Color>(); }
+        public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
+        public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
+        public Bounds bounds { get; set; }
+
+        public int subMeshCount
+        {
+            get => subs.Count;
+            set
+            {
+                while (subs.Count < value) { subs.Add(Array.Empty<int>()); _topo.Add(MeshTopology.Triangles); }
+                if (value >= 0 && subs.Count > value) { subs.RemoveRange(value, subs.Count - value); _topo.RemoveRange(value, _topo.Count - value); }
+            }
+        }
+        public int[] triangles
+        {
+            get => subs.SelectMany(s => s).ToArray();
+            set { subMeshCount = 1; subs[0] = Copy(value); _topo[0] = MeshTopology.Triangles; RecalculateBounds(); }
+        }
+        public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
+        public int[] GetIndices(int submesh) => Copy(subs[submesh]);
+        public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
+        public MeshTopology GetTopology(int submesh) => _topo[submesh];
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
+        {
+            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
+            subs[submesh] = Copy(indices); _topo[submesh] = topology;
+            if (calculateBounds) RecalculateBounds();
+        }
+        public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
+        public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv0 = uvs.ToArray(); else if (channel == 1) uv1 = uvs.ToArray(); }
+        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv0 = Copy(uvs); else if (channel == 1) uv1 = Copy(uvs); }
+
+        public bool HasVertexAttribute(VertexAttribute attr) => attr switch
+        {
+            VertexAttribute.Position => verts.Length > 0,
+            VertexAttribute.Normal => norms.Length > 0,
+            VertexAttribute.Tangent => tans.Length > 0,
+            VertexAttribute.Color => cols.Length > 0,
+            VertexAttribute.TexCoord0 => uv0.Length > 0,
+            VertexAttribute.TexCoord1 => uv1.Length > 0,
+            VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => weights.Length > 0,
+            _ => false,
+        };
+
+        public void Clear() => Clear(true);
+        public void Clear(bool keepVertexLayout)
+        {
+            verts = norms = Array.Empty<Vector3>(); tans = Array.Empty<Vector4>(); uv0 = uv1 = Array.Empty<Vector2>();
+            cols = Array.Empty<Color>(); weights = Array.Empty<BoneWeight>();
+            subs = new List<int[]> { Array.Empty<int>() }; _topo = new List<MeshTopology> { MeshTopology.Triangles };
+            bounds = default;
+        }
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            Vector3 lo = verts[0], hi = verts[0];
+            foreach (var v in verts) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+            var b = new Bounds(); b.SetMinMax(lo, hi); bounds = b;
+        }
+
+        // Area-weighted face normals summed per vertex.
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[verts.Length];
+            for (int s = 0; s < subs.Count; s++)
+            {
+                if (_topo[s] != MeshTopology.Triangles) continue;
+                var t = subs[s];
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]);
+                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
+                }
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            norms = n;
+        }
+        public void RecalculateTangents() { tans = Enumerable.Repeat(new Vector4(1f, 0f, 0f, 1f), verts.Length).ToArray(); }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public class Renderer : Component
+    {
+        Material[] _mats = Array.Empty<Material>();
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public int sortingOrder { get; set; }
+
+        public Material sharedMaterial
+        {
+            get => _mats.Length > 0 ? _mats[0] : null;
+            set { var m = _mats.Length > 0 ? (Material[])_mats.Clone() : new Material[1]; m[0] = value; _mats = m; }
+        }
+        public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
+        // Like Unity, the first access gives this renderer its own copies of its materials and keeps using them.
+        public Material[] materials
+        {
+            get
+            {
+                if (_mats.Any(m => m != null && m.instanceOwner != this))
+                    _mats = _mats.Select(m => m == null || m.instanceOwner == this ? m : new Material(m) { name = m.name + " (Instance)", instanceOwner = this }).ToArray();
+                return (Material[])_mats.Clone();
+            }
+            set => sharedMaterials = value;
+        }
+        public Material material
+        {
+            get
+            {
+                var m = sharedMaterial;
+                if (m == null || m.instanceOwner == this) return m;
+                var copy = (Material[])_mats.Clone();
+                copy[0] = new Material(m) { name = m.name + " (Instance)", instanceOwner = this };
+                _mats = copy;
+                return copy[0];
+            }
+            set => sharedMaterial = value;
+        }
+        internal Material[] DrawMaterials => _mats;
+
+        internal virtual Mesh DrawMesh => null;
+        public virtual Bounds localBounds { get => DrawMesh?.bounds ?? default; set { } }
+        internal virtual Matrix4x4 BoundsMatrix => transform.localToWorldMatrix;
+        // World-space box around localBounds.
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = localBounds; var m = BoundsMatrix;
+                var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+        // World-space vertex positions for drawing.
+        internal virtual Vector3[] WorldVertices() => null;
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        internal override Mesh DrawMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        internal override Vector3[] WorldVertices()
+        {
+            var mesh = DrawMesh; var m = transform.localToWorldMatrix;
+            var r = new Vector3[mesh.verts.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = m.MultiplyPoint3x4(mesh.verts[i]);
+            return r;
+        }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        Transform[] _bones = Array.Empty<Transform>();
+        Bounds? _localBounds;
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get => (Transform[])_bones.Clone(); set => _bones = value == null ? Array.Empty<Transform>() : (Transform[])value.Clone(); }
+        public Transform rootBone { get; set; }
+        public SkinQuality quality { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        public override Bounds localBounds { get => _localBounds ?? sharedMesh?.bounds ?? default; set => _localBounds = value; }
+        internal override Matrix4x4 BoundsMatrix => (rootBone != null ? rootBone : transform).localToWorldMatrix;
+        internal override Mesh DrawMesh => sharedMesh;
+
+        // Linear-blend skinning: each vertex by the weighted sum of bone.localToWorld * bindpose. Normals in the same pass.
+        void Skin(out Vector3[] pos, out Vector3[] nrm)
+        {
+            var mesh = sharedMesh;
+            int n = mesh.verts.Length;
+            pos = new Vector3[n]; nrm = new Vector3[mesh.norms.Length == n ? n : 0];
+            var rootM = transform.localToWorldMatrix;
+            var w = mesh.weights;
+            bool skinned = _bones.Length > 0 && w.Length == n && mesh.binds.Length > 0;
+            Matrix4x4[] bm = null;
+            if (skinned)
+            {
+                bm = new Matrix4x4[_bones.Length];
+                for (int b = 0; b < bm.Length; b++)
+                    bm[b] = (_bones[b] != null ? _bones[b].localToWorldMatrix : rootM) * (b < mesh.binds.Length ? mesh.binds[b] : Matrix4x4.identity);
+            }
+            for (int i = 0; i < n; i++)
+            {
+                var m = rootM;
+                if (skinned)
+                {
+                    var bw = w[i];
+                    float sum = bw.weight0 + bw.weight1 + bw.weight2 + bw.weight3;
+                    if (sum > 0f)
+                    {
+                        m = default;
+                        Acc(ref m, bm, bw.boneIndex0, bw.weight0 / sum); Acc(ref m, bm, bw.boneIndex1, bw.weight1 / sum);
+                        Acc(ref m, bm, bw.boneIndex2, bw.weight2 / sum); Acc(ref m, bm, bw.boneIndex3, bw.weight3 / sum);
+                    }
+                }
+                pos[i] = m.MultiplyPoint3x4(mesh.verts[i]);
+                if (nrm.Length > 0) nrm[i] = m.MultiplyVector(mesh.norms[i]).normalized;
+            }
+        }
+        static void Acc(ref Matrix4x4 m, Matrix4x4[] bm, int idx, float wt)
+        {
+            if (wt == 0f || idx < 0 || idx >= bm.Length) return;
+            var b = bm[idx];
+            m.m00 += b.m00 * wt; m.m01 += b.m01 * wt; m.m02 += b.m02 * wt; m.m03 += b.m03 * wt;
+            m.m10 += b.m10 * wt; m.m11 += b.m11 * wt; m.m12 += b.m12 * wt; m.m13 += b.m13 * wt;
+            m.m20 += b.m20 * wt; m.m21 += b.m21 * wt; m.m22 += b.m22 * wt; m.m23 += b.m23 * wt;
+        }
+
+        internal override Vector3[] WorldVertices() { Skin(out var p, out _); return p; }
+
+        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+        // The current pose in this renderer's space (with useScale false, as if the renderer had unit scale).
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            if (mesh == null || sharedMesh == null) return;
+            Skin(out var p, out var nr);
+            var t = transform;
+            var inv = Matrix4x4.TRS(t.position, t.rotation, useScale ? t.lossyScale : Vector3.one).inverse;
+            for (int i = 0; i < p.Length; i++) p[i] = inv.MultiplyPoint3x4(p[i]);
+            for (int i = 0; i < nr.Length; i++) nr[i] = inv.MultiplyVector(nr[i]).normalized;
+            var src = sharedMesh;
+            mesh.Clear();
+            mesh.verts = p; mesh.norms = nr; mesh.tans = src.tans; mesh.uv0 = src.uv0; mesh.uv1 = src.uv1; mesh.cols = src.cols;
+            mesh.subMeshCount = src.subMeshCount;
+            for (int s = 0; s < src.subMeshCount; s++) mesh.SetIndices(src.subs[s], src.GetTopology(s), s, false);
+            mesh.RecalculateBounds();
+        }
+    }
+
+    public class Camera : Behaviour
+    {
+        Matrix4x4? _proj, _view;
+        float? _aspect;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public RenderTexture targetTexture { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+
+        public static Camera main => GameObject.All().Where(g => g.activeInHierarchy && g.CompareTag("MainCamera"))
+            .Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
+
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public float aspect { get => _aspect ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => _aspect = value; }
+        public void ResetAspect() => _aspect = null;
+        public Matrix4x4 projectionMatrix
+        {
+            get => _proj ?? (orthographic
+                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
+            set => _proj = value;
+        }
+        public void ResetProjectionMatrix() => _proj = null;
+        // Camera space looks down -Z (OpenGL), so the transform's +Z forward is flipped.
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get => _view ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            set => _view = value;
+        }
+        public void ResetWorldToCameraMatrix() => _view = null;
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+
+        // x, y in 0..1 from the bottom-left; z = distance in front of the camera.
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var eye = worldToCameraMatrix.MultiplyPoint3x4(position);
+            var c = projectionMatrix * new Vector4(eye.x, eye.y, eye.z, 1f);
+            if (c.w == 0f) c.w = 1e-6f;
+            return new Vector3(c.x / c.w * 0.5f + 0.5f, c.y / c.w * 0.5f + 0.5f, -eye.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var v = WorldToViewportPoint(position);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+
+        public void Render()
+        {
+            var rt = targetTexture;
+            if (rt == null) return;
+            new Rasterizer(rt, projectionMatrix * worldToCameraMatrix).Draw(this);
+        }
+
+        // Plain unlit rasteriser: textured triangles, depth-tested, into the camera's target.
+        sealed class Rasterizer
+        {
+            readonly Color[] _px; readonly float[] _z; readonly int _w, _h; readonly Matrix4x4 _vp;
+            public Rasterizer(RenderTexture rt, Matrix4x4 vp) { _px = rt.Pixels; _w = rt.width; _h = rt.height; _vp = vp; _z = new float[_w * _h]; Array.Fill(_z, float.MaxValue); }
+
+            public void Draw(Camera cam)
+            {
+                if (cam.clearFlags == CameraClearFlags.SolidColor || cam.clearFlags == CameraClearFlags.Skybox) Array.Fill(_px, cam.backgroundColor);
+                var draws = new List<(int queue, Renderer r, int sub, Material mat)>();
+                foreach (var go in GameObject.All())
+                {
+                    if (!go.activeInHierarchy || (cam.cullingMask & (1 << go.layer)) == 0) continue;
+                    foreach (var r in go.GetComponents<Renderer>())
+                    {
+                        var mesh = r.DrawMesh;
+                        if (!r.enabled || mesh == null) continue;
+                        var mats = r.DrawMaterials;
+                        for (int s = 0; s < Math.Min(mats.Length, mesh.subMeshCount); s++)
+                            if (mats[s] != null && mesh.GetTopology(s) == MeshTopology.Triangles) draws.Add((mats[s].renderQueue, r, s, mats[s]));
+                    }
+                }
+                var cache = new Dictionary<Renderer, Vector4[]>();
+                foreach (var d in draws.OrderBy(d => d.queue))
+                {
+                    if (!cache.TryGetValue(d.r, out var clip))
+                    {
+                        var world = d.r.WorldVertices();
+                        clip = new Vector4[world.Length];
+                        for (int i = 0; i < world.Length; i++) clip[i] = _vp * new Vector4(world[i].x, world[i].y, world[i].z, 1f);
+                        cache[d.r] = clip;
+                    }
+                    DrawSub(clip, d.r.DrawMesh, d.sub, d.mat);
+                }
+            }
+
+            struct V { public Vector4 c; public Vector2 uv; }
+            Texture _tex; Color _col; Vector2 _scale, _offset; int _mode; float _cutoff;
+
+            void DrawSub(Vector4[] clip, Mesh mesh, int sub, Material mat)
+            {
+                _tex = mat.mainTexture; _col = mat.color; _scale = mat.mainTextureScale; _offset = mat.mainTextureOffset;
+                int q = mat.renderQueue;
+                _mode = q >= 2500 ? 2 : q >= 2450 ? 1 : 0;
+                _cutoff = mat.HasProperty("_Cutoff") ? mat.GetFloat("_Cutoff") : 0.5f;
+                var uv = mesh.uv0; var tri = mesh.subs[sub];
+                var poly = new List<V>(4);
+                for (int i = 0; i + 2 < tri.Length; i += 3)
+                {
+                    poly.Clear();
+                    for (int k = 0; k < 3; k++) { int vi = tri[i + k]; poly.Add(new V { c = clip[vi], uv = vi < uv.Length ? uv[vi] : Vector2.zero }); }
+                    int all = 15, near = 0;
+                    foreach (var p in poly)
+                    {
+                        all &= (p.c.x > p.c.w ? 1 : 0) | (p.c.x < -p.c.w ? 2 : 0) | (p.c.y > p.c.w ? 4 : 0) | (p.c.y < -p.c.w ? 8 : 0);
+                        if (p.c.z < -p.c.w) near++;
+                    }
+                    if (all != 0 || near == 3) continue;
+                    if (near > 0) ClipNear(poly);
+                    for (int k = 1; k + 1 < poly.Count; k++) Raster(poly[0], poly[k], poly[k + 1]);
+                }
+            }
+
+            // Sutherland-Hodgman against the near plane (z >= -w).
+            static void ClipNear(List<V> poly)
+            {
+                var input = poly.ToList(); poly.Clear();
+                for (int i = 0; i < input.Count; i++)
+                {
+                    V a = input[i], b = input[(i + 1) % input.Count];
+                    float da = a.c.z + a.c.w, db = b.c.z + b.c.w;
+                    if (da >= 0) poly.Add(a);
+                    if ((da >= 0) != (db >= 0))
+                    {
+                        float t = da / (da - db);
+                        poly.Add(new V { c = Vector4.LerpUnclamped(a.c, b.c, t), uv = Vector2.LerpUnclamped(a.uv, b.uv, t) });
+                    }
+                }
+            }
+
+            // Edge function, computed from a fixed vertex order so two triangles sharing an edge get exactly opposite values.
+            static float Edge(float ax, float ay, float bx, float by, float px, float py)
+            {
+                if (ax < bx || (ax == bx && ay <= by)) return (bx - ax) * (py - ay) - (by - ay) * (px - ax);
+                return -((ax - bx) * (py - by) - (ay - by) * (px - bx));
+            }
+            // Pixels exactly on an edge go to one of the two triangles sharing it (no gaps, no double blending).
+            static bool Inside(float e, float fx, float fy, float tx, float ty) => e > 0f || (e == 0f && (ty > fy || (ty == fy && tx > fx)));
+
+            void Raster(V a, V b, V c)
+            {
+                float iwa = 1f / a.c.w, iwb = 1f / b.c.w, iwc = 1f / c.c.w;
+                float ax = (a.c.x * iwa * 0.5f + 0.5f) * _w, ay = (a.c.y * iwa * 0.5f + 0.5f) * _h, az = a.c.z * iwa;
+                float bx = (b.c.x * iwb * 0.5f + 0.5f) * _w, by = (b.c.y * iwb * 0.5f + 0.5f) * _h, bz = b.c.z * iwb;
+                float cx = (c.c.x * iwc * 0.5f + 0.5f) * _w, cy = (c.c.y * iwc * 0.5f + 0.5f) * _h, cz = c.c.z * iwc;
+                float area = Edge(ax, ay, bx, by, cx, cy);
+                if (area == 0f || float.IsNaN(area)) return;
+                if (area < 0f) { Raster(a, c, b); return; }
+                float inv = 1f / area;
+                int x0 = Math.Max(0, (int)MathF.Floor(MathF.Min(ax, MathF.Min(bx, cx)))), x1 = Math.Min(_w - 1, (int)MathF.Ceiling(MathF.Max(ax, MathF.Max(bx, cx))));
+                int y0 = Math.Max(0, (int)MathF.Floor(MathF.Min(ay, MathF.Min(by, cy)))), y1 = Math.Min(_h - 1, (int)MathF.Ceiling(MathF.Max(ay, MathF.Max(by, cy))));
+                for (int y = y0; y <= y1; y++)
+                {
+                    float py = y + 0.5f;
+                    for (int x = x0; x <= x1; x++)
+                    {
+                        float px = x + 0.5f;
+                        float e0 = Edge(bx, by, cx, cy, px, py), e1 = Edge(cx, cy, ax, ay, px, py), e2 = Edge(ax, ay, bx, by, px, py);
+                        if (!Inside(e0, bx, by, cx, cy) || !Inside(e1, cx, cy, ax, ay) || !Inside(e2, ax, ay, bx, by)) continue;
+                        float w0 = e0 * inv, w1 = e1 * inv, w2 = e2 * inv;
+                        float z = w0 * az + w1 * bz + w2 * cz;
+                        int idx = y * _w + x;
+                        if (z < -1f || z > 1f || z > _z[idx]) continue;
+                        float pw = w0 * iwa + w1 * iwb + w2 * iwc;
+                        float u = (w0 * a.uv.x * iwa + w1 * b.uv.x * iwb + w2 * c.uv.x * iwc) / pw;
+                        float v = (w0 * a.uv.y * iwa + w1 * b.uv.y * iwb + w2 * c.uv.y * iwc) / pw;
+                        var col = _tex != null ? _tex.Sample(u * _scale.x + _offset.x, v * _scale.y + _offset.y) * _col : _col;
+                        if (_mode == 2)
+                        {
+                            var d = _px[idx]; float sa = Mathf.Clamp01(col.a);
+                            _px[idx] = new Color(col.r * sa + d.r * (1f - sa), col.g * sa + d.g * (1f - sa), col.b * sa + d.b * (1f - sa), sa + d.a * (1f - sa));
+                            continue;
+                        }
+                        if (_mode == 1 && col.a < _cutoff) continue;
+                        col.a = 1f;
+                        _px[idx] = col; _z[idx] = z;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Cloud sign-in, the backend client, setup jobs and the wallet, against the backend stand-in.</summary>
+public class CloudTests
+{
+    readonly BackendServer _server = BackendServer.Shared;
+    static readonly CancellationToken None = CancellationToken.None;
+
+    public CloudTests()
+    {
+        TestEnv.FreshDataPath();
+        _server.Reset();
+        _server.UseForApp();
+        BackendServer.RestartApp();
+    }
+
+    static RM_ClipTranscriptCacheData Transcript() => new RM_ClipTranscriptCacheData
+    {
+        videoDurationSec = 120f,
+        rangeStartSec = 0f,
+        rangeEndSec = 120f,
+        segments = new List<RM_ClipTranscriptSegment>
+        {
+            new RM_ClipTranscriptSegment { startSec = 5f, endSec = 9f, text = "こんにちは", peakDb = -12f },
+            new RM_ClipTranscriptSegment { startSec = 70f, endSec = 76f, text = "すごい！", peakDb = -3f },
+        },
+    };
+
+    static RM_CloudAituberSetupJob CreateClipJob(RM_CloudStreamingApiConfig config) =>
+        EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateClipDirectionJobAsync(config, Transcript(), 2, 30, "", "", "", None));
+
+    // Polls as the clip editor does, while the job is Queued or Running.
+    static RM_CloudAituberSetupJob PollToEnd(RM_CloudStreamingApiConfig config, RM_CloudAituberSetupJob job) =>
+        EngineLoop.Run(async () =>
+        {
+            while (job.status == "Queued" || job.status == "Running")
+            {
+                await UniTask.Delay(150);
+                job = await RM_CloudAituberSetupJobService.GetSetupJobAsync(config, job.jobId, None);
+            }
+            return job;
+        });
+
+    [Fact]
+    public void SignIn_CompletesThroughTheLoopbackRedirect()
+    {
+        int changes = 0;
+        Action onChange = () => changes++;
+        RM_CognitoAuthSession.OnAuthStateChanged += onChange;
+        try
+        {
+            var config = BackendServer.SignIn();
+            Assert.True(RM_CognitoAuthSession.IsSignedIn);
+            Assert.Equal("streamer@example.test", RM_CognitoAuthSession.Email);
+            Assert.Equal(RM_CognitoAuthSession.UserId, config.appUserId);
+            Assert.Equal(RM_CloudStreamingClient.BearerTokenState.Valid, RM_CloudStreamingClient.InspectBearerToken(config.bearerToken, out _));
+            Assert.NotEmpty(RM_SecureTokenStore.Load("cognito_refresh_token"));
+            Assert.Equal(1, changes);
+        }
+        finally
+        {
+            RM_CognitoAuthSession.OnAuthStateChanged -= onChange;
+        }
+    }
+
+    [Fact]
+    public void Session_IsRestoredFromTheStoredRefreshToken()
+    {
+        string userId = BackendServer.SignIn().appUserId;
+        BackendServer.RestartApp();
+        Assert.False(RM_CognitoAuthSession.HasValidAccessToken);
+
+        var config = BackendServer.AppApiConfig();
+        Assert.Empty(config.bearerToken);
+        Assert.True(EngineLoop.Run(() => RM_CognitoAuthSession.EnsureSessionAsync(config, None)));
+        Assert.NotEmpty(config.bearerToken);
+        Assert.Equal(userId, config.appUserId);
+    }
+
+    [Fact]
+    public void RejectedToken_IsRefreshedAndTheRequestRetried()
+    {
+        var config = BackendServer.SignIn();
+        string oldToken = config.bearerToken;
+        _server.SetBalance(120);
+        _server.ExpireTokens();
+
+        EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+        Assert.True(RM_PointWallet.HasBalance);
+        Assert.Equal(120, RM_PointWallet.Balance);
+        Assert.NotEqual(oldToken, config.bearerToken);
+    }
+
+    [Fact]
+    public void RevokedRefreshToken_EndsTheSession()
+    {
+        var config = BackendServer.SignIn();
+        _server.ExpireTokens();
+        _server.RevokeRefreshTokens();
+
+        var result = EngineLoop.Run(() => RM_CloudStreamingClient.GetJsonAsync(config, "/app/wallet", None));
+        Assert.Equal(401, result.statusCode);
+        Assert.False(RM_CognitoAuthSession.IsSignedIn);
+        Assert.Empty(RM_SecureTokenStore.Load("cognito_refresh_token"));
+    }
+
+    [Fact]
+    public void SignOut_ForgetsTheSessionAndTheWallet()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(30);
+        EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+        Assert.True(RM_PointWallet.HasBalance);
+
+        EngineLoop.Invoke(() =>
+        {
+            RM_CognitoAuthSession.SignOut(true);
+            RM_SignInGate.HandleSignedOut();
+        });
+        Assert.False(RM_CognitoAuthSession.IsSignedIn);
+        Assert.False(RM_PointWallet.HasBalance);
+        Assert.Empty(RM_SecureTokenStore.Load("cognito_refresh_token"));
+        Assert.Empty(BackendServer.AppApiConfig().bearerToken);
+    }
+
+    [Fact]
+    public void ClipDirectionJob_IsCreatedAndPolledToSucceeded()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(100);
+        EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+
+        var job = CreateClipJob(config);
+        Assert.Equal("Queued", job.status);
+        Assert.Equal(50, RM_PointWallet.Balance);
+
+        job = PollToEnd(config, job);
+        Assert.Equal("Succeeded", job.status);
+        var plan = EngineLoop.Run(() => RM_CloudAituberSetupJobService.ResolveClipDirectionPlanAsync(job, None));
+        Assert.Equal(2, plan.clips.Count);
+        Assert.True(plan.clips[0].startSec <= 5f && plan.clips[1].endSec >= 76f);
+    }
+
+    [Fact]
+    public void JobWithoutEnoughPoints_RaisesInsufficientPoints()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(20);
+
+        var ex = Assert.Throws<RM_InsufficientPointsException>(() => CreateClipJob(config));
+        Assert.Equal(50, ex.Required);
+        Assert.Equal(20, ex.Balance);
+    }
+
+    [Fact]
+    public void JobWithoutSession_IsRefusedBeforeSending()
+    {
+        var config = BackendServer.AppApiConfig();
+        var ex = Assert.Throws<InvalidOperationException>(() => CreateClipJob(config));
+        Assert.Equal("AITuber setup job API session がありません。", ex.Message);
+    }
+
+    [Fact]
+    public void ExpressionImageJob_NeedsTheServicesRegionVersion()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(100);
+        string image = System.IO.Path.Combine(Application.persistentDataPath, "face.png");
+        System.IO.File.WriteAllBytes(image, new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
+        var region = RM_ExpressionImageRegion.FromTopLeftNormalizedRect(0.25f, 0.2f, 0.75f, 0.7f, 512, 512);
+
+        var job = EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateExpressionImageJobAsync(config, "a1", "smile", "笑顔", "", image, region, None));
+        Assert.Equal("ExpressionImage", job.kind);
+        region.version = "face-region-v0";
+        Assert.Throws<RM_ExpressionServiceOutdatedException>(() =>
+            EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateExpressionImageJobAsync(config, "a1", "smile", "笑顔", "", image, region, None)));
+    }
+
+    [Fact]
+    public void SignInGate_RefusesAndPromptsWhenSignedOut()
+    {
+        Assert.False(EngineLoop.Invoke(() => RM_SignInGate.EnsureSignedIn("自動切り抜き生成")));
+        var popup = EngineLoop.Invoke(() => GameObject.Find("ModularPopupCanvas").transform.GetChild(0).gameObject);
+        Assert.Contains("自動切り抜き生成", EngineLoop.Invoke(() => popup.transform.Find("Window/Body").GetComponent<TMPro.TextMeshProUGUI>().text));
+        EngineLoop.Invoke(() => popup.transform.Find("Window/PrimaryButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke());
+        EngineLoop.WaitFrames(2);
+        Assert.True(EngineLoop.Invoke(() => popup == null));
+
+        BackendServer.SignIn();
+        Assert.True(EngineLoop.Invoke(() => RM_SignInGate.EnsureSignedIn("自動切り抜き生成")));
+    }
+
+    [Fact]
+    public void FailedJob_IsRefundedWhenNoted()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(10);
+        EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+
+        var job = EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateVoiceSampleJobAsync(config, "a1", "", "ref", "こんにちは", 1f, 1f, None));
+        Assert.Equal(5, RM_PointWallet.Balance);
+        job = PollToEnd(config, job);
+        Assert.Equal("Failed", job.status);
+        Assert.Contains("cannot make", job.error);
+
+        EngineLoop.Run(() => RM_PointWallet.RefundNoted(config, None));
+        Assert.Equal(10, RM_PointWallet.Balance);
+    }
+
+    [Fact]
+    public void Jobs_AreListedNewestFirstAndByCharacter()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(1000);
+        var clip = CreateClipJob(config);
+        var voice = EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateVoiceSampleJobAsync(config, "a1", "声", "ref", "テスト", 1f, 1f, None));
+
+        var all = EngineLoop.Run(() => RM_CloudAituberSetupJobService.ListSetupJobsAsync(config, "", None));
+        Assert.Equal(new[] { voice.jobId, clip.jobId }, all.jobs.ConvertAll(j => j.jobId));
+        var mine = EngineLoop.Run(() => RM_CloudAituberSetupJobService.ListSetupJobsAsync(config, " a1 ", None));
+        Assert.Equal(voice.jobId, Assert.Single(mine.jobs).jobId);
+    }
+
+    [Fact]
+    public void Job_IsFetchedById_AndAnUnknownIdFails()
+    {
+        var config = BackendServer.SignIn();
+        _server.SetBalance(100);
+        var created = CreateClipJob(config);
+
+        var job = EngineLoop.Run(() => RM_CloudAituberSetupJobService.GetSetupJobAsync(config, created.jobId, None));
+        Assert.Equal(created.jobId, job.jobId);
+        Assert.Equal("ClipDirection", job.kind);
+        var ex = Assert.Throws<InvalidOperationException>(() =>
+            EngineLoop.Run(() => RM_CloudAituberSetupJobService.GetSetupJobAsync(config, "setup_missing", None)));
+        Assert.Contains("setup_missing", ex.Message);
+    }
+
+    [Fact]
+    public void ProgressAndQueueLabels()
+    {
+        var queued = new RM_CloudAituberSetupJob { label = "切り抜き", status = "Queued", queuePosition = 1 };
+        Assert.Equal("切り抜き: 順番待ち中: まもなく開始します", RM_CloudAituberSetupJobService.FormatProgressLabel(queued));
+        queued.queuePosition = 4;
+        Assert.Equal("順番待ち中: 実行まで3人待ちです", RM_CloudAituberSetupJobService.FormatQueueWaitingLabel(queued));
+
+        var running = new RM_CloudAituberSetupJob { label = "切り抜き", status = "Running", stageLabel = "解析中", stageIndex = 1, totalStages = 2, progress = 0.456f };
+        Assert.Equal("切り抜き: 解析中 1/2 46%", RM_CloudAituberSetupJobService.FormatProgressLabel(running));
+        running.stageLabel = "";
+        running.totalStages = 0;
+        Assert.Equal("切り抜き: Running 1/1 46%", RM_CloudAituberSetupJobService.FormatProgressLabel(running));
+    }
+
+    [Fact]
+    public void Wallet_RefreshReportsTheBalance_AndNothingWhenSignedOut()
+    {
+        var updates = new List<int>();
+        Action<int> onUpdate = updates.Add;
+        RM_PointWallet.BalanceUpdated += onUpdate;
+        try
+        {
+            var signedOut = BackendServer.AppApiConfig();
+            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(signedOut, None));
+            Assert.False(RM_PointWallet.HasBalance);
+
+            var config = BackendServer.SignIn();
+            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+            Assert.Equal(0, RM_PointWallet.Balance);
+            _server.SetBalance(250);
+            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
+            Assert.Equal(new[] { 0, 250 }, updates);
+        }
+        finally
+        {
+            RM_PointWallet.BalanceUpdated -= onUpdate;
+        }
+    }
+}
