@@ -74,7 +74,6 @@ public static class FaceTestHead
         };
         renderer.sharedMesh = mesh;
         renderer.bones = bones;
-        renderer.rootBone = neck;
         var material = new Material((Shader)null) { name = "FaceSkin" };
         material.mainTexture = BuildFaceTexture(textureSize);
         renderer.sharedMaterial = material;

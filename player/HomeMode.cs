@@ -1,9 +1,12 @@
-// Placeholder until its part is written.
+// The home screen: builds the home scene, lets the player loop run Start, then reads the typed commands.
+using System;
+using UnityEngine;
+
 public static class HomeMode
 {
     public static int Run(string[] args)
     {
-        System.Console.WriteLine("HomeMode: not yet available");
-        return 1;
+        EngineLoop.Invoke(() => HomeScene.Build());
+        return UiCommands.Run(Console.In);
     }
 }

@@ -211,8 +211,8 @@ public sealed class RM_ClipPreviewPlayer : MonoBehaviour
         return ready;
     }
 
-    /// <summary>エディタからの呼び出し形。準備できたら autoPlay で再生を始める。</summary>
-    public async UniTask<bool> BindClipAsync(RM_ClipCandidatePlan clip, bool autoPlay, Action<string> onPrepareProgress = null, CancellationToken token = default)
+    /// <summary>エディタからの呼び出し形（名前付き autoPlay / onPrepareProgress / token）。準備できたら autoPlay で再生を始める。</summary>
+    public async UniTask<bool> BindClipAsync(RM_ClipCandidatePlan clip, Action<string> onPrepareProgress, bool autoPlay, CancellationToken token = default)
     {
         bool ready = await BindClipAsync(clip, resetTime: true, onStatus: onPrepareProgress, ct: token);
         if (ready && autoPlay) Play();

@@ -1,0 +1,128 @@
+// The player's typed commands, one a line: click NAME, type NAME TEXT, show, quit. NAME is a GameObject's name or
+// a button's label text; when several active objects match, the newest (the one drawn on top) is used.
+// After each command the player loop runs until the screen has stayed the same for a moment.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static class UiCommands
+{
+    const int StableFrames = 40;
+    const double SettleLimitSeconds = 20;
+
+    /// <summary>Reads commands until quit or the end of the input; returns the exit code.</summary>
+    public static int Run(TextReader input)
+    {
+        Settle();
+        Console.WriteLine("Commands: click NAME | type NAME TEXT | show | quit");
+        string line;
+        while ((line = input.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0) continue;
+            Console.WriteLine("> " + line);
+            string[] parts = line.Split(' ', 2);
+            string rest = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "quit":
+                    return 0;
+                case "show":
+                    Console.Write(Describe());
+                    break;
+                case "click":
+                    Console.WriteLine(Click(rest));
+                    Settle();
+                    break;
+                case "type":
+                    string[] args = rest.Split(' ', 2);
+                    Console.WriteLine(Type(args[0], args.Length > 1 ? args[1] : ""));
+                    Settle();
+                    break;
+                default:
+                    Console.WriteLine("unknown command; use click NAME | type NAME TEXT | show | quit");
+                    break;
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>Clicks the active button named NAME (or labelled NAME); returns what happened.</summary>
+    public static string Click(string name) => EngineLoop.Invoke(() =>
+    {
+        Button button = Newest<Button>(b => b.gameObject.name == name || LabelOf(b) == name);
+        if (button == null) return $"no active button '{name}'";
+        if (!button.IsInteractable()) return $"button '{name}' is not interactable";
+        button.onClick.Invoke();
+        return $"clicked {button.gameObject.name}";
+    });
+
+    /// <summary>Types TEXT into the active input field NAME: focus, set the text (value-changed), end the edit.</summary>
+    public static string Type(string name, string text) => EngineLoop.Invoke(() =>
+    {
+        TMP_InputField field = Newest<TMP_InputField>(f => f.gameObject.name == name);
+        if (field == null) return $"no active input field '{name}'";
+        field.ActivateInputField();
+        field.text = text;
+        field.DeactivateInputField();
+        return $"typed into {name}";
+    });
+
+    /// <summary>The active UI, one line each: texts, buttons and input fields by name, in hierarchy order.</summary>
+    public static string Describe() => EngineLoop.Invoke(() =>
+    {
+        var sb = new StringBuilder();
+        foreach (var root in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID).Where(c => c.isRootCanvas))
+            Describe(root.transform, sb);
+        return sb.ToString();
+    });
+
+    static void Describe(Transform t, StringBuilder sb)
+    {
+        if (!t.gameObject.activeInHierarchy) return;
+        var button = t.GetComponent<Button>();
+        var field = t.GetComponent<TMP_InputField>();
+        var text = t.GetComponent<TMP_Text>();
+        if (field != null)
+        {
+            sb.AppendLine($"input  {t.name}: {field.text}");
+            return;
+        }
+        TMP_Text label = button != null ? button.GetComponentsInChildren<TMP_Text>().FirstOrDefault() : null;
+        if (button != null)
+            sb.AppendLine($"button {t.name} [{label?.text}]{(button.IsInteractable() ? "" : " (disabled)")}");
+        else if (text != null && !string.IsNullOrEmpty(text.text))
+            sb.AppendLine($"text   {t.name}: {text.text.Replace("\n", " / ")}");
+        for (int i = 0; i < t.childCount; i++)
+        {
+            Transform child = t.GetChild(i);
+            // A button's own label is printed with the button.
+            if (label != null && child == label.transform) continue;
+            Describe(child, sb);
+        }
+    }
+
+    static string LabelOf(Button b) => b.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
+
+    static T Newest<T>(Func<T, bool> match) where T : Component =>
+        UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID).Where(c => c.gameObject.activeInHierarchy && match(c)).LastOrDefault();
+
+    /// <summary>Runs the player loop until the screen has not changed for StableFrames frames (at most SettleLimitSeconds).</summary>
+    public static void Settle()
+    {
+        var started = DateTime.UtcNow;
+        string last = Describe();
+        int stable = 0;
+        while (stable < StableFrames && (DateTime.UtcNow - started).TotalSeconds < SettleLimitSeconds)
+        {
+            EngineLoop.WaitFrames(5);
+            string now = Describe();
+            stable = now == last ? stable + 5 : 0;
+            last = now;
+        }
+    }
+}
