@@ -1,7 +1,9 @@
-// The player's typed commands, one a line: click NAME, type NAME TEXT, show, quit. NAME is a GameObject's name or
-// a button's label text; when several active objects match, the newest (the one drawn on top) is used.
+// The player's typed commands, one a line: click NAME, type NAME TEXT, show, quit. NAME is a GameObject's name, the
+// end of its path (Parent/Name, as show prints it when the name alone is not unique) or a button's label text; when
+// several active objects match, the newest (the one drawn on top) is used.
 // After each command the player loop runs until the screen has stayed the same for a moment.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -54,7 +56,7 @@ public static class UiCommands
     /// <summary>Clicks the active button named NAME (or labelled NAME); returns what happened.</summary>
     public static string Click(string name) => EngineLoop.Invoke(() =>
     {
-        Button button = Newest<Button>(b => b.gameObject.name == name || LabelOf(b) == name);
+        Button button = Newest<Button>(b => Matches(b, name) || LabelOf(b) == name);
         if (button == null) return $"no active button '{name}'";
         if (!button.IsInteractable()) return $"button '{name}' is not interactable";
         button.onClick.Invoke();
@@ -64,7 +66,7 @@ public static class UiCommands
     /// <summary>Types TEXT into the active input field NAME: focus, set the text (value-changed), end the edit.</summary>
     public static string Type(string name, string text) => EngineLoop.Invoke(() =>
     {
-        TMP_InputField field = Newest<TMP_InputField>(f => f.gameObject.name == name);
+        TMP_InputField field = Newest<TMP_InputField>(f => Matches(f, name));
         if (field == null) return $"no active input field '{name}'";
         field.ActivateInputField();
         field.text = text;
@@ -94,7 +96,10 @@ public static class UiCommands
         }
         TMP_Text label = button != null ? button.GetComponentsInChildren<TMP_Text>().FirstOrDefault() : null;
         if (button != null)
-            sb.AppendLine($"button {t.name} [{label?.text}]{(button.IsInteractable() ? "" : " (disabled)")}");
+        {
+            bool unique = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Count(b => b.gameObject.activeInHierarchy && b.name == t.name) == 1;
+            sb.AppendLine($"button {(unique ? t.name : PathOf(t))} [{label?.text}]{(button.IsInteractable() ? "" : " (disabled)")}");
+        }
         else if (text != null && !string.IsNullOrEmpty(text.text))
             sb.AppendLine($"text   {t.name}: {text.text.Replace("\n", " / ")}");
         for (int i = 0; i < t.childCount; i++)
@@ -105,6 +110,16 @@ public static class UiCommands
             Describe(child, sb);
         }
     }
+
+    static string PathOf(Transform t)
+    {
+        var names = new List<string>();
+        for (; t != null; t = t.parent) names.Insert(0, t.name);
+        return string.Join("/", names);
+    }
+
+    static bool Matches(Component c, string name) =>
+        c.gameObject.name == name || (name.Contains('/') && ("/" + PathOf(c.transform)).EndsWith("/" + name, StringComparison.Ordinal));
 
     static string LabelOf(Button b) => b.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
 

@@ -24,6 +24,7 @@
 // POST /oauth2/token (form) grant_type=refresh_token&client_id&refresh_token
 //                                           -> {"id_token","access_token","expires_in":3600,"token_type":"Bearer"}; 400 {"error":"invalid_grant"}
 // GET  /logout?client_id&logout_uri         -> 302 logout_uri (200 html page when no logout_uri)
+// GET  /contact?source&version&supportId   -> 200 html: the contact form page (RM_ContactLink opens it in the browser)
 // GET  /public/notices                      -> {"notices":[{"id","title","body","publishedAtIso"}]}
 // GET  /public/app-update?currentVersion&platform -> {"updateAvailable":false,"required":false,"latestVersion","downloadUrl":"","message":""}
 // GET  /public/files/{aituberId}/{name}     -> the bytes of a character file (URLs given by /app/aitubers)
@@ -97,6 +98,8 @@ var app = builder.Build();
 
 // ---- public ----
 app.MapGet("/health", () => Results.Json(new { ok = true, status = "ok", expressionImageRegionVersion = Api.ExpressionImageRegionVersion }));
+
+app.MapGet("/contact", () => Results.Content("<!doctype html><html><body><p>Contact form (backend stand-in).</p></body></html>", "text/html"));
 
 app.MapGet("/public/notices", () => Results.Json(new { notices = Store.Notices }));
 
