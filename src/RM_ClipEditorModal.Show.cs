@@ -246,7 +246,6 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         if (_thumbFrameTex != null) Destroy(_thumbFrameTex);
         if (_thumbFrame2Tex != null) Destroy(_thumbFrame2Tex);
         if (_avatarCropThumbTex != null) Destroy(_avatarCropThumbTex);
-        _modalCts?.Dispose();
     }
 
     /// <summary>
