@@ -10,7 +10,6 @@ public sealed class RM_CloudAituberSetupJob
     public string jobId;
     public string kind;
     public string label;
-    public string aituberId;
     public string status;
     public int stageIndex;
     public int totalStages;
@@ -21,8 +20,6 @@ public sealed class RM_CloudAituberSetupJob
     /// <summary>順番待ちの位置（1始まり、0以下は待ちなし）。</summary>
     public int queuePosition;
     public int pointCost;
-    public string createdAtIso;
-    public string updatedAtIso;
     /// <summary>失敗時の理由。</summary>
     public string error;
     /// <summary>切り抜き演出ジョブの結果（本文に含まれる場合）。</summary>
@@ -34,7 +31,5 @@ public sealed class RM_CloudAituberSetupJob
     public sealed class Asset
     {
         public string url;
-        public string contentType;
-        public long sizeBytes;
     }
 }

@@ -8,5 +8,4 @@ public sealed class RM_CognitoTokenResponse
     public string id_token;
     public string refresh_token;
     public int expires_in;
-    public string token_type;
 }

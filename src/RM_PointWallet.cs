@@ -14,7 +14,6 @@ public static class RM_PointWallet
     [Serializable]
     private sealed class WalletResponse
     {
-        public string userId;
         public int balance = -1;
     }
 

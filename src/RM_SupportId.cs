@@ -13,7 +13,6 @@ public static class RM_SupportId
     [Serializable]
     private sealed class SupportIdResponse
     {
-        public string userId;
         public string supportId;
     }
 

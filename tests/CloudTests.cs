@@ -185,7 +185,7 @@ public class CloudTests
     public void SignInGate_RefusesAndPromptsWhenSignedOut()
     {
         Assert.False(EngineLoop.Invoke(() => RM_SignInGate.EnsureSignedIn("自動切り抜き生成")));
-        var popup = EngineLoop.Invoke(() => GameObject.Find("ModularPopupCanvas").transform.GetChild(0).gameObject);
+        var popup = EngineLoop.Invoke(() => { var canvas = GameObject.Find("ModularPopupCanvas").transform; return canvas.GetChild(canvas.childCount - 1).gameObject; });
         Assert.Contains("自動切り抜き生成", EngineLoop.Invoke(() => popup.transform.Find("Window/Body").GetComponent<TMPro.TextMeshProUGUI>().text));
         EngineLoop.Invoke(() => popup.transform.Find("Window/PrimaryButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke());
         EngineLoop.WaitFrames(2);

@@ -149,27 +149,4 @@ public class PlayerLoopTests
         Assert.Equal(threads.main, threads.Item5);
         Assert.True(threads.Item6 >= 2);
     }
-
-    sealed class Probe : MonoBehaviour
-    {
-        public readonly List<string> calls = new List<string>();
-        void Awake() => calls.Add("Awake");
-        void OnEnable() => calls.Add("OnEnable");
-        void Start() => calls.Add("Start");
-        void Update() { if (!calls.Contains("Update")) calls.Add("Update"); }
-        void OnDisable() => calls.Add("OnDisable");
-        void OnDestroy() => calls.Add("OnDestroy");
-    }
-
-    [Fact]
-    public void Behaviours_get_their_messages_in_order_and_destroyed_objects_equal_null()
-    {
-        var probe = EngineLoop.Invoke(() => new GameObject("probe").AddComponent<Probe>());
-        EngineLoop.WaitFrames(2);
-        EngineLoop.Invoke(() => Object.Destroy(probe.gameObject));
-        EngineLoop.WaitFrames(2);
-
-        Assert.Equal(new[] { "Awake", "OnEnable", "Start", "Update", "OnDisable", "OnDestroy" }, probe.calls);
-        Assert.True(probe == null);
-    }
 }

@@ -8,7 +8,6 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
@@ -19,7 +18,6 @@ namespace UnityEngine
         internal bool destroyed;
         string _name = "";
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().Name})";
         public override int GetHashCode() => _id;
@@ -33,7 +31,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         // Unity destroys at the end of the frame; the object stays usable until then.
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -52,23 +49,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)CloneObject(original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)CloneObject(original, null, false);
-            Transform t = clone is GameObject g ? g.transform : (clone as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return clone;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var clone = Instantiate(original, position, rotation);
-            Transform t = clone is GameObject g ? g.transform : (clone as Component)?.transform;
-            t?.SetParent(parent, true);
-            return clone;
-        }
-        public static Object Instantiate(Object original) => CloneObject(original, null, false);
 
         protected virtual Object CloneForInstantiate() => (Object)MemberwiseClone();
 
@@ -119,9 +100,6 @@ namespace UnityEngine
         }
 
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
         {
@@ -163,11 +141,9 @@ namespace UnityEngine
         GameObject(bool _) { lock (_all) _all.Add(this); }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -196,7 +172,7 @@ namespace UnityEngine
             }
             // [RequireComponent] types are added first, as Unity does (a UI Graphic turns the Transform into a RectTransform).
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { r.m_Type0, r.m_Type1 }) if (t != null && GetComponent(t) == null) AddComponent(t);
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);
@@ -216,9 +192,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             _transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
@@ -251,7 +225,7 @@ namespace UnityEngine
 
         internal GameObject CloneHierarchy(Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(true) { name = name, layer = layer, tag = tag, hideFlags = hideFlags };
+            var clone = new GameObject(true) { name = name, layer = layer, tag = tag };
             clone._activeSelf = _activeSelf;
             map[this] = clone;
             foreach (var c in components)
@@ -297,16 +271,11 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string t) => _gameObject.CompareTag(t);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -340,7 +309,6 @@ namespace UnityEngine
         internal bool awoken, started, startQueued;
         internal CancellationTokenSource destroyCts;
         public CancellationToken destroyCancellationToken => (destroyCts ??= new CancellationTokenSource()).Token;
-        public bool useGUILayout { get; set; } = true;
         internal void ResetLifecycleForClone() { awoken = started = startQueued = false; destroyCts = null; }
     }
 

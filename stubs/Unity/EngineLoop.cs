@@ -16,15 +16,11 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static double timeAsDouble => time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)EngineLoop.Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => EngineLoop.Clock.Elapsed.TotalSeconds;
     }
 
     public static class EngineLoop
@@ -41,7 +37,6 @@ namespace UnityEngine
         static Thread _thread;
         static MainThreadContext _context;
 
-        public static SynchronizationContext Context { get { EnsureStarted(); return _context; } }
         public static bool IsMainThread => _thread != null && Thread.CurrentThread == _thread;
 
         public static void EnsureStarted()

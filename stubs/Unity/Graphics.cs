@@ -7,9 +7,9 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, R8 = 16, BGRA32 = 20 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Texture : Object
@@ -58,14 +58,12 @@ namespace UnityEngine
         internal Color32[] px;
         int _w, _h;
         bool _readable = true, _linear;
-        public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; } = 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            format = textureFormat; _linear = linear; mipmapCount = mipChain ? 1 + (int)MathF.Log2(Math.Max(1, Math.Max(width, height))) : 1;
+            _linear = linear;
             Alloc(width, height);
         }
 
@@ -81,28 +79,7 @@ namespace UnityEngine
         public static Texture2D blackTexture => _black ??= Solid(new Color32(0, 0, 0, 0));
         public static Texture2D whiteTexture => _white ??= Solid(new Color32(255, 255, 255, 255));
 
-        public Color GetPixel(int x, int y) => Fetch(x, y);
-        public Color GetPixelBilinear(float u, float v) => Sample(u, v);
-        public Color[] GetPixels() => GetPixels(0, 0, _w, _h);
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = px[(y + j) * _w + x + i];
-            return r;
-        }
         public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _w && y < _h) px[y * _w + x] = color; }
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, _w, _h, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) px[(y + j) * _w + x + i] = colors[j * blockWidth + i];
-        }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
         {
@@ -111,9 +88,6 @@ namespace UnityEngine
         }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) _readable = false; }
-        public bool Reinitialize(int width, int height) { Alloc(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; Alloc(width, height); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         protected override Object CloneForInstantiate() { var t = (Texture2D)base.CloneForInstantiate(); t.px = (Color32[])px.Clone(); return t; }
         internal void SetDecoded(int w, int h, Color32[] pixels) { _w = w; _h = h; px = pixels; }
 
@@ -177,8 +151,6 @@ namespace UnityEngine
         }
 
         public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex.GetRawTextureData(), tex.width, tex.height, false, 0);
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Encode(tex.GetRawTextureData(), tex.width, tex.height, true, Math.Clamp(quality, 1, 100));
 
         // Raw pixels as GetRawTextureData gives them (8-bit RGBA/BGRA/RGB, bottom row first).
         public static byte[] EncodeArrayToPNG(byte[] array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
@@ -205,15 +177,11 @@ namespace UnityEngine
         Color[] _px;
         int _w, _h;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { _w = width; _h = height; this.depth = depth; this.format = format; wrapMode = TextureWrapMode.Clamp; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { _w = width; _h = height; wrapMode = TextureWrapMode.Clamp; }
 
         public override int width { get => _w; set { if (_w != value) { _w = value; _px = null; } } }
         public override int height { get => _h; set { if (_h != value) { _h = value; _px = null; } } }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
         public static RenderTexture active { get; set; }
 
         internal Color[] Pixels => _px ??= new Color[Math.Max(1, _w) * Math.Max(1, _h)];
@@ -221,7 +189,6 @@ namespace UnityEngine
         protected override Object CloneForInstantiate() { var t = (RenderTexture)base.CloneForInstantiate(); t._px = (Color[])_px?.Clone(); return t; }
         public bool Create() { _ = Pixels; return true; }
         public void Release() { _px = null; }
-        public bool IsCreated() => _px != null;
         internal override void DestroyNow() { _px = null; if (active == this) active = null; base.DestroyNow(); }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
@@ -232,7 +199,6 @@ namespace UnityEngine
     {
         // Copies source into dest, scaled with bilinear sampling. A material's shader is not run (no shaders here).
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
             dest ??= RenderTexture.active;
@@ -244,27 +210,12 @@ namespace UnityEngine
                 for (int x = 0; x < w; x++)
                     dst[y * w + x] = same ? source.Texel(x, y) : source.Sample(((x + 0.5f) / w) * scale.x + offset.x, ((y + 0.5f) / h) * scale.y + offset.y);
         }
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            int w = Math.Min(src.width, dst.width), h = Math.Min(src.height, dst.height);
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    var c = src.Texel(x, y);
-                    if (dst is Texture2D t2) t2.px[y * t2.width + x] = c;
-                    else if (dst is RenderTexture rt) rt.Pixels[y * rt.width + x] = c;
-                }
-        }
     }
 
     public static class GL
     {
         // This stand-in renders with OpenGL conventions, so the projection needs no change.
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
-        {
-            if (clearColor && RenderTexture.active != null) Array.Fill(RenderTexture.active.Pixels, backgroundColor);
-        }
     }
 
     public enum SpriteMeshType { FullRect, Tight }
@@ -272,15 +223,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
+            new Sprite { texture = texture, name = texture != null ? texture.name : "" };
     }
 
     // No shader exists in this stand-in: Find gives null and materials keep their properties in dictionaries.
@@ -339,38 +284,24 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) { var v = ST(name); _st[name] = new Vector4(v.x, v.y, value.x, value.y); }
         public void SetFloat(string name, float value) => _floats[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
-        public void SetInt(string name, int value) => _floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : name == "_Color" || name == "_BaseColor" ? Color.white : default;
         public void SetVector(string name, Vector4 value) => _vectors[name] = value;
         public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out var v) ? v : default;
         public void SetMatrix(string name, Matrix4x4 value) => _matrices[name] = value;
-        public Matrix4x4 GetMatrix(string name) => _matrices.TryGetValue(name, out var m) ? m : Matrix4x4.identity;
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
         static string N(int id) => Shader.IdToName(id);
-        public bool HasProperty(int id) => HasProperty(N(id));
-        public void SetTexture(int id, Texture value) => SetTexture(N(id), value);
-        public Texture GetTexture(int id) => GetTexture(N(id));
         public void SetFloat(int id, float value) => SetFloat(N(id), value);
-        public float GetFloat(int id) => GetFloat(N(id));
         public void SetColor(int id, Color value) => SetColor(N(id), value);
-        public Color GetColor(int id) => GetColor(N(id));
-        public void SetVector(int id, Vector4 value) => SetVector(N(id), value);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class TextAsset : Object
     {
         readonly byte[] _bytes;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { _bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(_bytes);
-        public byte[] bytes => (byte[])_bytes.Clone();
         public override string ToString() => text;
     }
 
@@ -386,7 +317,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -406,14 +336,12 @@ namespace UnityEngine
             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = Path.GetFileName(path) };
             return t.LoadImage(File.ReadAllBytes(file)) ? t : null;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
     public enum GraphicsFormat { None = 0, R8G8B8_SRGB = 6, R8G8B8A8_SRGB = 8, R8G8B8_UNorm = 54, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 88, B8G8R8A8_UNorm = 87, R16G16B16A16_SFloat = 48, R32G32B32A32_SFloat = 52 }
-    public enum TextureCreationFlags { None = 0, MipChain = 1 }
 
     public static class GraphicsFormatUtility
     {
@@ -431,12 +359,11 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, BlendWeight, BlendIndices }
 
     public abstract class RenderPipelineAsset : Object { }
 
@@ -444,26 +371,17 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline => null;
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
     }
 }
 
 namespace Unity.Collections
 {
     // A managed stand-in for Unity's native array (a copy, not a view into native memory).
-    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    public struct NativeArray<T> where T : struct
     {
         T[] _a;
         public NativeArray(T[] array) { _a = array; }
         public int Length => _a?.Length ?? 0;
-        public bool IsCreated => _a != null;
-        public T this[int index] { get => _a[index]; set => _a[index] = value; }
-        public T[] ToArray() => (T[])_a.Clone();
-        public void CopyTo(T[] array) => Array.Copy(_a, array, Length);
-        public void Dispose() { _a = null; }
         public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length) => Array.Copy(src._a, srcIndex, dst, dstIndex, length);
-        public static void Copy(NativeArray<T> src, T[] dst) => Array.Copy(src._a, dst, src.Length);
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(_a ?? Array.Empty<T>())).GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -6,9 +6,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum SkinQuality { Auto = 0 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public struct BoneWeight : IEquatable<BoneWeight>
     {
@@ -26,7 +26,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
     }
 
     public sealed class Mesh : Object
@@ -49,16 +48,11 @@ namespace UnityEngine
         }
 
         static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
-        public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
         public int vertexCount => verts.Length;
         public Vector3[] vertices { get => Copy(verts); set { verts = Copy(value); } }
         public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
-        public Vector4[] tangents { get => Copy(tans); set => tans = Copy(value); }
         public Vector2[] uv { get => Copy(uv0); set => uv0 = Copy(value); }
-        public Vector2[] uv2 { get => Copy(uv1); set => uv1 = Copy(value); }
-        public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
-        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => cols = value?.Select(c => (Color)c).ToArray() ?? Array.Empty<Color>(); }
         public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
         public Bounds bounds { get; set; }
@@ -78,22 +72,14 @@ namespace UnityEngine
             set { subMeshCount = 1; subs[0] = Copy(value); _topo[0] = MeshTopology.Triangles; RecalculateBounds(); }
         }
         public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
-        public int[] GetIndices(int submesh) => Copy(subs[submesh]);
         public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
         public MeshTopology GetTopology(int submesh) => _topo[submesh];
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             subs[submesh] = Copy(indices); _topo[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
-        public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv0 = uvs.ToArray(); else if (channel == 1) uv1 = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv0 = Copy(uvs); else if (channel == 1) uv1 = Copy(uvs); }
 
         public bool HasVertexAttribute(VertexAttribute attr) => attr switch
         {
@@ -115,8 +101,6 @@ namespace UnityEngine
             subs = new List<int[]> { Array.Empty<int>() }; _topo = new List<MeshTopology> { MeshTopology.Triangles };
             bounds = default;
         }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -159,7 +143,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -282,7 +265,6 @@ namespace UnityEngine
 
         internal override Vector3[] WorldVertices() { Skin(out var p, out _); return p; }
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         // The current pose in this renderer's space (with useScale false, as if the renderer had unit scale).
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -314,7 +296,6 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
 
@@ -324,7 +305,6 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => _aspect ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
         public Matrix4x4 projectionMatrix
         {
             get => _proj ?? (orthographic
@@ -332,15 +312,12 @@ namespace UnityEngine
                 : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => _proj = value;
         }
-        public void ResetProjectionMatrix() => _proj = null;
         // Camera space looks down -Z (OpenGL), so the transform's +Z forward is flipped.
         public Matrix4x4 worldToCameraMatrix
         {
             get => _view ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => _view = value;
         }
-        public void ResetWorldToCameraMatrix() => _view = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         // x, y in 0..1 from the bottom-left; z = distance in front of the camera.
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -349,11 +326,6 @@ namespace UnityEngine
             var c = projectionMatrix * new Vector4(eye.x, eye.y, eye.z, 1f);
             if (c.w == 0f) c.w = 1e-6f;
             return new Vector3(c.x / c.w * 0.5f + 0.5f, c.y / c.w * 0.5f + 0.5f, -eye.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
 
         public void Render()

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         readonly byte[] _bytes;
         Hash128(byte[] bytes) { _bytes = bytes; }
-        public bool isValid => _bytes != null;
         public static Hash128 Compute(string data) => new Hash128(MD5.HashData(Encoding.UTF8.GetBytes(data ?? string.Empty)));
         public override string ToString() => _bytes == null ? new string('0', 32) : Convert.ToHexString(_bytes).ToLowerInvariant();
         public bool Equals(Hash128 other) => ToString() == other.ToString();

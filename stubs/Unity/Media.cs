@@ -14,7 +14,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -49,7 +48,6 @@ namespace UnityEngine
         public bool mute { get; set; }
 
         // No sound is played; the one-shot is logged so a run shows which effect sounded.
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
@@ -60,9 +58,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoSource { Url }
+    public enum VideoRenderMode { APIOnly }
+    public enum VideoAudioOutputMode { AudioSource }
 
     public sealed class VideoPlayer : Behaviour
     {
@@ -78,7 +76,6 @@ namespace UnityEngine.Video
         public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public bool skipOnDrop { get; set; } = true;
         public bool isLooping { get; set; }
         public float playbackSpeed { get; set; } = 1f;
@@ -90,13 +87,7 @@ namespace UnityEngine.Video
         double _time;
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
-        public bool canSetTime => isPrepared;
         public double length { get; private set; }
-        public float frameRate { get; private set; }
-        public ulong frameCount => (ulong)Math.Round(length * frameRate);
-        public long frame { get => (long)(_time * frameRate); set => time = frameRate > 0 ? value / (double)frameRate : 0; }
-        public uint width { get; private set; }
-        public uint height { get; private set; }
         // Blank: the stand-in decodes no pictures.
         public Texture texture { get; private set; }
 
@@ -110,7 +101,7 @@ namespace UnityEngine.Video
             }
         }
 
-        // Reads the file's size, rate and length with ffprobe off the main thread; the events come on the main thread.
+        // Reads the file's size and length with ffprobe off the main thread; the events come on the main thread.
         public void Prepare()
         {
             if (isPrepared) { EngineLoop.Post(() => prepareCompleted?.Invoke(this)); return; }
@@ -119,9 +110,9 @@ namespace UnityEngine.Video
             Task.Run(() => Probe(target)).ContinueWith(t => EngineLoop.Post(() =>
             {
                 if (gen != _generation || destroyed) return;
-                var (ok, w, h, fps, dur, error) = t.Result;
+                var (ok, w, h, dur, error) = t.Result;
                 if (!ok) { _playWhenPrepared = false; errorReceived?.Invoke(this, error); return; }
-                width = (uint)w; height = (uint)h; frameRate = (float)fps; length = dur;
+                length = dur;
                 texture = new RenderTexture(w, h, 0) { name = "VideoTexture" };
                 isPrepared = true;
                 prepareCompleted?.Invoke(this);
@@ -161,20 +152,20 @@ namespace UnityEngine.Video
             EngineLoop.AtFrame(Time.frameCount + 1, false, Tick);
         }
 
-        static (bool ok, int w, int h, double fps, double dur, string error) Probe(string url)
+        static (bool ok, int w, int h, double dur, string error) Probe(string url)
         {
             string fail = "VideoPlayer cannot play url : " + url;
-            if (!Uri.TryCreate(url ?? "", UriKind.Absolute, out var uri) || !uri.IsFile || !File.Exists(uri.LocalPath)) return (false, 0, 0, 0, 0, fail);
+            if (!Uri.TryCreate(url ?? "", UriKind.Absolute, out var uri) || !uri.IsFile || !File.Exists(uri.LocalPath)) return (false, 0, 0, 0, fail);
             try
             {
                 var psi = new ProcessStartInfo("ffprobe") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                foreach (var a in new[] { "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height,avg_frame_rate:format=duration", "-of", "default=noprint_wrappers=1", uri.LocalPath })
+                foreach (var a in new[] { "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height:format=duration", "-of", "default=noprint_wrappers=1", uri.LocalPath })
                     psi.ArgumentList.Add(a);
                 using var p = Process.Start(psi);
                 string output = p.StandardOutput.ReadToEnd();
                 p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                int w = 0, h = 0; double fps = 30, dur = 0;
+                int w = 0, h = 0; double dur = 0;
                 foreach (var line in output.Split('\n'))
                 {
                     var kv = line.Trim().Split('=', 2);
@@ -182,16 +173,10 @@ namespace UnityEngine.Video
                     if (kv[0] == "width") int.TryParse(kv[1], out w);
                     else if (kv[0] == "height") int.TryParse(kv[1], out h);
                     else if (kv[0] == "duration") double.TryParse(kv[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dur);
-                    else if (kv[0] == "avg_frame_rate")
-                    {
-                        var nd = kv[1].Split('/');
-                        if (nd.Length == 2 && double.TryParse(nd[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var n)
-                            && double.TryParse(nd[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && n > 0 && d > 0) fps = n / d;
-                    }
                 }
-                return p.ExitCode == 0 && w > 0 && h > 0 && dur > 0 ? (true, w, h, fps, dur, null) : (false, 0, 0, 0, 0, fail);
+                return p.ExitCode == 0 && w > 0 && h > 0 && dur > 0 ? (true, w, h, dur, null) : (false, 0, 0, 0, fail);
             }
-            catch (Exception e) { return (false, 0, 0, 0, 0, fail + " (" + e.Message + ")"); }
+            catch (Exception e) { return (false, 0, 0, 0, fail + " (" + e.Message + ")"); }
         }
     }
 }

@@ -11,7 +11,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -23,19 +23,13 @@ namespace UnityEngine
             Application.RaiseLog(message?.ToString() ?? "Null", type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -46,17 +40,9 @@ namespace UnityEngine
         internal static void RaiseLog(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static RuntimePlatform platform =>
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string productName => "RM App";
-        public static string companyName => "RM";
         public static string version => "1.0.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string identifier => "com.rm.app";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         public static CancellationToken exitCancellationToken => _exit.Token;
 
         public static string persistentDataPath
@@ -121,14 +107,7 @@ namespace UnityEngine
         static void Write() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values()));
 
         public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static string GetString(string key, string defaultValue = "") { lock (_lock) return Values().TryGetValue(key, out var v) && v is string s ? s : defaultValue; }
-        public static int GetInt(string key, int defaultValue = 0) { lock (_lock) return Values().TryGetValue(key, out var v) && v is long l ? (int)l : v is int i ? i : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0f) { lock (_lock) return Values().TryGetValue(key, out var v) && (v is double || v is float || v is long) ? Convert.ToSingle(v) : defaultValue; }
-        public static bool HasKey(string key) { lock (_lock) return Values().ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (_lock) { if (Values().Remove(key)) Write(); } }
-        public static void DeleteAll() { lock (_lock) { Values().Clear(); Write(); } }
         public static void Save() { lock (_lock) Write(); }
     }
 
@@ -177,11 +156,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
             return JsonConvert.DeserializeObject(json, type, _settings);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            JsonConvert.PopulateObject(json, objectToOverwrite, _settings);
-        }
     }
 
     public static class GUIUtility
@@ -191,31 +165,19 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class PropertyAttribute : Attribute { }
-    public sealed class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    public sealed class TooltipAttribute : PropertyAttribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    public sealed class MinAttribute : PropertyAttribute { public readonly float min; public MinAttribute(float min) { this.min = min; } }
-    public sealed class SpaceAttribute : PropertyAttribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    public sealed class TextAreaAttribute : PropertyAttribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0, m_Type1; public RequireComponent(Type type) { m_Type0 = type; } public RequireComponent(Type a, Type b) { m_Type0 = a; m_Type1 = b; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } }
+    public sealed class HeaderAttribute : PropertyAttribute { public HeaderAttribute(string header) { } }
+    public sealed class RangeAttribute : PropertyAttribute { public RangeAttribute(float min, float max) { } }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type type) { m_Type0 = type; } }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract class UnityEventBase
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
-        public int GetListenerCount() => listeners.Count;
-        public void RemoveAllListeners() => listeners.Clear();
         // Runtime listeners are not copied when an object is instantiated.
         internal UnityEventBase CloneWithoutRuntimeListeners() => (UnityEventBase)Activator.CreateInstance(GetType());
         protected void InvokeAll(params object[] args)
@@ -232,7 +194,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() => InvokeAll();
     }
 
@@ -240,23 +201,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg0) => InvokeAll(arg0);
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => listeners.Remove(call);
-        public void Invoke(T0 arg0, T1 arg1) => InvokeAll(arg0, arg1);
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => listeners.Remove(call);
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) => InvokeAll(arg0, arg1, arg2);
     }
 }

@@ -5,8 +5,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         Transform _parent;
@@ -24,8 +22,7 @@ namespace UnityEngine
             foreach (var c in _children) c._parent = this;
         }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
+        public Transform parent => _parent;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         internal List<Transform> Children() => _children;
@@ -36,7 +33,6 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays) => SetParentInternal(p, worldPositionStays, notify: true);
 
         internal void SetParentInternal(Transform p, bool worldPositionStays, bool notify)
@@ -58,16 +54,13 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
             _parent._children.Remove(this);
             _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in _children.ToList()) c.SetParent(null); }
 
         public Transform Find(string n)
         {
@@ -94,35 +87,21 @@ namespace UnityEngine
             set => localRotation = _parent != null ? Quaternion.Inverse(_parent.rotation) * value : value;
         }
         public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, localScale) : localScale;
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 d, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(d) : d;
-        public void Rotate(Vector3 euler, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.Euler(euler);
-            if (relativeTo == Space.Self) localRotation = localRotation * q; else rotation = q * rotation;
-        }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 
     public class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
-        public enum Axis { Horizontal, Vertical }
+        public enum Axis { Horizontal }
 
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
@@ -134,7 +113,6 @@ namespace UnityEngine
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
 
         Vector2 ParentSize => parent is RectTransform p ? p.rect.size : Vector2.zero;
 
@@ -179,19 +157,6 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            var amin = anchorMin; var amax = anchorMax;
-            amin[axis] = end ? 1f : 0f; amax[axis] = amin[axis];
-            anchorMin = amin; anchorMax = amax;
-            var sd = sizeDelta; sd[axis] = size; sizeDelta = sd;
-            var ap = anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchoredPosition = ap;
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             var r = rect;
@@ -203,6 +168,5 @@ namespace UnityEngine
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
-        public void ForceUpdateRectTransforms() { }
     }
 }

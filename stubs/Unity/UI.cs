@@ -7,13 +7,11 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter }
 
     public class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     [Serializable]
@@ -22,9 +20,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
-        public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -34,35 +29,16 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
         public bool pixelPerfect { get; set; }
-        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
-        public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
         public static event Action willRenderCanvases;
         public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
     }
 
     public sealed class CanvasGroup : Behaviour
     {
-        float _alpha = 1f;
-        public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
-    }
-
-    public sealed class CanvasRenderer : Component
-    {
-        float _alpha = 1f;
-        public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public Color GetColor() => Color.white * _alpha;
-        public float GetAlpha() => _alpha;
-        public void SetAlpha(float alpha) => _alpha = alpha;
-        public void Clear() { }
     }
 
     public static class RectTransformUtility
@@ -86,9 +62,6 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(world);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
     }
 }
 
@@ -98,112 +71,51 @@ namespace UnityEngine.EventSystems
     {
         protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     public interface IEventSystemHandler { }
-    public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
-        public virtual void Reset() => m_Used = false;
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem?.currentInputModule;
-        public GameObject selectedObject { get => m_EventSystem?.currentSelectedGameObject; set => m_EventSystem?.SetSelectedGameObject(value, this); }
     }
 
     public struct RaycastResult
     {
-        public GameObject gameObject;
         public BaseRaycaster module;
-        public float distance, index;
-        public int depth, sortingLayer, sortingOrder, displayIndex;
-        public Vector3 worldPosition, worldNormal;
-        public Vector2 screenPosition;
-        public bool isValid => module != null && gameObject != null;
-        public void Clear() => this = default;
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
+        public enum InputButton { Left = 0 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public GameObject pointerEnter { get; set; }
-        public GameObject lastPress { get; private set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
-        GameObject m_PointerPress;
-        public GameObject pointerPress { get => m_PointerPress; set { if (m_PointerPress != value) { lastPress = m_PointerPress; m_PointerPress = value; } } }
-        public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
-        public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
         public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
-        public override string ToString() => $"<b>Position</b>: {position}\n<b>delta</b>: {delta}\n<b>button</b>: {button}\n<b>pointerPress</b>: {pointerPress}";
     }
 
     public abstract class BaseRaycaster : UIBehaviour
     {
         public abstract Camera eventCamera { get; }
-        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
 
-    public abstract class BaseInputModule : UIBehaviour
+    public class StandaloneInputModule : UIBehaviour
     {
-        protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public virtual void Process() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
-    }
-    public class PointerInputModule : BaseInputModule { }
-    public class StandaloneInputModule : PointerInputModule
-    {
-        public string horizontalAxis { get; set; } = "Horizontal";
-        public string verticalAxis { get; set; } = "Vertical";
-        public string submitButton { get; set; } = "Submit";
-        public string cancelButton { get; set; } = "Cancel";
     }
 
     public class EventSystem : UIBehaviour
@@ -212,16 +124,9 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get => m_EventSystems.Count > 0 ? m_EventSystems[0] : null;
-            set { int i = m_EventSystems.IndexOf(value); if (i > 0) { m_EventSystems.RemoveAt(i); m_EventSystems.Insert(0, value); } }
         }
         GameObject m_CurrentSelected;
-        public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
         public bool alreadySelecting { get; private set; }
-        public bool isFocused => true;
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         protected override void OnEnable() { m_EventSystems.Add(this); }
         protected override void OnDisable() { m_EventSystems.Remove(this); }
 
@@ -239,37 +144,14 @@ namespace UnityEngine.EventSystems
             }
             alreadySelecting = false;
         }
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId) => currentInputModule != null && currentInputModule.IsPointerOverGameObject(pointerId);
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            foreach (var r in FindObjectsByType<BaseRaycaster>(FindObjectsSortMode.None)) if (r.IsActive()) r.Raycast(eventData, raycastResults);
-        }
     }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-        public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException($"Invalid type: {data?.GetType()} passed to event expecting {typeof(T)}");
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, d) => h.OnPointerMove(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, d) => h.OnInitializePotentialDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
         // Handlers on an active object: its components of type T, a Behaviour only while active and enabled.
         static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler =>
@@ -285,19 +167,6 @@ namespace UnityEngine.EventSystems
             }
             return handlers.Count > 0;
         }
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root == null ? null : root.transform; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
-        }
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root == null ? null : root.transform; t != null; t = t.parent)
-                if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            return null;
-        }
     }
 }
 
@@ -307,24 +176,18 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255), pressedColor = new Color32(200, 200, 200, 255),
-            selectedColor = new Color32(245, 245, 245, 255), disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f
+            selectedColor = new Color32(245, 245, 245, 255), disabledColor = new Color32(200, 200, 200, 128)
         };
     }
 
     [Serializable]
-    public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
-
-    [Serializable]
     public struct Navigation
     {
-        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        [Flags] public enum Mode { None = 0, Automatic = 3 }
         public Mode mode;
-        public bool wrapAround;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -335,73 +198,33 @@ namespace UnityEngine.UI
         Color m_Color = Color.white;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public virtual Material defaultMaterial => null;
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
-        public virtual Material materialForRendering => material;
-        public virtual Texture mainTexture => null;
-        public int depth => -1;
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
-        public Canvas canvas => GetComponentsInParent<Canvas>(false).FirstOrDefault(c => c.enabled);
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled;
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { }
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        float m_FillAmount = 1f;
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : sprite; set => m_OverrideSprite = value; }
-        Sprite m_OverrideSprite;
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
     }
 
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         bool m_Interactable = true;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public SpriteState spriteState { get; set; }
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         // Interactable when set so and no CanvasGroup above forbids it (a group that ignores its parents ends the search).
         public virtual bool IsInteractable()
@@ -421,108 +244,27 @@ namespace UnityEngine.UI
             if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
             EventSystem.current.SetSelectedGameObject(gameObject);
         }
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-        }
-        public virtual void OnPointerUp(PointerEventData eventData) { }
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
-    }
-
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
-    {
-        public enum ToggleTransition { None, Fade }
-        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-        bool m_IsOn;
-        ToggleGroup m_Group;
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
-        public Graphic graphic { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set { m_Group?.UnregisterToggle(this); m_Group = value; if (value != null && IsActive()) { value.RegisterToggle(this); if (m_IsOn) value.NotifyToggleOn(this); } }
-        }
-        public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-        void Set(bool value, bool sendCallback)
-        {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive() && (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff)))
-            {
-                m_IsOn = true;
-                m_Group.NotifyToggleOn(this, sendCallback);
-            }
-            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
-            if (sendCallback) onValueChanged.Invoke(m_IsOn);
-        }
-        protected override void OnEnable() { if (m_Group != null) group = m_Group; }
-        protected override void OnDisable() => m_Group?.UnregisterToggle(this);
-        void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
-    }
-
-    public class ToggleGroup : UIBehaviour
-    {
-        readonly List<Toggle> m_Toggles = new List<Toggle>();
-        public bool allowSwitchOff { get; set; }
-        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
-        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
-        {
-            foreach (var t in m_Toggles.ToList())
-            {
-                if (t == toggle) continue;
-                if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            }
-        }
-        public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = allowSwitchOff;
-            allowSwitchOff = true;
-            foreach (var t in m_Toggles.ToList()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-            allowSwitchOff = old;
-        }
     }
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         float m_MinValue, m_MaxValue = 1f, m_Value;
         bool m_WholeNumbers;
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
-        public Direction direction { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
         public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
         protected virtual void Set(float input, bool sendCallback = true)
         {
             float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
@@ -535,54 +277,27 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        float m_Value, m_Size = 0.2f;
+        public enum Direction { BottomToTop = 2 }
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public int numberOfSteps { get; set; }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float value
-        {
-            get { float v = m_Value; if (numberOfSteps > 1) v = Mathf.Round(v * (numberOfSteps - 1)) / (numberOfSteps - 1); return v; }
-            set => Set(value, true);
-        }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-        void Set(float input, bool sendCallback)
-        {
-            float old = m_Value;
-            m_Value = Mathf.Clamp01(input);
-            if (old == value) return;
-            if (sendCallback) onValueChanged.Invoke(value);
-        }
     }
 
     // Scrolling moves the content's anchoredPosition; normalized positions come from the content and view rects (Unity's formulas).
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic = 1, Clamped }
+        public enum ScrollbarVisibility { Permanent }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Vector2 velocity { get; set; }
-        public void StopMovement() => velocity = Vector2.zero;
         bool m_Dragging;
         Vector2 m_PointerStartLocalCursor, m_ContentStartPosition;
 
@@ -664,7 +379,6 @@ namespace UnityEngine.UI
             if (horizontal && !vertical) { if (Mathf.Abs(delta.y) > Mathf.Abs(delta.x)) delta.x = delta.y; delta.y = 0; }
             MoveTo(content.anchoredPosition + delta * scrollSensitivity);
         }
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) velocity = Vector2.zero; }
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
@@ -682,36 +396,13 @@ namespace UnityEngine.UI
         public virtual void OnEndDrag(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) m_Dragging = false; }
     }
 
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
-        public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
-        public Rect canvasRect => rectTransform.rect;
-    }
-
-    public interface ILayoutElement
-    {
-        float minWidth { get; }
-        float preferredWidth { get; }
-        float flexibleWidth { get; }
-        float minHeight { get; }
-        float preferredHeight { get; }
-        float flexibleHeight { get; }
-        int layoutPriority { get; }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour, ILayoutElement
+    public class LayoutElement : UIBehaviour
     {
         public virtual bool ignoreLayout { get; set; }
         public virtual float minWidth { get; set; } = -1f;
@@ -720,7 +411,6 @@ namespace UnityEngine.UI
         public virtual float preferredHeight { get; set; } = -1f;
         public virtual float flexibleWidth { get; set; } = -1f;
         public virtual float flexibleHeight { get; set; } = -1f;
-        public virtual int layoutPriority { get; set; } = 1;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -728,7 +418,6 @@ namespace UnityEngine.UI
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
-        protected RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -738,88 +427,39 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        public Corner startCorner { get; set; }
-        public Axis startAxis { get; set; }
-        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
-        public Vector2 spacing { get; set; }
-        public Constraint constraint { get; set; }
-        public int constraintCount { get; set; } = 2;
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
+        public enum FitMode { PreferredSize = 2 }
         public FitMode verticalFit { get; set; }
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class AspectRatioFitter : UIBehaviour
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { FitInParent = 3 }
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
-        public bool IsComponentValidOnObject() => true;
-        public bool IsAspectModeValid() => true;
     }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
-
-    public abstract class BaseMeshEffect : UIBehaviour
-    {
-        protected Graphic graphic => GetComponent<Graphic>();
-    }
-    public class Shadow : BaseMeshEffect
-    {
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
-    }
-    public class Outline : Shadow { }
 
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
         public ScaleMode uiScaleMode { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public float scaleFactor { get; set; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
         public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; } }
     }
 }

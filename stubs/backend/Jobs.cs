@@ -1,14 +1,13 @@
 // Backend stand-in (see Program.cs): setup jobs with their point costs and the ClipDirection plan,
 // and the speech-to-text endpoint (voiced spans measured from the WAV samples).
 
-using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
 
 sealed class SetupJob
 {
     public int Seq, Polls, StageIndex, TotalStages, Cost;
-    public string JobId, Owner, Kind, Label, AituberId, Status, StageLabel, Error, UpdatedAtIso, CreatedAtIso;
+    public string JobId, Owner, Kind, Label, AituberId, Status, StageLabel, Error;
     public DateTime Created;
     public double Progress;
     public bool Finished;
@@ -66,11 +65,10 @@ static class Jobs
                 Seq = Store.SetupJobs.Count + 1, JobId = Store.NextId("setup"), Owner = sub, Kind = kind,
                 Label = Api.Str(req, "label") ?? kind, AituberId = Api.Str(req, "aituberId") ?? "",
                 Status = "Queued", StageLabel = "順番待ち", TotalStages = spec.Stages.Length, Cost = spec.Cost,
-                Created = DateTime.UtcNow, CreatedAtIso = Api.Now(), Request = req,
+                Created = DateTime.UtcNow, Request = req,
             };
-            job.UpdatedAtIso = job.CreatedAtIso;
             Store.SetupJobs.Add(job);
-            return Results.Json(new { job = View(job), balance = user.Balance });
+            return Results.Json(new { job = View(job) });
         }
     }
 
@@ -82,7 +80,6 @@ static class Jobs
         var spec = Kinds[j.Kind];
         int step = Math.Max((int)((DateTime.UtcNow - j.Created).TotalSeconds / StepSec), j.Polls);
         if (step == 0) return;
-        j.UpdatedAtIso = Api.Now();
         if (step <= spec.Stages.Length)
         {
             j.Status = "Running";
@@ -122,10 +119,10 @@ static class Jobs
 
     public static object View(SetupJob j) => new
     {
-        jobId = j.JobId, kind = j.Kind, label = j.Label, aituberId = j.AituberId, status = j.Status,
+        jobId = j.JobId, kind = j.Kind, label = j.Label, status = j.Status,
         stageIndex = j.StageIndex, totalStages = j.TotalStages, progress = Math.Round(j.Progress, 3), stageLabel = j.StageLabel,
         queuePosition = j.Status == "Queued" ? 1 + Store.SetupJobs.Count(o => o.Status == "Queued" && o.Seq < j.Seq) : 0,
-        pointCost = j.Cost, createdAtIso = j.CreatedAtIso, updatedAtIso = j.UpdatedAtIso, error = j.Error,
+        pointCost = j.Cost, error = j.Error,
         resultClipPlan = j.Result,
     };
 
@@ -234,58 +231,29 @@ static class Jobs
 static class Speech
 {
     const string Text = "(speech recognised by the backend stand-in)";
-    const double WindowSec = 0.02, MinSpeechSec = 0.1;
+    const double WindowSec = 0.02, MinSpeechSec = 0.1, ThresholdDb = -40, MinSilenceSec = 0.35;
 
     public static async Task<IResult> HandleAsync(HttpContext ctx)
     {
-        var q = ctx.Request.Query;
-        string language = q["language"];
-        double offset = D(q["offsetSec"], 0), thresholdDb = D(q["thresholdDb"], -40), minSilence = D(q["minSilenceSec"], 0.35);
+        var body = await Api.ReadJsonObjectAsync(ctx);
         byte[] wav;
-        string contentType = ctx.Request.ContentType ?? "";
-        if (ctx.Request.HasFormContentType)
-        {
-            var form = await ctx.Request.ReadFormAsync();
-            var file = form.Files.GetFile("audio") ?? form.Files.GetFile("file") ?? form.Files.FirstOrDefault();
-            if (file == null) return Api.Error(400, "no_audio", "The form has no audio file.");
-            using var ms = new MemoryStream();
-            await file.CopyToAsync(ms);
-            wav = ms.ToArray();
-            if (string.IsNullOrEmpty(language)) language = form["language"];
-            offset = D(form["offsetSec"], offset);
-        }
-        else if (contentType.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
-        {
-            var body = await Api.ReadJsonObjectAsync(ctx);
-            string data = Api.Str(body, "audioDataUri") ?? Api.Str(body, "audioBase64") ?? "";
-            int comma = data.StartsWith("data:", StringComparison.Ordinal) ? data.IndexOf(',') : -1;
-            try { wav = Convert.FromBase64String(data[(comma + 1)..]); }
-            catch (FormatException) { return Api.Error(400, "no_audio", "audioDataUri/audioBase64 is not base64."); }
-            if (string.IsNullOrEmpty(language)) language = Api.Str(body, "language");
-            offset = Api.Num(body, "offsetSec", offset);
-        }
-        else
-        {
-            using var ms = new MemoryStream();
-            await ctx.Request.Body.CopyToAsync(ms);
-            wav = ms.ToArray();
-        }
+        try { wav = Convert.FromBase64String(Api.Str(body, "audioBase64") ?? ""); }
+        catch (FormatException) { return Api.Error(400, "no_audio", "audioBase64 is not base64."); }
         if (!TryReadWav(wav, out float[] mono, out int rate, out string error))
             return Api.Error(415, "unsupported_audio", error);
-        return Results.Json(Analyse(mono, rate, offset, thresholdDb, minSilence, string.IsNullOrEmpty(language) ? "ja" : language));
+        return Results.Json(Analyse(mono, rate, Api.Num(body, "offsetSec", 0)));
     }
 
-    /// <summary>Voiced spans: 20 ms windows whose RMS reaches thresholdDb (dBFS), joined across gaps shorter than minSilence.</summary>
-    static object Analyse(float[] x, int rate, double offset, double thresholdDb, double minSilence, string language)
+    /// <summary>Voiced spans: 20 ms windows whose RMS reaches ThresholdDb (dBFS), joined across gaps shorter than MinSilenceSec.</summary>
+    static object Analyse(float[] x, int rate, double offset)
     {
         int win = Math.Max(1, (int)(rate * WindowSec)), windows = (x.Length + win - 1) / win;
-        double duration = (double)x.Length / rate;
         var spans = new List<(int start, int end)>();   // sample indices, end exclusive
         for (int w = 0; w < windows; w++)
         {
             int a = w * win, b = Math.Min(x.Length, a + win);
-            if (Db(Rms(x, a, b)) < thresholdDb) continue;
-            if (spans.Count > 0 && (double)(a - spans[^1].end) / rate < minSilence) spans[^1] = (spans[^1].start, b);
+            if (Db(Rms(x, a, b)) < ThresholdDb) continue;
+            if (spans.Count > 0 && (double)(a - spans[^1].end) / rate < MinSilenceSec) spans[^1] = (spans[^1].start, b);
             else spans.Add((a, b));
         }
         spans.RemoveAll(s => (double)(s.end - s.start) / rate < MinSpeechSec);
@@ -295,21 +263,7 @@ static class Speech
             startSec = Jobs.R(offset + (double)s.start / rate), endSec = Jobs.R(offset + (double)s.end / rate), text = Text,
             peakDb = Jobs.R(Db(Peak(x, s.start, s.end))),
         }).ToList();
-        var silences = new List<object>();
-        int prev = 0;
-        foreach (var (start, end) in spans.Append((x.Length, x.Length)))
-        {
-            if ((double)(start - prev) / rate >= minSilence)
-                silences.Add(new { startSec = Jobs.R(offset + (double)prev / rate), endSec = Jobs.R(offset + (double)start / rate) });
-            prev = end;
-        }
-        var peaks = new List<object>();
-        for (int a = 0; a < x.Length; a += rate)
-        {
-            int b = Math.Min(x.Length, a + rate);
-            peaks.Add(new { atSec = Jobs.R(offset + (double)a / rate), peakDb = Jobs.R(Db(Peak(x, a, b))), rmsDb = Jobs.R(Db(Rms(x, a, b))) });
-        }
-        return new { language, durationSec = Jobs.R(duration), segments, silenceRanges = silences, audioPeaks = peaks };
+        return new { segments };
     }
 
     static double Rms(float[] x, int a, int b)
@@ -327,9 +281,6 @@ static class Speech
     }
 
     static double Db(double amplitude) => Math.Max(-120, 20 * Math.Log10(Math.Max(amplitude, 1e-6)));
-
-    static double D(string s, double fallback) =>
-        double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : fallback;
 
     /// <summary>Reads a RIFF/WAVE file of 16-bit PCM or 32-bit float samples, mixed down to mono.</summary>
     static bool TryReadWav(byte[] b, out float[] mono, out int rate, out string error)

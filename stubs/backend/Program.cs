@@ -2,7 +2,7 @@
 // Amazon Cognito hosted sign-in (RM_CognitoAuthConfig.domain). One console program on 127.0.0.1,
 // everything kept in memory, nothing written to disk.
 //
-// Run:  dotnet run --project stubs/backend -- PORT        (or: -- --port PORT; PORT 0 picks a free one)
+// Run:  dotnet run --project stubs/backend -- PORT        (PORT 0 picks a free one)
 // Ready line on stdout:  backend stand-in listening on http://127.0.0.1:PORT
 //
 // Rules
@@ -14,7 +14,7 @@
 //   as below. API errors are non-2xx {"errorCode":"<machine code>","message":"<text>"}.
 //
 // Endpoints (one line each; "job" = the setup job object spelled out under the job GET lines)
-// GET  /health                              -> {"ok":true,"status":"ok","expressionImageRegionVersion":"face-region-v1"}
+// GET  /health                              -> {"expressionImageRegionVersion":"face-region-v1"}
 //                                           (so RM_ExpressionImageRegion.version must be "face-region-v1")
 // GET  /oauth2/authorize?response_type=code&client_id&redirect_uri&state&code_challenge&code_challenge_method=S256&scope[&identity_provider][&login_hint=email]
 //                                           -> 302 redirect_uri?code=..&state=.. (errors: redirect_uri?error=..&error_description=..&state=..)
@@ -28,10 +28,10 @@
 // GET  /public/notices                      -> {"notices":[{"id","title","body","publishedAtIso"}]}
 // GET  /public/app-update?currentVersion&platform -> {"updateAvailable":false,"required":false,"latestVersion","downloadUrl":"","message":""}
 // GET  /public/files/{aituberId}/{name}     -> the bytes of a character file (URLs given by /app/aitubers)
-// GET  /app/server-options                  -> {"clipEnabled":true,"clipPointCost":50,"cloudSttEnabled":true,"pointCosts":[{"kind","pointCost"}]}
-// GET  /app/wallet                          -> {"userId","balance"}   (every user starts at 0)
-// GET|POST /app/support-id                  -> {"userId","supportId":"RM-XXXX-XXXX"} (stable per user)
-// POST /app/aituber-setup-jobs              body = RM_CloudAituberSetupJobRequest JSON -> {"job":{...},"balance":<after deduction>}
+// GET  /app/server-options                  -> {"clipEnabled":true,"clipPointCost":50,"cloudSttEnabled":true}
+// GET  /app/wallet                          -> {"balance"}   (every user starts at 0)
+// GET|POST /app/support-id                  -> {"supportId":"RM-XXXX-XXXX"} (stable per user)
+// POST /app/aituber-setup-jobs              body = RM_CloudAituberSetupJobRequest JSON -> {"job":{...}}
 //                                           cost per kind: see Jobs.Kinds (ClipDirection 50); deducted on acceptance, returned if the job fails.
 //                                           A job is Queued, then Running per stage, then Succeeded/Failed, one step per 0.3 s or per GET of it.
 //                                           Only ClipDirection succeeds; kinds whose result is AI-made media end Failed with "error".
@@ -40,21 +40,17 @@
 // POST /app/aituber-setup-jobs/face-region-v1  same, for ExpressionImage with a region
 // GET  /app/aituber-setup-jobs[?aituberId=] -> {"jobs":[job, newest first]}
 // GET  /app/aituber-setup-jobs/{jobId}      -> {"job":{...}}; 404 {"errorCode":"not_found"}
-//      job = {"jobId","kind","label","aituberId","status":"Queued|Running|Succeeded|Failed","stageIndex","totalStages",
-//             "progress":0..1,"stageLabel","queuePosition"(1-based, 0 = not queued),"pointCost","createdAtIso","updatedAtIso",
+//      job = {"jobId","kind","label","status":"Queued|Running|Succeeded|Failed","stageIndex","totalStages",
+//             "progress":0..1,"stageLabel","queuePosition"(1-based, 0 = not queued),"pointCost",
 //             "error"(Failed only),"resultClipPlan"(ClipDirection Succeeded only: RM_ClipDirectionPlan JSON)}
 // GET  /app/aituber-generation-jobs         -> {"jobs":[{"jobId","label","status","stageLabel","createdAtIso","supportCanResume"}]}
-// GET  /app/aituber-generation-jobs/{jobId} -> {"job":{...}}; 404
-// GET  /app/aitubers[?includeHidden=true]   -> {"aitubers":[{"aituberId","label","hidden","createdAtIso","updatedAtIso","characterSettings",
+// GET  /app/aitubers[?includeHidden=true]   -> {"aitubers":[{"aituberId","label","hidden","createdAtIso","characterSettings",
 //                                               "thumbnailUrl","modelUrl","idleUrl","generatedGlbUrl","sourceImageUrl"}]}
-// POST /app/aitubers/{aituberId}/label      body {"label"}  -> {"aituber":{...}}; 404 / 400
-// POST /app/aitubers/{aituberId}/hidden     body {"hidden":true|false} -> {"aituber":{...}}; 404
-// GET  /app/aitubers/{aituberId}/files      -> {"aituberId","files":[{"name","role","url","sizeBytes","contentType"}]}
-// POST /app/speech-to-text[?language&offsetSec&thresholdDb&minSilenceSec]  body = WAV (16-bit PCM or 32-bit float):
-//      raw (Content-Type audio/wav or application/octet-stream), or multipart (first file; fields language/offsetSec),
-//      or JSON {"audioDataUri":"data:audio/wav;base64,..."|"audioBase64":"...","language","offsetSec"}
-//                                           -> {"language","durationSec","segments":[{"startSec","endSec","text","peakDb"}],
-//                                               "silenceRanges":[{"startSec","endSec"}],"audioPeaks":[{"atSec","peakDb","rmsDb"}]}
+// POST /app/aitubers/{aituberId}/label      body {"label"}  -> {}; 404 / 400
+// POST /app/aitubers/{aituberId}/hidden     body {"hidden":true|false} -> {}; 404
+// GET  /app/aitubers/{aituberId}/files      -> {"files":[{"name","role","url","sizeBytes"}]}
+// POST /app/speech-to-text                  body = JSON {"audioBase64":"<WAV, 16-bit PCM or 32-bit float>","language","offsetSec"}
+//                                           -> {"segments":[{"startSec","endSec","text","peakDb"}]}
 // Test-only (no token):
 // POST /__test/wallet            {"userId"|"sub", "balance"}  (no user: every user, including ones not seen yet)
 // POST /__test/expire-tokens     every access and id token issued so far is rejected from now on -> {"expired":n}
@@ -74,7 +70,7 @@ using Microsoft.AspNetCore.WebUtilities;
 int port = Api.ParsePort(args);
 if (port < 0)
 {
-    Console.Error.WriteLine("usage: dotnet run --project stubs/backend -- PORT   (or --port PORT)");
+    Console.Error.WriteLine("usage: dotnet run --project stubs/backend -- PORT");
     return 2;
 }
 
@@ -97,7 +93,7 @@ builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => 
 var app = builder.Build();
 
 // ---- public ----
-app.MapGet("/health", () => Results.Json(new { ok = true, status = "ok", expressionImageRegionVersion = Api.ExpressionImageRegionVersion }));
+app.MapGet("/health", () => Results.Json(new { expressionImageRegionVersion = Api.ExpressionImageRegionVersion }));
 
 app.MapGet("/contact", () => Results.Content("<!doctype html><html><body><p>Contact form (backend stand-in).</p></body></html>", "text/html"));
 
@@ -204,7 +200,6 @@ api.MapGet("/server-options", () => Results.Json(new
     clipEnabled = true,
     clipPointCost = Jobs.Kinds["ClipDirection"].Cost,
     cloudSttEnabled = true,
-    pointCosts = Jobs.Kinds.Select(k => new { kind = k.Key, pointCost = k.Value.Cost }),
 }));
 
 api.MapGet("/wallet", (HttpContext ctx) =>
@@ -213,12 +208,12 @@ api.MapGet("/wallet", (HttpContext ctx) =>
     {
         var user = Store.User(Api.Sub(ctx));
         Jobs.SettleUser(user.Sub);
-        return Results.Json(new { userId = user.Sub, balance = user.Balance });
+        return Results.Json(new { balance = user.Balance });
     }
 });
 
 api.MapMethods("/support-id", new[] { "GET", "POST" }, (HttpContext ctx) =>
-    Results.Json(new { userId = Api.Sub(ctx), supportId = Api.SupportId(Api.Sub(ctx)) }));
+    Results.Json(new { supportId = Api.SupportId(Api.Sub(ctx)) }));
 
 api.MapPost("/aituber-setup-jobs", async (HttpContext ctx) => { return await Jobs.CreateAsync(ctx, faceRegion: false); });
 api.MapPost("/aituber-setup-jobs/face-region-v1", async (HttpContext ctx) => { return await Jobs.CreateAsync(ctx, faceRegion: true); });
@@ -253,15 +248,6 @@ api.MapGet("/aituber-generation-jobs", (HttpContext ctx) =>
         return Results.Json(new { jobs = Store.GenerationJobs.Where(g => g.Owner == null || g.Owner == Api.Sub(ctx)).Select(g => g.Job).ToList() });
 });
 
-api.MapGet("/aituber-generation-jobs/{jobId}", (HttpContext ctx, string jobId) =>
-{
-    lock (Store.Gate)
-    {
-        var g = Store.GenerationJobs.FirstOrDefault(x => (x.Owner == null || x.Owner == Api.Sub(ctx)) && (string)x.Job["jobId"] == jobId);
-        return g == null ? Api.Error(404, "not_found", $"Generation job {jobId} not found.") : Results.Json(new { job = g.Job });
-    }
-});
-
 api.MapGet("/aitubers", (HttpContext ctx, bool? includeHidden) =>
 {
     lock (Store.Gate)
@@ -284,8 +270,7 @@ api.MapPost("/aitubers/{aituberId}/label", async (HttpContext ctx, string aitube
         var c = Store.VisibleCharacters(Api.Sub(ctx)).FirstOrDefault(x => x.AituberId == aituberId);
         if (c == null) return Api.Error(404, "not_found", $"Character {aituberId} not found.");
         c.Label = label;
-        c.UpdatedAtIso = Api.Now();
-        return Results.Json(new { aituber = c.View(Api.BaseUrl(ctx)) });
+        return Results.Json(new { });
     }
 });
 
@@ -297,8 +282,7 @@ api.MapPost("/aitubers/{aituberId}/hidden", async (HttpContext ctx, string aitub
         var c = Store.VisibleCharacters(Api.Sub(ctx)).FirstOrDefault(x => x.AituberId == aituberId);
         if (c == null) return Api.Error(404, "not_found", $"Character {aituberId} not found.");
         c.Hidden = Api.Bool(body, "hidden", true);
-        c.UpdatedAtIso = Api.Now();
-        return Results.Json(new { aituber = c.View(Api.BaseUrl(ctx)) });
+        return Results.Json(new { });
     }
 });
 
@@ -311,8 +295,7 @@ api.MapGet("/aitubers/{aituberId}/files", (HttpContext ctx, string aituberId) =>
         string baseUrl = Api.BaseUrl(ctx);
         return Results.Json(new
         {
-            aituberId,
-            files = c.Files.Select(f => new { name = f.Name, role = f.Role, url = c.FileUrl(baseUrl, f), sizeBytes = f.Content.LongLength, contentType = Api.GuessMime(f.Name) }).ToList(),
+            files = c.Files.Select(f => new { name = f.Name, role = f.Role, url = c.FileUrl(baseUrl, f), sizeBytes = f.Content.LongLength }).ToList(),
         });
     }
 });
@@ -385,7 +368,6 @@ app.MapPost("/__test/characters", async (HttpContext ctx) =>
         CharacterSettings = Api.Str(body, "characterSettings") ?? "",
         CreatedAtIso = Api.Str(body, "createdAtIso") ?? Api.Now(),
     };
-    c.UpdatedAtIso = c.CreatedAtIso;
     foreach (var f in body["files"] as JsonArray ?? new JsonArray())
         c.Files.Add(new StoredFile { Name = Api.Str(f, "name"), Role = Api.Str(f, "role") ?? "", Content = Convert.FromBase64String(Api.Str(f, "contentBase64") ?? "") });
     lock (Store.Gate)

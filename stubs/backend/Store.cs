@@ -8,14 +8,14 @@ using System.Text.Json.Nodes;
 
 sealed class UserAccount { public string Sub; public int Balance; }
 sealed class AuthCode { public string ClientId, RedirectUri, Challenge, Method, Scope, Email, Sub; public DateTime ExpiresAt; }
-sealed class IssuedToken { public string Sub, Use; public DateTime ExpiresAt; public bool Revoked; }
+sealed class IssuedToken { public string Sub; public DateTime ExpiresAt; public bool Revoked; }
 sealed class RefreshGrant { public string Sub, Email, ClientId, Scope; public bool Revoked; }
 sealed class GenerationJob { public string Owner; public JsonObject Job; }
 sealed class StoredFile { public string Name, Role; public byte[] Content; }
 
 sealed class Character
 {
-    public string Owner, AituberId, Label, CharacterSettings, CreatedAtIso, UpdatedAtIso;
+    public string Owner, AituberId, Label, CharacterSettings, CreatedAtIso;
     public bool Hidden;
     public List<StoredFile> Files = new();
 
@@ -26,7 +26,7 @@ sealed class Character
 
     public object View(string baseUrl) => new
     {
-        aituberId = AituberId, label = Label, hidden = Hidden, createdAtIso = CreatedAtIso, updatedAtIso = UpdatedAtIso,
+        aituberId = AituberId, label = Label, hidden = Hidden, createdAtIso = CreatedAtIso,
         characterSettings = CharacterSettings,
         thumbnailUrl = UrlOf(baseUrl, "thumbnail"), modelUrl = UrlOf(baseUrl, "model"), idleUrl = UrlOf(baseUrl, "idle"),
         generatedGlbUrl = UrlOf(baseUrl, "generatedGlb"), sourceImageUrl = UrlOf(baseUrl, "sourceImage"),
@@ -81,12 +81,7 @@ static class Api
 
     public static int ParsePort(string[] args)
     {
-        string text = args.Length switch
-        {
-            1 => args[0],
-            2 when args[0] is "--port" or "-p" => args[1],
-            _ => null,
-        };
+        string text = args.Length == 1 ? args[0] : null;
         return int.TryParse(text, out int p) && p >= 0 && p <= 65535 ? p : -1;
     }
 
@@ -159,8 +154,8 @@ static class Api
         string access = Jwt(new(common) { ["token_use"] = "access", ["client_id"] = clientId, ["scope"] = scope ?? "openid", ["username"] = sub, ["jti"] = RandomToken(12) });
         string id = Jwt(new(common) { ["token_use"] = "id", ["aud"] = clientId, ["email_verified"] = true, ["cognito:username"] = sub, ["jti"] = RandomToken(12) });
         var expiresAt = DateTime.UtcNow.AddSeconds(TokenLifetimeSec);
-        Store.Tokens[access] = new IssuedToken { Sub = sub, Use = "access", ExpiresAt = expiresAt };
-        Store.Tokens[id] = new IssuedToken { Sub = sub, Use = "id", ExpiresAt = expiresAt };
+        Store.Tokens[access] = new IssuedToken { Sub = sub, ExpiresAt = expiresAt };
+        Store.Tokens[id] = new IssuedToken { Sub = sub, ExpiresAt = expiresAt };
         if (!withRefresh)
             return new { id_token = id, access_token = access, expires_in = TokenLifetimeSec, token_type = "Bearer" };
         string refresh = RandomToken(48);
