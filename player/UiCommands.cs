@@ -1,26 +1,30 @@
-// The player's typed commands, one a line: click NAME, type NAME TEXT, show, quit. NAME is a GameObject's name, the
-// end of its path (Parent/Name, as show prints it when the name alone is not unique) or a button's label text; when
-// several active objects match, the newest (the one drawn on top) is used.
+// The player's typed commands, one a line: click NAME, type NAME TEXT, drag NAME DX DY, show, quit. NAME is a
+// GameObject's name, the end of its path (Parent/Name, as show prints it when the name alone is not unique) or a
+// button's label text; when several active objects match, the newest (the one drawn on top) is used.
 // After each command the player loop runs until the screen has stayed the same for a moment.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public static class UiCommands
 {
     const int StableFrames = 40;
     const double SettleLimitSeconds = 20;
+    const int DragSteps = 5;
+    const string Usage = "click NAME | type NAME TEXT | drag NAME DX DY | show | quit";
 
     /// <summary>Reads commands until quit or the end of the input; returns the exit code.</summary>
     public static int Run(TextReader input)
     {
         Settle();
-        Console.WriteLine("Commands: click NAME | type NAME TEXT | show | quit");
+        Console.WriteLine("Commands: " + Usage);
         string line;
         while ((line = input.ReadLine()) != null)
         {
@@ -45,8 +49,21 @@ public static class UiCommands
                     Console.WriteLine(Type(args[0], args.Length > 1 ? args[1] : ""));
                     Settle();
                     break;
+                case "drag":
+                    string[] words = rest.Split(' ');
+                    if (words.Length >= 3 && float.TryParse(words[^2], NumberStyles.Float, CultureInfo.InvariantCulture, out float dx)
+                        && float.TryParse(words[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy))
+                    {
+                        Console.WriteLine(Drag(string.Join(" ", words[..^2]), dx, dy));
+                        Settle();
+                    }
+                    else
+                    {
+                        Console.WriteLine("use drag NAME DX DY");
+                    }
+                    break;
                 default:
-                    Console.WriteLine("unknown command; use click NAME | type NAME TEXT | show | quit");
+                    Console.WriteLine("unknown command; use " + Usage);
                     break;
             }
         }
@@ -73,6 +90,62 @@ public static class UiCommands
         field.DeactivateInputField();
         return $"typed into {name}";
     });
+
+    /// <summary>
+    /// Presses at the centre of the active object NAME, moves the pointer by DX, DY screen pixels in a few steps (a frame
+    /// each) and lets go. Without layout nothing is known to lie over NAME, so the press lands on it and the events go
+    /// where Unity's event system sends them from there: pointer down to the nearest IPointerDownHandler on NAME or
+    /// above, begin drag, drag and end drag to the nearest drag handler.
+    /// </summary>
+    public static string Drag(string name, float dx, float dy)
+    {
+        GameObject pressed = null, dragged = null;
+        PointerEventData data = null;
+        string missing = EngineLoop.Invoke(() =>
+        {
+            RectTransform rt = Newest<RectTransform>(r => Matches(r, name));
+            if (rt == null) return $"no active object '{name}'";
+            // The stand-in's screen point of the centre: its world x, y, as RectTransformUtility reads it back.
+            data = new PointerEventData(EventSystem.current) { position = rt.TransformPoint(rt.rect.center) };
+            pressed = HandlerOf<IPointerDownHandler>(rt);
+            dragged = HandlerOf<IDragHandler>(rt);
+            ExecuteEvents.Execute<IPointerDownHandler>(pressed, data, (h, _) => h.OnPointerDown(data));
+            return dragged == null ? $"pressed {name}: nothing there takes a drag" : null;
+        });
+        if (missing != null) return missing;
+        // As a hand drags: a first step of one pixel, where the drag begins (as in Unity, with its first move), then even steps.
+        Vector2 total = new Vector2(dx, dy);
+        Vector2 first = total.magnitude > 1f ? total / total.magnitude : total;
+        for (int i = 0; i <= DragSteps; i++)
+        {
+            Vector2 step = i == 0 ? first : (total - first) / DragSteps;
+            EngineLoop.Invoke(() =>
+            {
+                data.delta = step;
+                data.position += step;
+                if (!data.dragging) ExecuteEvents.Execute<IBeginDragHandler>(dragged, data, (h, _) => h.OnBeginDrag(data));
+                data.dragging = true;
+                ExecuteEvents.Execute<IDragHandler>(dragged, data, (h, _) => h.OnDrag(data));
+            });
+            EngineLoop.WaitFrames(1);
+        }
+        EngineLoop.Invoke(() =>
+        {
+            data.delta = Vector2.zero;
+            ExecuteEvents.Execute<IEndDragHandler>(dragged, data, (h, _) => h.OnEndDrag(data));
+        });
+        return $"dragged {name} by ({dx}, {dy}): drag to {dragged.name}" + (pressed != null ? $", pointer down to {pressed.name}" : "");
+    }
+
+    // The object that takes T for a press on t: t or its nearest parent with an active handler (ExecuteEvents.GetEventHandler).
+    static GameObject HandlerOf<T>(Transform t) where T : IEventSystemHandler
+    {
+        for (; t != null; t = t.parent)
+        {
+            if (t.GetComponents<Component>().Any(c => c is T && (c is not Behaviour b || b.isActiveAndEnabled))) return t.gameObject;
+        }
+        return null;
+    }
 
     /// <summary>The active UI, one line each: texts, buttons and input fields by name, in hierarchy order.</summary>
     public static string Describe() => EngineLoop.Invoke(() =>
@@ -105,8 +178,12 @@ public static class UiCommands
         for (int i = 0; i < t.childCount; i++)
         {
             Transform child = t.GetChild(i);
-            // A button's own label is printed with the button.
-            if (label != null && child == label.transform) continue;
+            // A button's own label is printed with the button; what sits under the label is listed.
+            if (label != null && child == label.transform)
+            {
+                for (int k = 0; k < child.childCount; k++) Describe(child.GetChild(k), sb);
+                continue;
+            }
             Describe(child, sb);
         }
     }

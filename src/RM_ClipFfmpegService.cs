@@ -13,11 +13,12 @@ using UnityEngine;
 using Debug = UnityEngine.Debug;
 
 /// <summary>
-/// FFmpeg / ffprobe の検出と実行。
-///   - 動画情報の取得（ffprobe）
-///   - 指定秒のフレームを Texture2D として取得
-///   - 使える H.264 エンコーダの選択（ハードウェア優先、なければ libx264）
-///   - 引数を 1 つずつ渡すプロセス実行（日本語や空白を含むパスもそのまま渡る）
+/// Finds and runs FFmpeg / ffprobe.
+///   - reads video information (ffprobe)
+///   - grabs the frame at a given second as a Texture2D
+///   - picks a working H.264 encoder (hardware first, else libx264)
+///   - runs a process with its arguments passed one by one (paths with Japanese text or spaces
+///     pass unchanged)
 /// </summary>
 public static class RM_ClipFfmpegService
 {
@@ -49,8 +50,8 @@ public static class RM_ClipFfmpegService
     }
 
     /// <summary>
-    /// ffmpeg と ffprobe が揃っていれば true。取得はシステムのパッケージ（Debian の ffmpeg）に任せ、
-    /// ここでダウンロードはしないので onProgress は呼ばれない。
+    /// True when both ffmpeg and ffprobe are on PATH. They come from the system's package (Debian's
+    /// ffmpeg); nothing is downloaded here, so onProgress is never called.
     /// </summary>
     public static UniTask<bool> EnsureFfmpegAvailableAsync(Action<string, float> onProgress, CancellationToken ct)
     {
@@ -63,7 +64,7 @@ public static class RM_ClipFfmpegService
         return UniTask.FromResult(ok);
     }
 
-    /// <summary>動画情報を取得する。読めないファイルは例外（呼び出し側は旧状態を保つ）。</summary>
+    /// <summary>Reads video information; throws for a file it cannot read (the caller keeps its old state).</summary>
     public static async UniTask<RM_ClipVideoMetadata> ProbeVideoAsync(string path, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
@@ -114,7 +115,10 @@ public static class RM_ClipFfmpegService
         };
     }
 
-    /// <summary>指定秒のフレームを幅 width（偶数、縦は比率維持）で取得する。失敗時は null。呼び出し側が破棄する。</summary>
+    /// <summary>
+    /// The frame at timeSec, width pixels wide (made even, height keeps the aspect ratio); null on
+    /// failure. The caller destroys it.
+    /// </summary>
     public static async UniTask<Texture2D> CaptureFrameTextureAsync(string videoPath, float timeSec, int width, CancellationToken ct)
     {
         string ffmpeg = ResolveFfmpegPath();
@@ -151,7 +155,7 @@ public static class RM_ClipFfmpegService
         }
     }
 
-    /// <summary>使える H.264 エンコーダ名（-c:v に渡す）。結果はプロセス中キャッシュする。</summary>
+    /// <summary>Name of a working H.264 encoder (for -c:v); cached for the rest of the process.</summary>
     public static async UniTask<string> DetectBestH264EncoderAsync(CancellationToken ct)
     {
         if (!string.IsNullOrEmpty(_cachedH264Encoder)) return _cachedH264Encoder;
@@ -164,7 +168,7 @@ public static class RM_ClipFfmpegService
             foreach (string encoder in HardwareH264Encoders)
             {
                 if (!Regex.IsMatch(list.StdOut, $@"\s{encoder}\s")) continue;
-                // 一覧に載っていても GPU やドライバが無いと失敗するので、1 フレームだけ試しにエンコードする。
+                // A listed encoder still fails without its GPU or driver, so one frame is test-encoded.
                 var trial = await RunProcessCaptureAsync(ffmpeg, new List<string>
                 {
                     "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "color=black:s=256x144:d=0.1",
@@ -184,8 +188,9 @@ public static class RM_ClipFfmpegService
     }
 
     /// <summary>
-    /// プロセスを実行し、終了コードと標準出力・標準エラーを返す。起動できなければ ExitCode -1。
-    /// キャンセル時はプロセスを終了させて OperationCanceledException。
+    /// Runs the process and returns its exit code, standard output and standard error; ExitCode is
+    /// -1 when it cannot start. On cancellation the process is killed and OperationCanceledException
+    /// is thrown.
     /// </summary>
     public static async UniTask<ProcessResult> RunProcessCaptureAsync(string exePath, IEnumerable<string> args, CancellationToken ct)
     {
@@ -232,7 +237,7 @@ public static class RM_ClipFfmpegService
         return double.TryParse((string)token, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0d;
     }
 
-    /// <summary>"30000/1001" 形式のフレームレート。0/0 などは 0。</summary>
+    /// <summary>A frame rate written as "30000/1001"; 0/0 and the like give 0.</summary>
     private static double ParseRate(JToken token)
     {
         string[] parts = ((string)token ?? string.Empty).Split('/');

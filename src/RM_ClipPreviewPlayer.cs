@@ -211,7 +211,10 @@ public sealed class RM_ClipPreviewPlayer : MonoBehaviour
         return ready;
     }
 
-    /// <summary>エディタからの呼び出し形（名前付き autoPlay / onPrepareProgress / token）。準備できたら autoPlay で再生を始める。</summary>
+    /// <summary>
+    /// Binds the clip with the playhead at its start, passing preparation status to
+    /// onPrepareProgress, and starts playback once ready when autoPlay is set.
+    /// </summary>
     public async UniTask<bool> BindClipAsync(RM_ClipCandidatePlan clip, Action<string> onPrepareProgress, bool autoPlay, CancellationToken token = default)
     {
         bool ready = await BindClipAsync(clip, resetTime: true, onStatus: onPrepareProgress, ct: token);

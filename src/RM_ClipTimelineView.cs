@@ -220,11 +220,25 @@ public sealed class RM_ClipTimelineView : MonoBehaviour, IPointerDownHandler, ID
         start = end = 0f;
         switch (kind)
         {
-            case TrackKind.Caption when InRange(_clip.captions, index): start = _clip.captions[index].startSec; end = _clip.captions[index].endSec; return true;
-            case TrackKind.SideNote when InRange(_clip.sideNotes, index): start = _clip.sideNotes[index].startSec; end = _clip.sideNotes[index].endSec; return true;
-            case TrackKind.Effect when InRange(_clip.effects, index): start = _clip.effects[index].startSec; end = _clip.effects[index].endSec; return true;
-            case TrackKind.Sfx when InRange(_clip.sfx, index): start = end = _clip.sfx[index].atSec; return true;
-            case TrackKind.Cut when InRange(_clip.cutRanges, index): start = _clip.cutRanges[index].startSec; end = _clip.cutRanges[index].endSec; return true;
+            case TrackKind.Caption when InRange(_clip.captions, index):
+                start = _clip.captions[index].startSec;
+                end = _clip.captions[index].endSec;
+                return true;
+            case TrackKind.SideNote when InRange(_clip.sideNotes, index):
+                start = _clip.sideNotes[index].startSec;
+                end = _clip.sideNotes[index].endSec;
+                return true;
+            case TrackKind.Effect when InRange(_clip.effects, index):
+                start = _clip.effects[index].startSec;
+                end = _clip.effects[index].endSec;
+                return true;
+            case TrackKind.Sfx when InRange(_clip.sfx, index):
+                start = end = _clip.sfx[index].atSec;
+                return true;
+            case TrackKind.Cut when InRange(_clip.cutRanges, index):
+                start = _clip.cutRanges[index].startSec;
+                end = _clip.cutRanges[index].endSec;
+                return true;
         }
         return false;
     }
@@ -233,11 +247,25 @@ public sealed class RM_ClipTimelineView : MonoBehaviour, IPointerDownHandler, ID
     {
         switch (kind)
         {
-            case TrackKind.Caption: _clip.captions[index].startSec = start; _clip.captions[index].endSec = end; break;
-            case TrackKind.SideNote: _clip.sideNotes[index].startSec = start; _clip.sideNotes[index].endSec = end; break;
-            case TrackKind.Effect: _clip.effects[index].startSec = start; _clip.effects[index].endSec = end; break;
-            case TrackKind.Sfx: _clip.sfx[index].atSec = start; break;
-            case TrackKind.Cut: _clip.cutRanges[index].startSec = start; _clip.cutRanges[index].endSec = end; break;
+            case TrackKind.Caption:
+                _clip.captions[index].startSec = start;
+                _clip.captions[index].endSec = end;
+                break;
+            case TrackKind.SideNote:
+                _clip.sideNotes[index].startSec = start;
+                _clip.sideNotes[index].endSec = end;
+                break;
+            case TrackKind.Effect:
+                _clip.effects[index].startSec = start;
+                _clip.effects[index].endSec = end;
+                break;
+            case TrackKind.Sfx:
+                _clip.sfx[index].atSec = start;
+                break;
+            case TrackKind.Cut:
+                _clip.cutRanges[index].startSec = start;
+                _clip.cutRanges[index].endSec = end;
+                break;
         }
     }
 

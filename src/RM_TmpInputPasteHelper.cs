@@ -31,11 +31,6 @@ public sealed class RM_TmpInputPasteHelper : MonoBehaviour
     private TMP_InputField _field;
     private Action<PasteOutcome> _onPaste;
 
-    private void Awake()
-    {
-        _field = GetComponent<TMP_InputField>();
-    }
-
     /// <summary>入力欄に貼り付けの仕組みを付け、貼り付けの結果を onPaste へ知らせる。</summary>
     public static void Attach(TMP_InputField field, Action<PasteOutcome> onPaste)
     {

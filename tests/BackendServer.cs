@@ -14,9 +14,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The backend stand-in (stubs/backend, built with the tests) on a free 127.0.0.1 port, with the app's
-/// settings pointed at it and helpers for its test-only endpoints. <see cref="Shared"/> is started once per
-/// test run and killed when the test process ends.
+/// The backend stand-in (stubs/backend, built with the tests) on a free 127.0.0.1 port with its test-only endpoints
+/// switched on (--test-endpoints), the app's settings pointed at it and helpers for those endpoints.
+/// <see cref="Shared"/> is started once per test run and killed when the test process ends.
 /// </summary>
 public sealed class BackendServer : IDisposable
 {
@@ -39,6 +39,7 @@ public sealed class BackendServer : IDisposable
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         psi.ArgumentList.Add(FindBackendDll());
         psi.ArgumentList.Add("0");
+        psi.ArgumentList.Add("--test-endpoints");
         var process = Process.Start(psi);
         process.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(true); } catch { } };
@@ -164,6 +165,21 @@ public sealed class BackendServer : IDisposable
     /// <summary>Adds a cloud generation job (visible to every user when userId is null); returns its jobId.</summary>
     public string AddGenerationJob(string label, string status, string stageLabel = "", bool supportCanResume = false, string userId = null, string jobId = null) =>
         (string)Post("/__test/generation-jobs", new { label, status, stageLabel, supportCanResume, userId, jobId })["job"]["jobId"];
+
+    /// <summary>Sets the update that GET /public/app-update offers: versions below latestVersion get it, below minimumVersion must take it.</summary>
+    public void SetAppUpdate(string latestVersion, string minimumVersion, string message) =>
+        Post("/__test/app-update", new { latestVersion, minimumVersion, message });
+
+    /// <summary>GETs a path with the given bearer token (e.g. the app's own); returns the JSON answer.</summary>
+    public JsonNode Get(string path, string bearerToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + path);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearerToken);
+        using var response = Http.Send(request);
+        string text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        Assert.True(response.IsSuccessStatusCode, $"GET {path}: {(int)response.StatusCode} {text}");
+        return JsonNode.Parse(text);
+    }
 
     /// <summary>POSTs a JSON body (an object serialised with System.Text.Json) to the server; returns the JSON answer.</summary>
     public JsonNode Post(string path, object body)

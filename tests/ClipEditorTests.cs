@@ -307,6 +307,8 @@ public class ClipEditorTests : IDisposable
         var tex = new Texture2D(2, 2);
         Assert.True(tex.LoadImage(File.ReadAllBytes(png)));
         Assert.Equal((1280, 720), (tex.width, tex.height));
+        // The PNG shows the recording: the colours of its test picture are found in it.
+        Assert.Superset(Colours(Recording.Value, clip.thumbnail.frameSec), Colours(png, 0f));
     }
 
     [Fact]
@@ -326,6 +328,8 @@ public class ClipEditorTests : IDisposable
         string mp4 = Directory.GetFiles(first, "*.mp4")[0];
         Assert.Equal(RM_ClipTimelineMapper.Build(plan.clips[0]).TotalOutputDuration, ProbeDuration(mp4), 1);
         Assert.Contains("audio", Ffprobe("-show_entries", "stream=codec_type", "-of", "csv=p=0", mp4));
+        // The frames show the recording: the colours of its test picture are found in the frame at 0.5 s.
+        Assert.Superset(Colours(Recording.Value, RM_ClipTimelineMapper.Build(plan.clips[0]).OutputToSource(0.5f)), Colours(mp4, 0.5f));
         string sns = File.ReadAllText(Directory.GetFiles(first, "*_SNS投稿文.txt").Single());
         Assert.StartsWith(plan.clips[0].title, sns.TrimStart('\uFEFF'));
         Assert.Single(Directory.GetFiles(first, "*_サムネ.png"));
@@ -513,6 +517,17 @@ public class ClipEditorTests : IDisposable
     {
         int total = Mathf.Max(0, Mathf.RoundToInt(seconds));
         return $"{total / 60:00}:{total % 60:00}";
+    }
+
+    /// <summary>The colours (each channel high or low) that cover at least 1% of the picture at the given time, at 64x36.</summary>
+    HashSet<int> Colours(string file, float atSec)
+    {
+        string raw = Path.Combine(_dir, "frame.rgb");
+        Ffmpeg("-y", "-ss", atSec.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", file, "-frames:v", "1", "-s", "64x36", "-f", "rawvideo", "-pix_fmt", "rgb24", raw);
+        byte[] rgb = File.ReadAllBytes(raw);
+        var counts = new int[8];
+        for (int i = 0; i + 2 < rgb.Length; i += 3) counts[(rgb[i] >> 7) * 4 + (rgb[i + 1] >> 7) * 2 + (rgb[i + 2] >> 7)]++;
+        return Enumerable.Range(0, 8).Where(c => counts[c] * 100 >= rgb.Length / 3).ToHashSet();
     }
 
     static float ProbeDuration(string path) =>

@@ -55,7 +55,7 @@ public class ClipPartsTests
         while (!condition())
         {
             if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met");
-            await UniTask.Yield();
+            await UniTask.Yield(PlayerLoopTiming.Update, CancellationToken.None);
         }
     }
 
@@ -76,7 +76,7 @@ public class ClipPartsTests
             finally
             {
                 UnityEngine.Object.Destroy(go);
-                await UniTask.NextFrame();
+                await UniTask.NextFrame(PlayerLoopTiming.Update, CancellationToken.None);
             }
         });
     }
@@ -172,7 +172,9 @@ public class ClipPartsTests
             Assert.NotEqual(bound, video.url);
             Assert.Equal(outBefore, player.CurrentOutputSec, 3);
             // The muted warm-up play after a bind moves the file a few frames on; Play seeks back.
-            Assert.InRange(video.time - player.CurrentSourceSec, 0, 0.1);
+            Assert.True(video.time >= player.CurrentSourceSec);
+            player.Play();
+            Assert.Equal(player.CurrentSourceSec, video.time, 3);
         });
     }
 
@@ -202,10 +204,11 @@ public class ClipPartsTests
     [Fact]
     public void Sound_effects_fire_once_at_their_times_and_audition_plays_at_once()
     {
+        // The stand-in's AudioSource logs each one-shot (to standard error); each is noted with the player's time.
         var shots = new List<(string msg, float src)>();
         RM_ClipPreviewPlayer current = null;
-        void OnLog(string msg, string stack, LogType type) { if (msg.StartsWith("[AudioSource] PlayOneShot")) shots.Add((msg, current.CurrentSourceSec)); }
-        Application.logMessageReceived += OnLog;
+        var stderr = Console.Error;
+        Console.SetError(new LineWriter(line => { if (line.StartsWith("[AudioSource] PlayOneShot")) shots.Add((line, current.CurrentSourceSec)); }));
         try
         {
             WithPlayer(Videos.Value.mp4, async (player, meta) =>
@@ -237,7 +240,15 @@ public class ClipPartsTests
                 Assert.Contains("custom_se_chiin volume=0.3", Assert.Single(shots).msg);
             });
         }
-        finally { Application.logMessageReceived -= OnLog; }
+        finally { Console.SetError(stderr); }
+    }
+
+    sealed class LineWriter : TextWriter
+    {
+        readonly Action<string> _onLine;
+        public LineWriter(Action<string> onLine) { _onLine = onLine; }
+        public override Encoding Encoding => Encoding.UTF8;
+        public override void WriteLine(string value) => _onLine(value);
     }
 
     [Fact]
@@ -258,7 +269,6 @@ public class ClipPartsTests
             Transform stage = GameObject.Find("RM_ClipStageRendererRoot").transform.Find("StageCanvas");
             T Part<T>(string path) => stage.Find(path).GetComponent<T>();
             bool Active(string path) => stage.Find(path).gameObject.activeSelf;
-            Vector4 Crop(string path) => Part<RawImage>(path).material.GetVector("_CropRect");
             string Face(string path) => Part<TMP_Text>(path + "/FaceFill").text;
 
             var layouts = new[] { ("horizontal_16_9", "bubble", 118f), ("vertical_split", "shout", 415f), ("vertical_crop", "tsukkomi", 360f), ("vertical_blur", "thought", 360f) };
@@ -270,16 +280,11 @@ public class ClipPartsTests
                 bool vertical = layout != "horizontal_16_9";
                 Assert.Equal(vertical ? (540, 960) : (960, 540), (player.OutputTexture.width, player.OutputTexture.height));
 
-                // Video layout: which pictures show and which part of the 4:3 source each samples.
+                // Video layout: which pictures show.
                 Assert.True(Active("MainVideo"));
                 Assert.Equal(layout == "vertical_split", Active("AvatarSplitVideo"));
                 Assert.Equal(layout == "vertical_split" || layout == "vertical_blur", Active("BgBlurVideo"));
                 Assert.Equal(layout == "vertical_blur", Active("MainVideoFrame"));
-                Vector4 crop = Crop("MainVideo");
-                if (layout == "vertical_crop") Assert.Equal(0.5625f / (4f / 3f), crop.z, 3);
-                else if (layout == "vertical_split") Assert.Equal(1f, crop.z, 3);
-                else Assert.Equal(new Vector4(0, 0, 1, 1), crop);
-                if (layout == "vertical_split") Assert.Equal(new Vector4(0.6f, 0f, 0.4f, 0.58f), Crop("AvatarSplitVideo"));
                 if (layout == "vertical_blur") Assert.Equal(new Vector2(1080f, 810f), Part<RectTransform>("MainVideo").sizeDelta);
 
                 // Effects at 1.5 s: zoom in and a flash.

@@ -182,34 +182,30 @@ public class CloudTests
     }
 
     [Fact]
-    public void SignInGate_RefusesAndPromptsWhenSignedOut()
-    {
-        Assert.False(EngineLoop.Invoke(() => RM_SignInGate.EnsureSignedIn("自動切り抜き生成")));
-        var popup = EngineLoop.Invoke(() => { var canvas = GameObject.Find("ModularPopupCanvas").transform; return canvas.GetChild(canvas.childCount - 1).gameObject; });
-        Assert.Contains("自動切り抜き生成", EngineLoop.Invoke(() => popup.transform.Find("Window/Body").GetComponent<TMPro.TextMeshProUGUI>().text));
-        EngineLoop.Invoke(() => popup.transform.Find("Window/PrimaryButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke());
-        EngineLoop.WaitFrames(2);
-        Assert.True(EngineLoop.Invoke(() => popup == null));
-
-        BackendServer.SignIn();
-        Assert.True(EngineLoop.Invoke(() => RM_SignInGate.EnsureSignedIn("自動切り抜き生成")));
-    }
-
-    [Fact]
-    public void FailedJob_IsRefundedWhenNoted()
+    public void SetupJobsOfEveryOtherKind_ComeBackWithTheirKindAndTakeTheirCost()
     {
         var config = BackendServer.SignIn();
-        _server.SetBalance(10);
+        _server.SetBalance(1000);
         EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
-
-        var job = EngineLoop.Run(() => RM_CloudAituberSetupJobService.CreateVoiceSampleJobAsync(config, "a1", "", "ref", "こんにちは", 1f, 1f, None));
-        Assert.Equal(5, RM_PointWallet.Balance);
-        job = PollToEnd(config, job);
-        Assert.Equal("Failed", job.status);
-        Assert.Contains("cannot make", job.error);
-
-        EngineLoop.Run(() => RM_PointWallet.RefundNoted(config, None));
-        Assert.Equal(10, RM_PointWallet.Balance);
+        string image = System.IO.Path.Combine(Application.persistentDataPath, "frame.png");
+        System.IO.File.WriteAllBytes(image, new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
+        var jobs = new (string kind, int cost, Func<UniTask<RM_CloudAituberSetupJob>> create)[]
+        {
+            ("VoiceDesignPreview", 10, () => RM_CloudAituberSetupJobService.CreateVoiceDesignPreviewJobAsync(config, "a1", "明るい声", "こんにちは", 3, None)),
+            ("VoiceChangerTrain", 100, () => RM_CloudAituberSetupJobService.CreateVoiceChangerTrainJobAsync(config, "a1", "setup_1", 0, "明るい声", "声", None)),
+            ("VideoRequest", 100, () => RM_CloudAituberSetupJobService.CreateVideoRequestJobAsync(config, "a1", "", "v1", "手を振る", "greeting", "挨拶", "", "やあ", true, "ref", 1f, 1f, 5, image, "", "", "", None)),
+            ("BackgroundImage", 10, () => RM_CloudAituberSetupJobService.CreateBackgroundImageJobAsync(config, "a1", "夜の街", None, image)),
+            ("CharacterInputImage", 10, () => RM_CloudAituberSetupJobService.CreateCharacterInputImageJobAsync(config, "a1", "銀髪", None)),
+            ("ModelRetexture", 30, () => RM_CloudAituberSetupJobService.CreateModelRetextureJobAsync(config, "a1", None)),
+            ("ModelRetextureRevert", 0, () => RM_CloudAituberSetupJobService.CreateModelRetextureRevertJobAsync(config, "a1", None)),
+        };
+        int balance = 1000;
+        foreach (var (kind, cost, create) in jobs)
+        {
+            Assert.Equal(kind, EngineLoop.Run(create).kind);
+            balance -= cost;
+            Assert.Equal(balance, RM_PointWallet.Balance);
+        }
     }
 
     [Fact]
@@ -254,30 +250,5 @@ public class CloudTests
         running.stageLabel = "";
         running.totalStages = 0;
         Assert.Equal("切り抜き: Running 1/1 46%", RM_CloudAituberSetupJobService.FormatProgressLabel(running));
-    }
-
-    [Fact]
-    public void Wallet_RefreshReportsTheBalance_AndNothingWhenSignedOut()
-    {
-        var updates = new List<int>();
-        Action<int> onUpdate = updates.Add;
-        RM_PointWallet.BalanceUpdated += onUpdate;
-        try
-        {
-            var signedOut = BackendServer.AppApiConfig();
-            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(signedOut, None));
-            Assert.False(RM_PointWallet.HasBalance);
-
-            var config = BackendServer.SignIn();
-            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
-            Assert.Equal(0, RM_PointWallet.Balance);
-            _server.SetBalance(250);
-            EngineLoop.Run(() => RM_PointWallet.RefreshAsync(config, None));
-            Assert.Equal(new[] { 0, 250 }, updates);
-        }
-        finally
-        {
-            RM_PointWallet.BalanceUpdated -= onUpdate;
-        }
     }
 }

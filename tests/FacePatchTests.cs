@@ -152,6 +152,11 @@ public class FacePatchTests
         Assert.Contains("\"version\": \"projection_frame_v2\"", frame);
         EngineLoop.Invoke(() => Assert.Equal("FaceSkinTexture", scene.Face.VrmProjectionMaterial.mainTexture.name));
         Assert.Equal(scene.PathOf("neutral.png"), OnMain(() => scene.Face.EnsureNeutralImageFileAsync(CancellationToken.None)));
+
+        // A forced recapture renders the face again over a stale neutral.png.
+        WritePng(scene.PathOf("neutral.png"), Solid(1024, new Color32(20, 40, 200, 255)), 1024);
+        Assert.True(OnMain(() => scene.Face.CaptureNeutralAndApplyAsync(true, false, CancellationToken.None)));
+        Assert.Equal(center, ReadPng(scene.PathOf("neutral.png"), out _)[512 * width + 512]);
     }
 
     [Fact]
@@ -213,7 +218,7 @@ public class FacePatchTests
     }
 
     [Fact]
-    public void LipSyncVariantKeysAndThePreloadedFamilySwitchMouthsAtOnce()
+    public void LipSyncVariantsAreBuiltFromTheMouthImagesSwitchMouthsAtOnceAndAreCleared()
     {
         using var scene = Open();
         var face = scene.Face;
@@ -225,25 +230,37 @@ public class FacePatchTests
         Assert.Equal("neutral", source);
         Assert.False(face.HasAllLipSyncVariants("natural"));
 
-        // Projected caches for the five mouths, each its own colour.
+        // The five mouth images as the expression jobs return them: the neutral with the mouth in its own colour.
+        var neutral = ReadPng(scene.PathOf("neutral.png"), out int width);
+        Vector2 mouth = Centroid(neutral, width, IsMouth);
         var colours = new System.Collections.Generic.Dictionary<string, Color32>();
         foreach (var (shape, i) in face.LipSyncMouthShapes.Select((s, i) => (s.key, i)))
         {
             colours[shape] = new Color32((byte)(40 * i), 200, 50, 255);
-            WritePng(scene.PathOf($"projected_v21_natural__{shape}.png"), Solid(64, colours[shape]), 64);
+            var pixels = neutral.Select((c, p) => (new Vector2(p % width, p / width) - mouth).magnitude < 40f ? colours[shape] : c).ToArray();
+            WritePng(scene.PathOf($"natural__{shape}.png"), pixels, width);
         }
-        Assert.True(face.HasAllLipSyncVariants("natural"));
+        Assert.True(OnMain(() => face.GenerateLipSyncVariantsAsync("natural", CancellationToken.None)));
+        Assert.All(face.LipSyncMouthShapes, s => Assert.True(File.Exists(scene.PathOf($"projected_v21_natural__{s.key}.png"))));
+        Assert.Equal(9, EngineLoop.Invoke(() => face.EvictExpressionFamilyFromMemory("natural")));
+        EngineLoop.Invoke(() => Assert.False(face.TryApplyCachedExpressionImmediately("natural__i")));
+
         Assert.True(OnMain(() => face.PreloadExpressionFamilyAsync("natural", CancellationToken.None)));
         EngineLoop.Invoke(() =>
         {
             Assert.True(face.TryApplyCachedExpressionImmediately("natural__i"));
             Assert.True(face.IsCurrentLipSyncVariant("natural", "i"));
-            Assert.Equal(colours["i"], MaterialTexel(face, 0.5f, 0.5f));
+            Assert.Equal(colours["i"], MaterialTexel(face, 0.5f, 0.48f));
             Assert.True(face.TryApplyCachedExpressionImmediately("natural__o"));
-            Assert.Equal(colours["o"], MaterialTexel(face, 0.5f, 0.5f));
+            Assert.Equal(colours["o"], MaterialTexel(face, 0.5f, 0.48f));
             Assert.Equal("natural", face.GetPreferredLipSyncBaseExpressionKey());
         });
         Assert.Equal(1, OnMain(() => face.LoadSpecificLipSyncVariantsAsync("natural", new[] { "e", "", "x" }, CancellationToken.None)));
+
+        EngineLoop.Invoke(() => face.ClearExpressionFamilyCache("natural", true));
+        Assert.False(face.HasLipSyncVariant("natural", "a"));
+        Assert.False(File.Exists(scene.PathOf("projected_v21_natural__o.png")));
+        Assert.Equal("neutral", face.CurrentExpressionKey);
     }
 
     [Fact]

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
-using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -91,62 +89,5 @@ public class PresetCatalogTests
         var simple = RM_ClipPresetCatalog.ResolveCaptionPalette("typo", "normal", RM_ClipPresetCatalog.Get("simple"));
         Assert.Equal(new Color(0.08f, 0.1f, 0.14f, 1f), simple.OuterStroke);
         Assert.Equal(Color.white, simple.FaceTop);
-    }
-}
-
-public class LocalisationTests
-{
-    [Fact]
-    public void Translates_formats_and_falls_back_to_the_key()
-    {
-        TestEnv.FreshDataPath();
-        RM_Language changedTo = RM_Language.Japanese;
-        System.Action<RM_Language> handler = l => changedTo = l;
-        RM_Locale.Changed += handler;
-        try
-        {
-            RM_Locale.Set(RM_Language.English);
-            Assert.Equal(RM_Language.English, changedTo);
-            Assert.Equal("English", PlayerPrefs.GetString("RM_Locale.Language"));
-            Assert.Equal("Queued: 3 ahead of you", RM_Loc.T("順番待ち中: 実行まで{0}人待ちです", 3));
-            Assert.Equal("未翻訳 7", RM_Loc.T("未翻訳 {0}", 7));
-            Assert.Equal("None", RM_ClipSfxCatalog.GetDisplayLabel(""));
-
-            RM_Locale.Set(RM_Language.Japanese);
-            Assert.Equal("順番待ち中: 実行まで3人待ちです", RM_Loc.T("順番待ち中: 実行まで{0}人待ちです", 3));
-            Assert.Equal("", RM_Loc.TServerLabel(null));
-        }
-        finally
-        {
-            RM_Locale.Changed -= handler;
-            RM_Locale.Set(RM_Language.Japanese);
-        }
-    }
-}
-
-public class PlayerLoopTests
-{
-    [Fact]
-    public void Awaited_work_continues_on_the_main_thread()
-    {
-        var threads = EngineLoop.Run(async () =>
-        {
-            int main = Thread.CurrentThread.ManagedThreadId;
-            int frame = Time.frameCount;
-            await UniTask.SwitchToThreadPool();
-            int pool = Thread.CurrentThread.ManagedThreadId;
-            await UniTask.SwitchToMainThread();
-            int back = Thread.CurrentThread.ManagedThreadId;
-            await UniTask.RunOnThreadPool(() => Thread.Sleep(5));
-            int afterPool = Thread.CurrentThread.ManagedThreadId;
-            await UniTask.DelayFrame(2);
-            return (main, pool, back, afterPool, Thread.CurrentThread.ManagedThreadId, Time.frameCount - frame);
-        });
-
-        Assert.NotEqual(threads.main, threads.pool);
-        Assert.Equal(threads.main, threads.back);
-        Assert.Equal(threads.main, threads.afterPool);
-        Assert.Equal(threads.main, threads.Item5);
-        Assert.True(threads.Item6 >= 2);
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
@@ -18,10 +21,13 @@ public class HomeTests : IDisposable
     readonly BackendServer _server = BackendServer.Shared;
     readonly string _data;
     readonly TextReader _stdin = Console.In;
+    readonly TextWriter _stdout = Console.Out;
+    readonly StringWriter _printed = new StringWriter();
 
     public HomeTests()
     {
         _data = TestEnv.FreshDataPath();
+        Console.SetOut(_printed);
         _server.Reset();
         _server.UseForApp();
         BackendServer.RestartApp();
@@ -31,6 +37,7 @@ public class HomeTests : IDisposable
     public void Dispose()
     {
         Console.SetIn(_stdin);
+        Console.SetOut(_stdout);
         EngineLoop.Invoke(() =>
         {
             RM_Locale.Set(RM_Language.Japanese);
@@ -77,7 +84,26 @@ public class HomeTests : IDisposable
 
     static string Status => TextOf("StatusText");
 
-    static string Scene => OnMain(() => SceneManager.GetActiveScene().name);
+    // The scene last changed to, as the scene change prints it ("[Scene] NAME"). Console.Out is a writer that locks
+    // itself while writing, so holding its lock reads between writes.
+    string Scene
+    {
+        get
+        {
+            lock (Console.Out)
+            {
+                return _printed.ToString().Split('\n').Last(l => l.StartsWith("[Scene] ", StringComparison.Ordinal))["[Scene] ".Length..].Trim();
+            }
+        }
+    }
+
+    // Every text on the screen now (labels, titles, list rows, popups).
+    static string[] ShownTexts() => OnMain(() => UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
+        .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrEmpty(t.text)).Select(t => t.text).ToArray());
+
+    // The signed-in user's one cloud character as the backend holds it (hidden or not).
+    JsonNode CloudCharacter() =>
+        _server.Get("/app/aitubers?includeHidden=true", OnMain(() => RM_CloudStreamingSettings.Load().BuildApiConfig().bearerToken))["aitubers"][0];
 
     // The 1-based row of the list whose title is the given text.
     static int Row(string title)
@@ -209,8 +235,10 @@ public class HomeTests : IDisposable
     }
 
     [Fact]
-    public void Rename_RefusesAnEmptyName_AndSavesANewOne()
+    public void Rename_RefusesAnEmptyName_AndSavesANewOne_AlsoOnTheBackend()
     {
+        BackendServer.SignIn();
+        _server.Post("/__test/characters", new { aituberId = "aituber_cloud_1", label = "クラウドちゃん" });
         StartHome();
         OpenSavedList();
         Click("Rename" + Row("お試しキャラ"));
@@ -226,6 +254,11 @@ public class HomeTests : IDisposable
         Assert.False(IsShown("RenameCharacterPopup"));
         Assert.Equal("エリィ", RM_MeshySave.GetCreatedCharacters().Single().label);
         Row("エリィ");
+
+        Click("Rename" + Row("クラウドちゃん"));
+        Type("RenameInput", "ミナ");
+        Click("SaveButton");
+        Until(() => (string)CloudCharacter()["label"] == "ミナ", "the backend has the new name");
     }
 
     [Fact]
@@ -288,12 +321,20 @@ public class HomeTests : IDisposable
     }
 
     [Fact]
-    public void Delete_AsksTwice_AndTheTrialCharacterHasNoDelete()
+    public void Delete_AsksTwice_HidesACloudCharacterOnTheBackend_AndTheTrialCharacterHasNoDelete()
     {
+        BackendServer.SignIn();
+        _server.Post("/__test/characters", new { aituberId = "aituber_cloud_1", label = "クラウドちゃん" });
         StartHome();
         AddLocalCharacter("ミナ");
         OpenSavedList();
         Assert.False(IsShown("Delete" + Row("お試しキャラ")));
+
+        Click("Delete" + Row("クラウドちゃん"));
+        Click("削除する");
+        Click("完全に削除する");
+        Until(() => Status == "「クラウドちゃん」を削除しました。", "the cloud delete ends");
+        Assert.True((bool)CloudCharacter()["hidden"]);
 
         Click("Delete" + Row("ミナ"));
         Assert.Equal("「ミナ」を削除しますか？", TextOf("Title"));
@@ -451,6 +492,44 @@ public class HomeTests : IDisposable
         Assert.Equal("Use this mode", LabelAt("HomeCanvas/ModeCards/ModelSetupCard/Card/PrimaryButton/Label"));
         Assert.Equal("Streaming", LabelAt("HomeCanvas/ModeCards/StreamingCard/Card/Title"));
         Assert.False(IsShown("LanguagePanel"));
+
+        // Each panel and list in English (signed out, then signed in), read as the player shows it after each click;
+        // the saved-list choice is named after its translated title.
+        var shown = new List<string>(ShownTexts());
+        void Open(params string[] buttons)
+        {
+            foreach (string button in buttons)
+            {
+                Click(button);
+                UiCommands.Settle();
+                shown.AddRange(ShownTexts());
+            }
+        }
+        Open("LanguageButton", "ShopButton", "OptionsButton", "NoticeButton", ModelCard, OnMain(() => RM_Loc.T("保存済み選択")), StreamingCard, "AccountButton");
+        Until(() => RM_PointWallet.HasBalance, "signed in with a balance");
+        Open("ShopButton", "Buy500", "OptionsButton", "AccountButton");
+
+        // Left as they come: the server's notices, the characters' names and each language's own name.
+        var given = OnMain(() => RM_NoticeService.Notices.SelectMany(n => new[] { n.title, n.body })
+            .Concat(RM_MeshySave.GetCreatedCharacters().Select(c => c.label)).Concat(new[] { "日本語", "简体中文" }).ToArray());
+        string[] japanese = shown.Distinct()
+            .Where(text => Regex.IsMatch(given.Aggregate(text, (rest, g) => rest.Replace(g, "")), @"[\u3000-\u30FF\u3400-\u9FFF\uFF00-\uFFEF]"))
+            .ToArray();
+        Assert.True(japanese.Length == 0, $"{japanese.Length} texts stay Japanese in English:\n" + string.Join("\n", japanese));
+    }
+
+    [Fact]
+    public void UpdateGate_AnOptionalUpdateIsShownAndStartUpGoesOn_ARequiredOneStopsIt()
+    {
+        _server.SetAppUpdate("1.0.10", "", "新機能があります。");
+        StartHome();
+        Until(() => TextOf("Title") == "アップデートがあります", "the update notice is shown");
+        Assert.Equal("新しいバージョン 1.0.10 があります。\n新機能があります。", TextOf("Body"));
+        EngineLoop.Run(() => RM_AppUpdateService.RunStartupUpdateGateAsync(default));
+
+        _server.SetAppUpdate("1.0.10", "1.0.1", "");
+        Assert.ThrowsAny<OperationCanceledException>(() => EngineLoop.Run(() => RM_AppUpdateService.RunStartupUpdateGateAsync(default)));
+        Assert.Equal("アップデートが必要です", TextOf("Title"));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -125,7 +126,7 @@ public class LocalAiTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_WrongSizeIsRejected()
+    public async Task Download_WrongSizeOrSha256IsRejected()
     {
         _mirror.Behaviour = LocalAiMirror.Mode.WrongSize;
         var body = Serve(_settings.sttModelFileName, 5000);
@@ -134,6 +135,12 @@ public class LocalAiTests : IDisposable
         Assert.Equal("size_mismatch", RM_LocalAiModelDownloader.State.LastErrorCategory);
         Assert.False(File.Exists(_settings.SttModelPath));
         Assert.False(File.Exists(_settings.SttModelPath + ".part"));
+
+        // Homebrew bottles are checked against their sha256 digest as well.
+        _mirror.Behaviour = LocalAiMirror.Mode.Serve;
+        var url = _mirror.BaseUrl + _settings.sttModelFileName;
+        Assert.False(await Private("DownloadWithRetryAsync", url, null, _settings.SttModelPath, (long)body.Length, new string('0', 64), _settings, CancellationToken.None));
+        Assert.False(File.Exists(_settings.SttModelPath));
     }
 
     [Fact]
@@ -210,5 +217,52 @@ public class LocalAiTests : IDisposable
         Assert.Equal("archive_extract", RM_LocalAiModelDownloader.State.LastErrorCategory);
         Assert.False(File.Exists(Path.Combine(dir, "evil.txt")));
         Assert.False(await Private("ExtractArchiveAsync", Path.Combine(dir, "broken.tar.gz"), Path.Combine(dir, "x"), true));
+    }
+
+    [Fact]
+    public void MachOPatcher_RewritesHomebrewLibraryPathsToTheLoaderPath()
+    {
+        var path = Path.Combine(RM_LocalAiSettings.SttBinaryDir, "bin", "whisper-server");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            // A 64-bit Mach-O header (arm64 executable) with two load commands: LC_LOAD_DYLIB and LC_RPATH.
+            foreach (var field in new uint[] { 0xfeedfacf, 0x0100000c, 0, 2, 2, 80 + 48, 0, 0 })
+                w.Write(field);
+            void Command(uint cmd, int size, int nameOffset, string name)
+            {
+                w.Write(cmd);
+                w.Write(size);
+                w.Write(nameOffset);
+                w.Write(new byte[nameOffset - 12]);
+                w.Write(Encoding.ASCII.GetBytes(name));
+                w.Write(new byte[size - nameOffset - name.Length]);
+            }
+            Command(0xc, 80, 24, "@@HOMEBREW_PREFIX@@/opt/ggml/lib/libggml.0.dylib");
+            Command(0x8000001c, 48, 12, "@@HOMEBREW_CELLAR@@/whisper-cpp/lib");
+        }
+
+        Assert.Equal(2, RM_LocalAiMachOPatcher.RewriteHomebrewPrefixes(path, true));
+        var text = Encoding.ASCII.GetString(File.ReadAllBytes(path));
+        Assert.Contains("@loader_path/../lib/libggml.0.dylib\0", text);
+        Assert.Contains("@loader_path/../lib\0", text);
+        Assert.DoesNotContain("HOMEBREW", text);
+    }
+
+    [Fact]
+    public async Task ProcessManager_StartsTheServerOnAFreePortAndShutdownStopsIt()
+    {
+        // A script stands in for llama-server: it listens on the --port it is given (-m MODEL --host 127.0.0.1 --port N).
+        Directory.CreateDirectory(RM_LocalAiSettings.LlmBinaryDir);
+        File.WriteAllText(RM_LocalAiSettings.LlmServerExePath,
+            "#!/bin/sh\nexec perl -MIO::Socket::INET -e '$s = IO::Socket::INET->new(LocalAddr => \"127.0.0.1\", LocalPort => $ARGV[0], Listen => 1) or die; sleep' \"$6\"\n");
+        RM_LocalAiMachOPatcher.EnsureExecutableBit(RM_LocalAiSettings.LlmServerExePath);
+        Directory.CreateDirectory(RM_LocalAiSettings.ModelsDir);
+        File.WriteAllBytes(_settings.LlmModelPath, new byte[1]);
+
+        var port = await RM_LocalAiProcessManager.EnsureServerAsync(RM_LocalAiProcessManager.ServerKind.Llm);
+        RM_LocalAiProcessManager.ShutdownServer(RM_LocalAiProcessManager.ServerKind.Llm);
+        using var client = new System.Net.Sockets.TcpClient();
+        await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => client.ConnectAsync("127.0.0.1", port));
     }
 }

@@ -55,7 +55,7 @@ namespace UnityEngine
 
         static Object CloneObject(Object original, Transform parent, bool worldStays)
         {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (IsNull(original)) throw new ArgumentException("Instantiate needs an object to copy, not null.");
             GameObject sourceGo = original is GameObject g ? g : (original as Component)?.gameObject;
             if (sourceGo == null)
             {
@@ -125,7 +125,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -172,7 +171,7 @@ namespace UnityEngine
             }
             // [RequireComponent] types are added first, as Unity does (a UI Graphic turns the Transform into a RectTransform).
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
+                if (r.type != null && GetComponent(r.type) == null) AddComponent(r.type);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);

@@ -14,11 +14,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)EngineLoop.Clock.Elapsed.TotalSeconds;
     }
@@ -121,9 +117,6 @@ namespace UnityEngine
                 if (now >= next)
                 {
                     Time.unscaledDeltaTime = (float)(now - last);
-                    Time.deltaTime = Time.unscaledDeltaTime * Time.timeScale;
-                    Time.unscaledTime += Time.unscaledDeltaTime;
-                    Time.time += Time.deltaTime;
                     last = now;
                     RunFrame();
                     next = Math.Max(next + FrameSeconds, Clock.Elapsed.TotalSeconds);

@@ -7,23 +7,21 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum TextureFormat { RGBA32 }
+    public enum RenderTextureFormat { ARGB32, Default }
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
-    public class Texture : Object
+    public abstract class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public abstract int width { get; }
+        public abstract int height { get; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
         public int anisoLevel { get; set; } = 1;
         public float mipMapBias { get; set; }
-        public virtual bool isReadable => false;
-        public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
 
         // Texel (x, y) with row 0 at the bottom, inside the texture.
         internal virtual Color Texel(int x, int y) => default;
@@ -68,10 +66,10 @@ namespace UnityEngine
         }
 
         void Alloc(int w, int h) { _w = Math.Max(1, w); _h = Math.Max(1, h); px = new Color32[_w * _h]; }
-        public override int width { get => _w; set => throw new NotSupportedException("Texture2D.width is read-only"); }
-        public override int height { get => _h; set => throw new NotSupportedException("Texture2D.height is read-only"); }
-        public override bool isReadable => _readable;
-        public override GraphicsFormat graphicsFormat => _linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
+        public override int width => _w;
+        public override int height => _h;
+        public bool isReadable => _readable;
+        public GraphicsFormat graphicsFormat => _linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
         internal override Color Texel(int x, int y) => px[y * _w + x];
 
         static Texture2D _black, _white;
@@ -83,7 +81,7 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
         {
-            if (colors == null || colors.Length != px.Length) throw new ArgumentException("Array size must be width*height");
+            if (colors == null || colors.Length != px.Length) throw new ArgumentException("SetPixels32 needs one colour for each pixel of the texture.");
             Array.Copy(colors, px, px.Length);
         }
         public void Apply() => Apply(true, false);
@@ -175,12 +173,12 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         Color[] _px;
-        int _w, _h;
+        readonly int _w, _h;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { _w = width; _h = height; wrapMode = TextureWrapMode.Clamp; }
 
-        public override int width { get => _w; set { if (_w != value) { _w = value; _px = null; } } }
-        public override int height { get => _h; set { if (_h != value) { _h = value; _px = null; } } }
+        public override int width => _w;
+        public override int height => _h;
         public int antiAliasing { get; set; } = 1;
         public static RenderTexture active { get; set; }
 
@@ -287,7 +285,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : name == "_Color" || name == "_BaseColor" ? Color.white : default;
         public void SetVector(string name, Vector4 value) => _vectors[name] = value;
-        public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out var v) ? v : default;
         public void SetMatrix(string name, Matrix4x4 value) => _matrices[name] = value;
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
         static string N(int id) => Shader.IdToName(id);
@@ -297,18 +294,10 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
 
-    public class TextAsset : Object
-    {
-        readonly byte[] _bytes;
-        internal TextAsset(byte[] bytes) { _bytes = bytes; }
-        public string text => System.Text.Encoding.UTF8.GetString(_bytes);
-        public override string ToString() => text;
-    }
-
-    // Loads src/Resources/<path>.<ext>: images as Texture2D/Sprite, text files as TextAsset; null where no file fits.
+    // Loads src/Resources/<path>.<ext>: images as Texture2D/Sprite; null where no file fits.
     public static class Resources
     {
-        static readonly string[] ImageExt = { ".png", ".jpg", ".jpeg" }, TextExt = { ".txt", ".json", ".bytes", ".csv", ".xml" };
+        static readonly string[] ImageExt = { ".png", ".jpg", ".jpeg" };
         static string FindFile(string path, string[] exts)
         {
             if (string.IsNullOrEmpty(path)) return null;
@@ -327,8 +316,6 @@ namespace UnityEngine
                 var t = LoadTexture(file, path);
                 return t == null ? null : Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
             }
-            if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) && (file = FindFile(path, TextExt)) != null)
-                return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileName(path) };
             return null;
         }
         static Texture2D LoadTexture(string file, string path)
@@ -341,7 +328,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8_SRGB = 6, R8G8B8A8_SRGB = 8, R8G8B8_UNorm = 54, R8G8B8A8_UNorm = 4, B8G8R8A8_SRGB = 88, B8G8R8A8_UNorm = 87, R16G16B16A16_SFloat = 48, R32G32B32A32_SFloat = 52 }
+    public enum GraphicsFormat { None, R8G8B8_SRGB, R8G8B8A8_SRGB, R8G8B8_UNorm, R8G8B8A8_UNorm, B8G8R8A8_SRGB, B8G8R8A8_UNorm, R16G16B16A16_SFloat, R32G32B32A32_SFloat }
 
     public static class GraphicsFormatUtility
     {
@@ -360,7 +347,7 @@ namespace UnityEngine.Experimental.Rendering
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, BlendWeight, BlendIndices }

@@ -1,8 +1,13 @@
 // Engine stand-in: meshes, mesh/skinned renderers (linear-blend skinning for BakeMesh), cameras with a plain unlit software rasteriser, Screen.
+// A camera also draws the Image and RawImage of the Screen Space - Camera canvases it renders, as plain alpha-blended
+// quads: no material or shader is used (the custom composite shader and the built-in art are missing, so the code's
+// fallbacks run), sprites are stretched whole (no 9-slicing), and TextMesh Pro text is not drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using UnityEngine.Rendering;
+using UnityEngine.UI;
 
 namespace UnityEngine
 {
@@ -333,6 +338,98 @@ namespace UnityEngine
             var rt = targetTexture;
             if (rt == null) return;
             new Rasterizer(rt, projectionMatrix * worldToCameraMatrix).Draw(this);
+            foreach (var canvas in FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID))
+            {
+                if (!canvas.isActiveAndEnabled || canvas.renderMode != RenderMode.ScreenSpaceCamera || canvas.worldCamera != this || !canvas.isRootCanvas) continue;
+                // The canvas fills the target; with Scale With Screen Size its units are the reference resolution's.
+                var scaler = canvas.GetComponent<CanvasScaler>();
+                float scale = scaler == null || !scaler.enabled || scaler.uiScaleMode != CanvasScaler.ScaleMode.ScaleWithScreenSize ? 1f
+                    : MathF.Pow(2f, Mathf.Lerp(MathF.Log2(rt.width / scaler.referenceResolution.x), MathF.Log2(rt.height / scaler.referenceResolution.y), scaler.matchWidthOrHeight));
+                DrawUi(rt, canvas.transform, new Rect(0f, 0f, rt.width / scale, rt.height / scale), Matrix4x4.Scale(new Vector3(scale, scale, 1f)), new Rect(0f, 0f, rt.width, rt.height));
+            }
+        }
+
+        // One UI object and its children in hierarchy order: r is its rect in its own space, m maps that space to target
+        // pixels, clip is the pixel rect a RectMask2D on the way leaves.
+        static void DrawUi(RenderTexture rt, Transform t, Rect r, Matrix4x4 m, Rect clip)
+        {
+            var mask = t.GetComponent<RectMask2D>();
+            if (mask != null && mask.isActiveAndEnabled) clip = Intersect(clip, PixelBounds(m, r));
+            var image = t.GetComponent<Image>();
+            if (image != null && image.isActiveAndEnabled) DrawQuad(rt, image.sprite != null ? image.sprite.texture : null, new Rect(0f, 0f, 1f, 1f), image.color, r, m, clip);
+            var raw = t.GetComponent<RawImage>();
+            if (raw != null && raw.isActiveAndEnabled) DrawQuad(rt, raw.texture, raw.uvRect, raw.color, r, m, clip);
+            for (int i = 0; i < t.childCount; i++)
+            {
+                if (t.GetChild(i) is not RectTransform c || !c.gameObject.activeSelf) continue;
+                // Unity's placement: the pivot sits at the anchors' reference point plus anchoredPosition.
+                Vector2 amin = r.min + Vector2.Scale(r.size, c.anchorMin), amax = r.min + Vector2.Scale(r.size, c.anchorMax);
+                Vector2 size = amax - amin + c.sizeDelta, pos = amin + Vector2.Scale(amax - amin, c.pivot) + c.anchoredPosition;
+                var cm = m * Matrix4x4.TRS(new Vector3(pos.x, pos.y, 0f), c.localRotation, c.localScale);
+                DrawUi(rt, c, new Rect(-c.pivot.x * size.x, -c.pivot.y * size.y, size.x, size.y), cm, clip);
+            }
+        }
+
+        static Rect PixelBounds(Matrix4x4 m, Rect r)
+        {
+            Vector3 a = m.MultiplyPoint3x4(new Vector3(r.xMin, r.yMin)), b = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMin));
+            Vector3 c = m.MultiplyPoint3x4(new Vector3(r.xMin, r.yMax)), d = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax));
+            return Rect.MinMaxRect(MathF.Min(MathF.Min(a.x, b.x), MathF.Min(c.x, d.x)), MathF.Min(MathF.Min(a.y, b.y), MathF.Min(c.y, d.y)),
+                MathF.Max(MathF.Max(a.x, b.x), MathF.Max(c.x, d.x)), MathF.Max(MathF.Max(a.y, b.y), MathF.Max(c.y, d.y)));
+        }
+
+        static Rect Intersect(Rect a, Rect b) => Rect.MinMaxRect(MathF.Max(a.xMin, b.xMin), MathF.Max(a.yMin, b.yMin), MathF.Min(a.xMax, b.xMax), MathF.Min(a.yMax, b.yMax));
+
+        // The texture (white when none) through uv, times colour, over the pixels whose centres fall inside the rect.
+        static void DrawQuad(RenderTexture rt, Texture tex, Rect uv, Color col, Rect r, Matrix4x4 m, Rect clip)
+        {
+            var box = Intersect(clip, PixelBounds(m, r));
+            float det = m.m00 * m.m11 - m.m01 * m.m10;
+            if (col.a <= 0f || det == 0f || r.width <= 0f || r.height <= 0f || box.width <= 0f || box.height <= 0f) return;
+            // The inverse of m in the plane: pixel centre to the rect's 0..1 coordinates.
+            float ux = m.m11 / det / r.width, uy = -m.m01 / det / r.width, vx = -m.m10 / det / r.height, vy = m.m00 / det / r.height;
+            float u0 = -(ux * m.m03 + uy * m.m13) - r.xMin / r.width, v0 = -(vx * m.m03 + vy * m.m13) - r.yMin / r.height;
+            var px = rt.Pixels;
+            // The texels are read here directly, bilinear and clamped to the edges (Texture.Sample is slow in a debug build).
+            Color32[] tp = (tex as Texture2D)?.px;
+            Color[] rp = (tex as RenderTexture)?.Pixels;
+            int w = rt.width, tw = tex?.width ?? 0, th = tex?.height ?? 0, x0 = (int)MathF.Floor(box.xMin), x1 = (int)MathF.Ceiling(box.xMax);
+            Parallel.For((int)MathF.Floor(box.yMin), (int)MathF.Ceiling(box.yMax), y =>
+            {
+                for (int x = x0; x < x1; x++)
+                {
+                    float u = u0 + (x + 0.5f) * ux + (y + 0.5f) * uy, v = v0 + (x + 0.5f) * vx + (y + 0.5f) * vy;
+                    if (!(u >= 0f && u < 1f && v >= 0f && v < 1f)) continue;
+                    var s = col;
+                    if (tex != null)
+                    {
+                        float fx = (uv.x + u * uv.width) * tw - 0.5f, fy = (uv.y + v * uv.height) * th - 0.5f;
+                        int ix = (int)(fx + 1f) - 1, iy = (int)(fy + 1f) - 1;
+                        float tx = fx - ix, ty = fy - iy;
+                        int xa = Math.Clamp(ix, 0, tw - 1), xb = Math.Clamp(ix + 1, 0, tw - 1), ya = Math.Clamp(iy, 0, th - 1) * tw, yb = Math.Clamp(iy + 1, 0, th - 1) * tw;
+                        float w00 = (1f - tx) * (1f - ty), w10 = tx * (1f - ty), w01 = (1f - tx) * ty, w11 = tx * ty;
+                        if (tp != null)
+                        {
+                            Color32 p00 = tp[ya + xa], p10 = tp[ya + xb], p01 = tp[yb + xa], p11 = tp[yb + xb];
+                            s.r *= (p00.r * w00 + p10.r * w10 + p01.r * w01 + p11.r * w11) / 255f;
+                            s.g *= (p00.g * w00 + p10.g * w10 + p01.g * w01 + p11.g * w11) / 255f;
+                            s.b *= (p00.b * w00 + p10.b * w10 + p01.b * w01 + p11.b * w11) / 255f;
+                            s.a *= (p00.a * w00 + p10.a * w10 + p01.a * w01 + p11.a * w11) / 255f;
+                        }
+                        else
+                        {
+                            Color p00 = rp[ya + xa], p10 = rp[ya + xb], p01 = rp[yb + xa], p11 = rp[yb + xb];
+                            s.r *= p00.r * w00 + p10.r * w10 + p01.r * w01 + p11.r * w11;
+                            s.g *= p00.g * w00 + p10.g * w10 + p01.g * w01 + p11.g * w11;
+                            s.b *= p00.b * w00 + p10.b * w10 + p01.b * w01 + p11.b * w11;
+                            s.a *= p00.a * w00 + p10.a * w10 + p01.a * w01 + p11.a * w11;
+                        }
+                    }
+                    float a = Math.Clamp(s.a, 0f, 1f);
+                    var d = px[y * w + x];
+                    px[y * w + x] = new Color(s.r * a + d.r * (1f - a), s.g * a + d.g * (1f - a), s.b * a + d.b * (1f - a), a + d.a * (1f - a));
+                }
+            });
         }
 
         // Plain unlit rasteriser: textured triangles, depth-tested, into the camera's target.

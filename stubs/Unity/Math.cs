@@ -54,7 +54,7 @@ namespace UnityEngine
         public const float kEpsilon = 0.00001f;
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public float this[int index] { get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") }; set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new IndexOutOfRangeException("Invalid Vector2 index!"); } } }
+        public float this[int index] { get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("A Vector2 has components 0 and 1 only.") }; set { switch (index) { case 0: x = value; break; case 1: y = value; break; default: throw new IndexOutOfRangeException("A Vector2 has components 0 and 1 only."); } } }
         [IgnoreDataMember] public float magnitude => MathF.Sqrt(x * x + y * y);
         [IgnoreDataMember] public float sqrMagnitude => x * x + y * y;
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
@@ -86,7 +86,7 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
-        public float this[int index] => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
+        public float this[int index] => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("A Vector3 has components 0 to 2 only.") };
         [IgnoreDataMember] public Vector3 normalized => Normalize(this);
         [IgnoreDataMember] public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         [IgnoreDataMember] public float sqrMagnitude => x * x + y * y + z * z;
@@ -254,7 +254,7 @@ namespace UnityEngine
         public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
         public float this[int index]
         {
-            get => index switch { 0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31, 8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33, _ => throw new IndexOutOfRangeException("Invalid matrix index!") };
+            get => index switch { 0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31, 8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33, _ => throw new IndexOutOfRangeException("A Matrix4x4 has elements 0 to 15 only.") };
             set
             {
                 switch (index)
@@ -263,7 +263,7 @@ namespace UnityEngine
                     case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
                     case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
                     case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                    default: throw new IndexOutOfRangeException("A Matrix4x4 has elements 0 to 15 only.");
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace UnityEngine
         // No sound is played; the one-shot is logged so a run shows which effect sounded.
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
+            if (clip == null) { Debug.LogWarning("[AudioSource] PlayOneShot without a clip: nothing sounded."); return; }
             Debug.Log($"[AudioSource] PlayOneShot {clip.name} volume={volumeScale.ToString("0.###", CultureInfo.InvariantCulture)}{(mute ? " (muted)" : "")}");
         }
     }
@@ -69,7 +69,6 @@ namespace UnityEngine.Video
 
         public event EventHandler prepareCompleted;
         public event EventHandler seekCompleted;
-        public event EventHandler loopPointReached;
         public event ErrorEventHandler errorReceived;
 
         public bool playOnAwake { get; set; } = true;
@@ -78,7 +77,6 @@ namespace UnityEngine.Video
         public VideoAudioOutputMode audioOutputMode { get; set; }
         public bool skipOnDrop { get; set; } = true;
         public bool isLooping { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
         public string url { get; set; } = "";
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
 
@@ -142,12 +140,11 @@ namespace UnityEngine.Video
         void Tick()
         {
             if (!isPlaying || destroyed) { _ticking = false; return; }
-            _time += Time.unscaledDeltaTime * playbackSpeed;
+            _time += Time.unscaledDeltaTime;
             if (_time >= length)
             {
                 if (isLooping) _time = 0;
                 else { _time = length; isPlaying = false; }
-                loopPointReached?.Invoke(this);
             }
             EngineLoop.AtFrame(Time.frameCount + 1, false, Tick);
         }

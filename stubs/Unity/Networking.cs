@@ -23,21 +23,19 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public abstract class DownloadHandler : IDisposable
+    public abstract class DownloadHandler
     {
         internal byte[] bytes;
         public byte[] data => bytes;
         public string text => bytes == null ? null : Encoding.UTF8.GetString(bytes);
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
-    public abstract class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -69,13 +67,10 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
             : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -98,7 +93,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (_operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its fields cannot be altered");
+            if (_operation != null) throw new InvalidOperationException("This request was sent already; a request is sent once.");
             _operation = new UnityWebRequestAsyncOperation { webRequest = this };
             _operation.task = Task.Run(SendCoreAsync);
             return _operation;
@@ -139,12 +134,7 @@ namespace UnityEngine.Networking
 
         public void Abort() { try { _abort.Cancel(); } catch (ObjectDisposedException) { } }
 
-        public void Dispose()
-        {
-            Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
-        }
+        public void Dispose() => Abort();
     }
 }
 

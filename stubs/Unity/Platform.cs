@@ -20,7 +20,6 @@ namespace UnityEngine
         {
             string prefix = type == LogType.Log ? "" : $"[{type}] ";
             lock (_lock) Console.Error.WriteLine(prefix + message);
-            Application.RaiseLog(message?.ToString() ?? "Null", type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
@@ -29,15 +28,12 @@ namespace UnityEngine
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
     }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
+    public enum RuntimePlatform { OSXPlayer, WindowsPlayer, LinuxPlayer }
 
     public static class Application
     {
         static readonly CancellationTokenSource _exit = new CancellationTokenSource();
         static readonly HttpClient _browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 20 });
-
-        public static event Action<string, string, LogType> logMessageReceived;
-        internal static void RaiseLog(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);
 
         public static bool isPlaying => true;
         public static RuntimePlatform platform =>
@@ -167,7 +163,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class PropertyAttribute : Attribute { }
     public sealed class HeaderAttribute : PropertyAttribute { public HeaderAttribute(string header) { } }
     public sealed class RangeAttribute : PropertyAttribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type type) { m_Type0 = type; } }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { internal readonly Type type; public RequireComponent(Type type) { this.type = type; } }
 }
 
 namespace UnityEngine.Events

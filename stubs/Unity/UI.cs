@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
-    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
     public class Font : Object
     {
@@ -31,14 +31,8 @@ namespace UnityEngine
         public bool pixelPerfect { get; set; }
         public int sortingOrder { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
-        public static event Action willRenderCanvases;
-        public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public bool interactable { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
+        // No layout is computed, so there is nothing to bring up to date.
+        public static void ForceUpdateCanvases() { }
     }
 
     public static class RectTransformUtility
@@ -69,9 +63,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake() { }
-        protected virtual void OnEnable() { }
-        protected virtual void OnDisable() { }
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
@@ -87,60 +78,43 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
     }
 
-    public struct RaycastResult
-    {
-        public BaseRaycaster module;
-    }
-
+    // Filled in by whoever raises the event (a test); no input module raycasts here, so no camera pressed.
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0 }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public RaycastResult pointerPressRaycast { get; set; }
+        public PointerEventData(EventSystem eventSystem) { }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
         public bool dragging { get; set; }
-        public InputButton button { get; set; }
-        public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
-    }
-
-    public abstract class BaseRaycaster : UIBehaviour
-    {
-        public abstract Camera eventCamera { get; }
+        public Camera pressEventCamera => null;
     }
 
     public class StandaloneInputModule : UIBehaviour
     {
     }
 
+    // The first enabled event system is the current one; selecting an object deselects the one before.
     public class EventSystem : UIBehaviour
     {
-        static readonly List<EventSystem> m_EventSystems = new List<EventSystem>();
-        public static EventSystem current
-        {
-            get => m_EventSystems.Count > 0 ? m_EventSystems[0] : null;
-        }
-        GameObject m_CurrentSelected;
+        static readonly List<EventSystem> _enabled = new List<EventSystem>();
+        public static EventSystem current => _enabled.Count > 0 ? _enabled[0] : null;
+        GameObject _selected;
         public bool alreadySelecting { get; private set; }
-        protected override void OnEnable() { m_EventSystems.Add(this); }
-        protected override void OnDisable() { m_EventSystems.Remove(this); }
+        void OnEnable() => _enabled.Add(this);
+        void OnDisable() => _enabled.Remove(this);
 
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        public void SetSelectedGameObject(GameObject selected)
         {
-            if (alreadySelecting) { Debug.LogError("Attempting to select " + selected + "while already selecting an object."); return; }
+            if (alreadySelecting) { Debug.LogError($"[EventSystem] {selected} not selected: another selection is still in progress."); return; }
             alreadySelecting = true;
-            if (selected != m_CurrentSelected)
+            if (selected != _selected)
             {
-                pointer ??= new BaseEventData(this);
-                ExecuteEvents.Execute(m_CurrentSelected, pointer, ExecuteEvents.deselectHandler);
-                m_CurrentSelected = selected;
-                ExecuteEvents.Execute(m_CurrentSelected, pointer, ExecuteEvents.selectHandler);
+                var data = new BaseEventData();
+                ExecuteEvents.Execute(_selected, data, ExecuteEvents.deselectHandler);
+                _selected = selected;
+                ExecuteEvents.Execute(_selected, data, ExecuteEvents.selectHandler);
             }
             alreadySelecting = false;
         }
@@ -186,7 +160,7 @@ namespace UnityEngine.UI
     [Serializable]
     public struct Navigation
     {
-        [Flags] public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None, Automatic }
         public Mode mode;
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
@@ -194,12 +168,11 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        protected Material m_Material;
-        Color m_Color = Color.white;
-        public virtual Color color { get => m_Color; set => m_Color = value; }
+        Material _material;
+        public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material defaultMaterial => null;
-        public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
+        public virtual Material material { get => _material != null ? _material : defaultMaterial; set => _material = value; }
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
     }
 
@@ -219,26 +192,13 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint }
-        bool m_Interactable = true;
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get; set; }
 
-        // Interactable when set so and no CanvasGroup above forbids it (a group that ignores its parents ends the search).
-        public virtual bool IsInteractable()
-        {
-            if (!m_Interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) return true;
-                }
-            return true;
-        }
+        public virtual bool IsInteractable() => interactable;
         public virtual void Select()
         {
             if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
@@ -257,38 +217,36 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
-        float m_MinValue, m_MaxValue = 1f, m_Value;
-        bool m_WholeNumbers;
+        float _min, _max = 1f, _value;
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        protected virtual void Set(float input, bool sendCallback = true)
+        public float minValue { get => _min; set { _min = value; Set(_value); } }
+        public float maxValue { get => _max; set { _max = value; Set(_value); } }
+        // Setting a value clamps it to the range and raises onValueChanged when it changes.
+        public float value { get => _value; set => Set(value); }
+        void Set(float input)
         {
-            float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) v = Mathf.Round(v);
-            if (m_Value == v) return;
-            m_Value = v;
-            if (sendCallback) onValueChanged.Invoke(v);
+            float v = Mathf.Clamp(input, _min, _max);
+            if (_value == v) return;
+            _value = v;
+            onValueChanged.Invoke(v);
         }
     }
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { BottomToTop = 2 }
+        public enum Direction { BottomToTop }
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
     }
 
-    // Scrolling moves the content's anchoredPosition; normalized positions come from the content and view rects (Unity's formulas).
+    // Scrolling and dragging move the content's anchoredPosition (Clamped keeps the content over the view).
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        public enum MovementType { Elastic = 1, Clamped }
+        public enum MovementType { Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent }
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
@@ -297,9 +255,8 @@ namespace UnityEngine.UI
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        bool m_Dragging;
-        Vector2 m_PointerStartLocalCursor, m_ContentStartPosition;
+        bool _dragging;
+        Vector2 _dragStartCursor, _dragStartContent;
 
         RectTransform viewRect => viewport != null ? viewport : (RectTransform)transform;
         Rect ViewBounds => viewRect.rect;
@@ -321,34 +278,12 @@ namespace UnityEngine.UI
             for (int i = 1; i < 4; i++) b.Encapsulate(viewRect.InverseTransformPoint(corners[i]));
             return b;
         }
-        float GetNormalized(int axis)
-        {
-            var cb = ContentBounds(); var vb = ViewBounds;
-            float csize = cb.size[axis], vsize = vb.size[axis], cmin = cb.min[axis], vmin = vb.min[axis];
-            if (csize <= vsize) return vmin > cmin ? 1f : 0f;
-            return (vmin - cmin) / (csize - vsize);
-        }
-        void SetNormalized(float value, int axis)
-        {
-            if (content == null) return;
-            var cb = ContentBounds(); var vb = ViewBounds;
-            float hidden = cb.size[axis] - vb.size[axis];
-            float contentMin = vb.min[axis] - value * hidden;
-            var pos = content.anchoredPosition;
-            float newPos = pos[axis] + contentMin - cb.min[axis];
-            if (Mathf.Abs(pos[axis] - newPos) > 0.01f) { pos[axis] = newPos; SetContentAnchoredPosition(pos); }
-        }
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); } }
-
-        protected virtual void SetContentAnchoredPosition(Vector2 position)
+        void SetContentAnchoredPosition(Vector2 position)
         {
             if (!horizontal) position.x = content.anchoredPosition.x;
             if (!vertical) position.y = content.anchoredPosition.y;
             if (position == content.anchoredPosition) return;
             content.anchoredPosition = position;
-            onValueChanged.Invoke(normalizedPosition);
         }
         // How far the content must move back so it covers the view (Clamped movement).
         Vector2 CalculateOffset(Vector2 delta)
@@ -381,19 +316,18 @@ namespace UnityEngine.UI
         }
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
-            m_PointerStartLocalCursor = Vector2.zero;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(viewRect, eventData.position, eventData.pressEventCamera, out m_PointerStartLocalCursor);
-            m_ContentStartPosition = content.anchoredPosition;
-            m_Dragging = true;
+            if (!IsActive() || content == null) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(viewRect, eventData.position, eventData.pressEventCamera, out _dragStartCursor);
+            _dragStartContent = content.anchoredPosition;
+            _dragging = true;
         }
         public virtual void OnDrag(PointerEventData eventData)
         {
-            if (!m_Dragging || eventData.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
+            if (!_dragging || !IsActive() || content == null) return;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(viewRect, eventData.position, eventData.pressEventCamera, out var local)) return;
-            MoveTo(m_ContentStartPosition + (local - m_PointerStartLocalCursor));
+            MoveTo(_dragStartContent + (local - _dragStartCursor));
         }
-        public virtual void OnEndDrag(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) m_Dragging = false; }
+        public virtual void OnEndDrag(PointerEventData eventData) => _dragging = false;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -434,14 +368,14 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { PreferredSize = 2 }
+        public enum FitMode { PreferredSize }
         public FitMode verticalFit { get; set; }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class AspectRatioFitter : UIBehaviour
     {
-        public enum AspectMode { FitInParent = 3 }
+        public enum AspectMode { FitInParent }
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
     }
@@ -449,7 +383,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -458,8 +392,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : BaseRaycaster
+    public class GraphicRaycaster : UIBehaviour
     {
-        public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; } }
     }
 }

@@ -43,9 +43,7 @@ namespace Cysharp.Threading.Tasks
             return new UniTask(tcs.Task);
         }
 
-        public static UniTask Yield() => AtFrame(0, PlayerLoopTiming.Update, default);
         public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken) => AtFrame(0, timing, cancellationToken);
-        public static UniTask NextFrame() => AtFrame(1, PlayerLoopTiming.Update, default);
         public static UniTask NextFrame(PlayerLoopTiming timing, CancellationToken cancellationToken) => AtFrame(1, timing, cancellationToken);
         public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default) =>
             AtFrame(Math.Max(0, delayFrameCount), delayTiming, cancellationToken);
@@ -62,11 +60,8 @@ namespace Cysharp.Threading.Tasks
         }
 
         public static SwitchToMainThreadAwaitable SwitchToMainThread(CancellationToken cancellationToken = default) => new SwitchToMainThreadAwaitable(cancellationToken);
-        public static SwitchToThreadPoolAwaitable SwitchToThreadPool() => default;
 
         // configureAwait: return to the caller's context afterwards (the main thread when called there).
-        public static async UniTask RunOnThreadPool(Action action, bool configureAwait = true, CancellationToken cancellationToken = default) =>
-            await System.Threading.Tasks.Task.Run(action, cancellationToken).ConfigureAwait(configureAwait);
         public static async UniTask<T> RunOnThreadPool<T>(Func<T> func, bool configureAwait = true, CancellationToken cancellationToken = default) =>
             await System.Threading.Tasks.Task.Run(func, cancellationToken).ConfigureAwait(configureAwait);
     }
@@ -136,12 +131,10 @@ namespace Cysharp.Threading.Tasks
 
     public static class UniTaskScheduler
     {
-        public static event Action<Exception> UnobservedTaskException;
         public static void PublishUnobservedTaskException(Exception e)
         {
             if (e is OperationCanceledException) return;
-            if (UnobservedTaskException != null) UnobservedTaskException(e);
-            else Debug.LogException(e);
+            Debug.LogException(e);
         }
     }
 
@@ -158,18 +151,6 @@ namespace Cysharp.Threading.Tasks
             public void GetResult() => _ct.ThrowIfCancellationRequested();
             public void OnCompleted(Action continuation) => EngineLoop.Post(continuation);
             public void UnsafeOnCompleted(Action continuation) => EngineLoop.Post(continuation);
-        }
-    }
-
-    public readonly struct SwitchToThreadPoolAwaitable
-    {
-        public Awaiter GetAwaiter() => default;
-        public readonly struct Awaiter : ICriticalNotifyCompletion
-        {
-            public bool IsCompleted => false;
-            public void GetResult() { }
-            public void OnCompleted(Action continuation) => ThreadPool.QueueUserWorkItem(_ => continuation());
-            public void UnsafeOnCompleted(Action continuation) => ThreadPool.UnsafeQueueUserWorkItem(_ => continuation(), null);
         }
     }
 

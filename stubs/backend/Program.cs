@@ -2,7 +2,9 @@
 // Amazon Cognito hosted sign-in (RM_CognitoAuthConfig.domain). One console program on 127.0.0.1,
 // everything kept in memory, nothing written to disk.
 //
-// Run:  dotnet run --project stubs/backend -- PORT        (PORT 0 picks a free one)
+// Run:  dotnet run --project stubs/backend -- PORT [--test-endpoints]   (PORT 0 picks a free one)
+//       --test-endpoints serves the test-only /__test/... endpoints below; without it they answer 404 like any
+//       unknown path, so no other program can set a balance. tests/BackendServer.cs passes it, run.sh does not.
 // Ready line on stdout:  backend stand-in listening on http://127.0.0.1:PORT
 //
 // Rules
@@ -26,7 +28,10 @@
 // GET  /logout?client_id&logout_uri         -> 302 logout_uri (200 html page when no logout_uri)
 // GET  /contact?source&version&supportId   -> 200 html: the contact form page (RM_ContactLink opens it in the browser)
 // GET  /public/notices                      -> {"notices":[{"id","title","body","publishedAtIso"}]}
-// GET  /public/app-update?currentVersion&platform -> {"updateAvailable":false,"required":false,"latestVersion","downloadUrl":"","message":""}
+// GET  /public/app-update?currentVersion&platform -> {"updateAvailable","required","latestVersion","downloadUrl","message"}
+//                                           updateAvailable when currentVersion is lower than the latest version, required when
+//                                           it is lower than the minimum version (dot-separated parts compared as numbers);
+//                                           none is set at first (no update); the rest as set by /__test/app-update
 // GET  /public/files/{aituberId}/{name}     -> the bytes of a character file (URLs given by /app/aitubers)
 // GET  /app/server-options                  -> {"clipEnabled":true,"clipPointCost":50,"cloudSttEnabled":true}
 // GET  /app/wallet                          -> {"balance"}   (every user starts at 0)
@@ -51,14 +56,15 @@
 // GET  /app/aitubers/{aituberId}/files      -> {"files":[{"name","role","url","sizeBytes"}]}
 // POST /app/speech-to-text                  body = JSON {"audioBase64":"<WAV, 16-bit PCM or 32-bit float>","language","offsetSec"}
 //                                           -> {"segments":[{"startSec","endSec","text","peakDb"}]}
-// Test-only (no token):
+// Test-only (no token; only with --test-endpoints):
 // POST /__test/wallet            {"userId"|"sub", "balance"}  (no user: every user, including ones not seen yet)
 // POST /__test/expire-tokens     every access and id token issued so far is rejected from now on -> {"expired":n}
 // POST /__test/revoke-refresh-tokens  every refresh token issued so far gets invalid_grant -> {"revoked":n}
 // POST /__test/generation-jobs   {"userId"?, "jobId"?, "label", "status", "stageLabel", "createdAtIso"?, "supportCanResume"} -> {"job"}
 // POST /__test/characters        {"userId"?, "aituberId"?, "label", "hidden"?, "characterSettings"?, "files":[{"name","role","contentBase64"}]}
 //                                role = model|idle|generatedGlb|thumbnail|sourceImage -> {"aituber"}
-// POST /__test/reset             forget every user, token, job and character
+// POST /__test/app-update        {"latestVersion","minimumVersion","downloadUrl","message"} -> the same, as stored
+// POST /__test/reset             forget every user, token, job, character and app update
 // (Entries added by a test without a user are visible to every user.)
 
 using System.Net;
@@ -70,9 +76,10 @@ using Microsoft.AspNetCore.WebUtilities;
 int port = Api.ParsePort(args);
 if (port < 0)
 {
-    Console.Error.WriteLine("usage: dotnet run --project stubs/backend -- PORT");
+    Console.Error.WriteLine("usage: dotnet run --project stubs/backend -- PORT [--test-endpoints]");
     return 2;
 }
+bool testEndpoints = args.Length == 2;
 
 // The content root is the program's own folder, so nothing in the caller's working tree is read or watched.
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
@@ -100,7 +107,20 @@ app.MapGet("/contact", () => Results.Content("<!doctype html><html><body><p>Cont
 app.MapGet("/public/notices", () => Results.Json(new { notices = Store.Notices }));
 
 app.MapGet("/public/app-update", (string currentVersion) =>
-    Results.Json(new { updateAvailable = false, required = false, latestVersion = currentVersion ?? "", downloadUrl = "", message = "" }));
+{
+    lock (Store.Gate)
+    {
+        var u = Store.AppUpdate;
+        return Results.Json(new
+        {
+            updateAvailable = Api.VersionIsLower(currentVersion, u.LatestVersion),
+            required = Api.VersionIsLower(currentVersion, u.MinimumVersion),
+            latestVersion = u.LatestVersion ?? "",
+            downloadUrl = u.DownloadUrl ?? "",
+            message = u.Message ?? "",
+        });
+    }
+});
 
 app.MapGet("/public/files/{aituberId}/{name}", (string aituberId, string name) =>
 {
@@ -302,87 +322,105 @@ api.MapGet("/aitubers/{aituberId}/files", (HttpContext ctx, string aituberId) =>
 
 api.MapPost("/speech-to-text", async (HttpContext ctx) => { return await Speech.HandleAsync(ctx); });
 
-// ---- test-only ----
-app.MapPost("/__test/wallet", async (HttpContext ctx) =>
+// ---- test-only (only with --test-endpoints; otherwise 404 like any unknown path) ----
+if (testEndpoints)
 {
-    var body = await Api.ReadJsonObjectAsync(ctx);
-    if (body == null || body["balance"] == null) return Api.Error(400, "invalid_request", "body {\"userId\"|\"sub\", \"balance\"} expected");
-    int balance = (int)Api.Num(body, "balance", 0);
-    string sub = Api.Str(body, "userId") ?? Api.Str(body, "sub");
-    lock (Store.Gate)
+    app.MapPost("/__test/wallet", async (HttpContext ctx) =>
     {
-        if (!string.IsNullOrWhiteSpace(sub))
-            return Results.Json(new { userId = sub, balance = Store.User(sub).Balance = balance });
-        Store.DefaultBalance = balance;
-        foreach (var u in Store.Users.Values) u.Balance = balance;
-        return Results.Json(new { allUsers = true, users = Store.Users.Count, balance });
-    }
-});
+        var body = await Api.ReadJsonObjectAsync(ctx);
+        if (body == null || body["balance"] == null) return Api.Error(400, "invalid_request", "body {\"userId\"|\"sub\", \"balance\"} expected");
+        int balance = (int)Api.Num(body, "balance", 0);
+        string sub = Api.Str(body, "userId") ?? Api.Str(body, "sub");
+        lock (Store.Gate)
+        {
+            if (!string.IsNullOrWhiteSpace(sub))
+                return Results.Json(new { userId = sub, balance = Store.User(sub).Balance = balance });
+            Store.DefaultBalance = balance;
+            foreach (var u in Store.Users.Values) u.Balance = balance;
+            return Results.Json(new { allUsers = true, users = Store.Users.Count, balance });
+        }
+    });
 
-app.MapPost("/__test/expire-tokens", () =>
-{
-    lock (Store.Gate)
+    app.MapPost("/__test/expire-tokens", () =>
     {
-        int n = 0;
-        foreach (var t in Store.Tokens.Values.Where(t => !t.Revoked)) { t.Revoked = true; n++; }
-        return Results.Json(new { expired = n });
-    }
-});
+        lock (Store.Gate)
+        {
+            int n = 0;
+            foreach (var t in Store.Tokens.Values.Where(t => !t.Revoked)) { t.Revoked = true; n++; }
+            return Results.Json(new { expired = n });
+        }
+    });
 
-app.MapPost("/__test/revoke-refresh-tokens", () =>
-{
-    lock (Store.Gate)
+    app.MapPost("/__test/revoke-refresh-tokens", () =>
     {
-        int n = 0;
-        foreach (var g in Store.RefreshTokens.Values.Where(g => !g.Revoked)) { g.Revoked = true; n++; }
-        return Results.Json(new { revoked = n });
-    }
-});
+        lock (Store.Gate)
+        {
+            int n = 0;
+            foreach (var g in Store.RefreshTokens.Values.Where(g => !g.Revoked)) { g.Revoked = true; n++; }
+            return Results.Json(new { revoked = n });
+        }
+    });
 
-app.MapPost("/__test/generation-jobs", async (HttpContext ctx) =>
-{
-    var body = await Api.ReadJsonObjectAsync(ctx) ?? new JsonObject();
-    var job = new JsonObject
+    app.MapPost("/__test/generation-jobs", async (HttpContext ctx) =>
     {
-        ["jobId"] = Api.Str(body, "jobId") ?? Store.NextId("gen"),
-        ["label"] = Api.Str(body, "label") ?? "",
-        ["status"] = Api.Str(body, "status") ?? "Running",
-        ["stageLabel"] = Api.Str(body, "stageLabel") ?? "",
-        ["createdAtIso"] = Api.Str(body, "createdAtIso") ?? Api.Now(),
-        ["supportCanResume"] = Api.Bool(body, "supportCanResume", false),
-    };
-    lock (Store.Gate)
-        Store.GenerationJobs.Add(new GenerationJob { Owner = Api.Str(body, "userId") ?? Api.Str(body, "sub"), Job = job });
-    return Results.Json(new { job });
-});
+        var body = await Api.ReadJsonObjectAsync(ctx) ?? new JsonObject();
+        var job = new JsonObject
+        {
+            ["jobId"] = Api.Str(body, "jobId") ?? Store.NextId("gen"),
+            ["label"] = Api.Str(body, "label") ?? "",
+            ["status"] = Api.Str(body, "status") ?? "Running",
+            ["stageLabel"] = Api.Str(body, "stageLabel") ?? "",
+            ["createdAtIso"] = Api.Str(body, "createdAtIso") ?? Api.Now(),
+            ["supportCanResume"] = Api.Bool(body, "supportCanResume", false),
+        };
+        lock (Store.Gate)
+            Store.GenerationJobs.Add(new GenerationJob { Owner = Api.Str(body, "userId") ?? Api.Str(body, "sub"), Job = job });
+        return Results.Json(new { job });
+    });
 
-app.MapPost("/__test/characters", async (HttpContext ctx) =>
-{
-    var body = await Api.ReadJsonObjectAsync(ctx) ?? new JsonObject();
-    var c = new Character
+    app.MapPost("/__test/characters", async (HttpContext ctx) =>
     {
-        Owner = Api.Str(body, "userId") ?? Api.Str(body, "sub"),
-        AituberId = Api.Str(body, "aituberId") ?? Store.NextId("aituber"),
-        Label = Api.Str(body, "label") ?? "",
-        Hidden = Api.Bool(body, "hidden", false),
-        CharacterSettings = Api.Str(body, "characterSettings") ?? "",
-        CreatedAtIso = Api.Str(body, "createdAtIso") ?? Api.Now(),
-    };
-    foreach (var f in body["files"] as JsonArray ?? new JsonArray())
-        c.Files.Add(new StoredFile { Name = Api.Str(f, "name"), Role = Api.Str(f, "role") ?? "", Content = Convert.FromBase64String(Api.Str(f, "contentBase64") ?? "") });
-    lock (Store.Gate)
-    {
-        Store.Characters.RemoveAll(x => x.AituberId == c.AituberId);
-        Store.Characters.Add(c);
-    }
-    return Results.Json(new { aituber = c.View(Api.BaseUrl(ctx)) });
-});
+        var body = await Api.ReadJsonObjectAsync(ctx) ?? new JsonObject();
+        var c = new Character
+        {
+            Owner = Api.Str(body, "userId") ?? Api.Str(body, "sub"),
+            AituberId = Api.Str(body, "aituberId") ?? Store.NextId("aituber"),
+            Label = Api.Str(body, "label") ?? "",
+            Hidden = Api.Bool(body, "hidden", false),
+            CharacterSettings = Api.Str(body, "characterSettings") ?? "",
+            CreatedAtIso = Api.Str(body, "createdAtIso") ?? Api.Now(),
+        };
+        foreach (var f in body["files"] as JsonArray ?? new JsonArray())
+            c.Files.Add(new StoredFile { Name = Api.Str(f, "name"), Role = Api.Str(f, "role") ?? "", Content = Convert.FromBase64String(Api.Str(f, "contentBase64") ?? "") });
+        lock (Store.Gate)
+        {
+            Store.Characters.RemoveAll(x => x.AituberId == c.AituberId);
+            Store.Characters.Add(c);
+        }
+        return Results.Json(new { aituber = c.View(Api.BaseUrl(ctx)) });
+    });
 
-app.MapPost("/__test/reset", () =>
-{
-    lock (Store.Gate) Store.Reset();
-    return Results.Json(new { ok = true });
-});
+    app.MapPost("/__test/app-update", async (HttpContext ctx) =>
+    {
+        var body = await Api.ReadJsonObjectAsync(ctx) ?? new JsonObject();
+        var u = new AppUpdateInfo
+        {
+            LatestVersion = Api.Str(body, "latestVersion"),
+            MinimumVersion = Api.Str(body, "minimumVersion"),
+            DownloadUrl = Api.Str(body, "downloadUrl"),
+            Message = Api.Str(body, "message"),
+        };
+        lock (Store.Gate)
+            Store.AppUpdate = u;
+        return Results.Json(new { latestVersion = u.LatestVersion, minimumVersion = u.MinimumVersion, downloadUrl = u.DownloadUrl, message = u.Message });
+    });
+
+    app.MapPost("/__test/reset", () =>
+    {
+        lock (Store.Gate) Store.Reset();
+        return Results.Json(new { ok = true });
+    });
+}
 
 await app.StartAsync();
 var bound = app.Urls.Select(u => new Uri(u).Port).FirstOrDefault(port);

@@ -12,6 +12,7 @@ sealed class IssuedToken { public string Sub; public DateTime ExpiresAt; public 
 sealed class RefreshGrant { public string Sub, Email, ClientId, Scope; public bool Revoked; }
 sealed class GenerationJob { public string Owner; public JsonObject Job; }
 sealed class StoredFile { public string Name, Role; public byte[] Content; }
+sealed class AppUpdateInfo { public string LatestVersion, MinimumVersion, DownloadUrl, Message; }
 
 sealed class Character
 {
@@ -45,6 +46,7 @@ static class Store
     public static readonly List<GenerationJob> GenerationJobs = new();
     public static readonly List<Character> Characters = new();
     public static int DefaultBalance;
+    public static AppUpdateInfo AppUpdate = new();
     static int _seq;
 
     public static readonly object[] Notices =
@@ -68,6 +70,7 @@ static class Store
         Users.Clear(); Codes.Clear(); Tokens.Clear(); RefreshTokens.Clear();
         SetupJobs.Clear(); GenerationJobs.Clear(); Characters.Clear();
         DefaultBalance = 0;
+        AppUpdate = new();
     }
 }
 
@@ -81,9 +84,25 @@ static class Api
 
     public static int ParsePort(string[] args)
     {
-        string text = args.Length == 1 ? args[0] : null;
+        string text = args.Length == 1 || (args.Length == 2 && args[1] == "--test-endpoints") ? args[0] : null;
         return int.TryParse(text, out int p) && p >= 0 && p <= 65535 ? p : -1;
     }
+
+    /// <summary>True when version is lower than than (dot-separated parts compared as numbers); false when than is not set.</summary>
+    public static bool VersionIsLower(string version, string than)
+    {
+        if (string.IsNullOrWhiteSpace(than)) return false;
+        int[] a = VersionParts(version), b = VersionParts(than);
+        for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
+        {
+            int x = i < a.Length ? a[i] : 0, y = i < b.Length ? b[i] : 0;
+            if (x != y) return x < y;
+        }
+        return false;
+    }
+
+    static int[] VersionParts(string version) =>
+        (version ?? "").Split('.').Select(p => int.TryParse(p.Trim(), out int n) ? n : 0).ToArray();
 
     public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
     public static string BaseUrl(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
