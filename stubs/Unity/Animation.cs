@@ -1,7 +1,7 @@
 // Engine stand-in: Animator and its humanoid Avatar (no animation runs; no humanoid bone is mapped).
 namespace UnityEngine
 {
-    public enum HumanBodyBones { Head = 10 }
+    public enum HumanBodyBones { Head }
 
     public class Avatar : Object
     {

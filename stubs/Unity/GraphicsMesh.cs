@@ -11,9 +11,9 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0 }
-    public enum SkinQuality { Auto = 0 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum MeshTopology { Triangles }
+    public enum SkinQuality { Auto }
+    public enum CameraClearFlags { Skybox, SolidColor }
 
     public struct BoneWeight : IEquatable<BoneWeight>
     {
