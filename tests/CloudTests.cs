@@ -40,7 +40,7 @@ public class CloudTests
         {
             while (job.status == "Queued" || job.status == "Running")
             {
-                await UniTask.Delay(150);
+                await UniTask.Delay(TimeSpan.FromMilliseconds(150));
                 job = await RM_CloudAituberSetupJobService.GetSetupJobAsync(config, job.jobId, None);
             }
             return job;
