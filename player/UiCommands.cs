@@ -1,5 +1,6 @@
 // The player's typed commands, one a line: click NAME, type NAME TEXT, drag NAME DX DY, show, quit. NAME is a
-// GameObject's name, the end of its path (Parent/Name, as show prints it when the name alone is not unique) or a
+// GameObject's name, the end of its path (Parent/Name, as show prints it when the name alone is not unique; where the
+// path is not unique either, a name used by several siblings carries its number among them, from 1: Row[2]/Plus) or a
 // button's label text; when several active objects match, the newest (the one drawn on top) is used.
 // After each command the player loop runs until the screen has stayed the same for a moment.
 using System;
@@ -164,15 +165,12 @@ public static class UiCommands
         var text = t.GetComponent<TMP_Text>();
         if (field != null)
         {
-            sb.AppendLine($"input  {t.name}: {field.text}");
+            sb.AppendLine($"input  {ShownName<TMP_InputField>(t)}: {field.text}");
             return;
         }
         TMP_Text label = button != null ? button.GetComponentsInChildren<TMP_Text>().FirstOrDefault() : null;
         if (button != null)
-        {
-            bool unique = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Count(b => b.gameObject.activeInHierarchy && b.name == t.name) == 1;
-            sb.AppendLine($"button {(unique ? t.name : PathOf(t))} [{label?.text}]{(button.IsInteractable() ? "" : " (disabled)")}");
-        }
+            sb.AppendLine($"button {ShownName<Button>(t)} [{label?.text}]{(button.IsInteractable() ? "" : " (disabled)")}");
         else if (text != null && !string.IsNullOrEmpty(text.text))
             sb.AppendLine($"text   {t.name}: {text.text.Replace("\n", " / ")}");
         for (int i = 0; i < t.childCount; i++)
@@ -188,15 +186,37 @@ public static class UiCommands
         }
     }
 
-    static string PathOf(Transform t)
+    // The shortest of name, path and numbered path that no other active T shares.
+    static string ShownName<T>(Transform t) where T : Component
+    {
+        var others = UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).Select(c => c.transform).ToList();
+        if (others.Count(o => o.name == t.name) == 1) return t.name;
+        string path = PathOf(t, false);
+        return others.Count(o => PathOf(o, false) == path) == 1 ? path : PathOf(t, true);
+    }
+
+    // Parent/Name; numbered, a name shared by siblings gets its number among them: Parent/Row[2]/Name.
+    static string PathOf(Transform t, bool numbered)
     {
         var names = new List<string>();
-        for (; t != null; t = t.parent) names.Insert(0, t.name);
+        for (; t != null; t = t.parent)
+        {
+            int same = 0, number = 0;
+            for (int i = 0; numbered && t.parent != null && i < t.parent.childCount; i++)
+            {
+                Transform sibling = t.parent.GetChild(i);
+                if (sibling.name != t.name) continue;
+                same++;
+                if (sibling == t) number = same;
+            }
+            names.Insert(0, same > 1 ? $"{t.name}[{number}]" : t.name);
+        }
         return string.Join("/", names);
     }
 
     static bool Matches(Component c, string name) =>
-        c.gameObject.name == name || (name.Contains('/') && ("/" + PathOf(c.transform)).EndsWith("/" + name, StringComparison.Ordinal));
+        c.gameObject.name == name || (name.Contains('/') && (("/" + PathOf(c.transform, false)).EndsWith("/" + name, StringComparison.Ordinal)
+            || ("/" + PathOf(c.transform, true)).EndsWith("/" + name, StringComparison.Ordinal)));
 
     static string LabelOf(Button b) => b.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
 

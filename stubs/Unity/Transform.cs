@@ -37,7 +37,7 @@ namespace UnityEngine
 
         internal void SetParentInternal(Transform p, bool worldPositionStays, bool notify)
         {
-            if (p == this || (p != null && p.IsChildOf(this))) return;
+            if (ReferenceEquals(p, this) || (p != null && p.IsChildOf(this))) return;
             var snapshot = notify ? gameObject.HierarchySnapshot() : null;
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
             _parent?._children.Remove(this);
