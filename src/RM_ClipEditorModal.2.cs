@@ -611,7 +611,8 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         _selectedClipIndex = index;
         // Only segment-proxy previews need preparation time, so the busy flag and overlay are set
         // only in that case. The finally block clears them only if they were set here.
-        if (_previewPlayer.UsesSegmentProxy)
+        bool setBusy = _previewPlayer.UsesSegmentProxy;
+        if (setBusy)
         {
             _isBusy = true;
             Co_GenerationOverlay.ShowGlobal(RM_Loc.T("プレビューを準備中"), RM_Loc.T("選択した切り抜き区間のプレビューを準備しています…"));
@@ -637,7 +638,7 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         }
         finally
         {
-            if (_isBusy)
+            if (setBusy)
             {
                 _isBusy = false;
                 Co_GenerationOverlay.HideGlobal();

@@ -141,7 +141,10 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         // capture.
         if (forceReloadFrame || _thumbFrameTex == null || !string.Equals(_thumbFrameCachedClipId, clip.clipId, StringComparison.Ordinal) || Mathf.Abs(_thumbFrameCachedSec - thumb.frameSec) > 0.08f)
         {
-            Texture2D frame = await RM_ClipFfmpegService.CaptureFrameTextureAsync(_videoMeta.filePath, thumb.frameSec, 1280, _modalCts.Token);
+            // The time is kept from before the await, so the cache key names the frame captured
+            // even when a later nudge changed the plan meanwhile.
+            float frameSec = thumb.frameSec;
+            Texture2D frame = await RM_ClipFfmpegService.CaptureFrameTextureAsync(_videoMeta.filePath, frameSec, 1280, _modalCts.Token);
             // The await can outlast the modal. If the component is destroyed or the token is
             // cancelled, the new texture is destroyed here because nothing else holds a reference
             // to it.
@@ -156,7 +159,7 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
                 // keeps the previous frame and its cache keys, so the preview never goes blank.
                 if (_thumbFrameTex != null) Destroy(_thumbFrameTex);
                 _thumbFrameTex = frame;
-                _thumbFrameCachedSec = thumb.frameSec;
+                _thumbFrameCachedSec = frameSec;
                 _thumbFrameCachedClipId = clip.clipId ?? string.Empty;
             }
         }
@@ -167,7 +170,8 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         {
             if (forceReloadFrame || _thumbFrame2Tex == null || !string.Equals(_thumbFrame2CachedClipId, clip.clipId, StringComparison.Ordinal) || Mathf.Abs(_thumbFrame2CachedSec - thumb.frame2Sec) > 0.08f)
             {
-                Texture2D frame2 = await RM_ClipFfmpegService.CaptureFrameTextureAsync(_videoMeta.filePath, thumb.frame2Sec, 1280, _modalCts.Token);
+                float frame2Sec = thumb.frame2Sec;
+                Texture2D frame2 = await RM_ClipFfmpegService.CaptureFrameTextureAsync(_videoMeta.filePath, frame2Sec, 1280, _modalCts.Token);
                 if (this == null || _modalCts.IsCancellationRequested)
                 {
                     if (frame2 != null) Destroy(frame2);
@@ -177,7 +181,7 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
                 {
                     if (_thumbFrame2Tex != null) Destroy(_thumbFrame2Tex);
                     _thumbFrame2Tex = frame2;
-                    _thumbFrame2CachedSec = thumb.frame2Sec;
+                    _thumbFrame2CachedSec = frame2Sec;
                     _thumbFrame2CachedClipId = clip.clipId ?? string.Empty;
                 }
             }
@@ -384,6 +388,12 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
         if (_avatarCropThumbTex == null)
         {
             Texture2D thumb = await RM_ClipFfmpegService.CaptureFrameTextureAsync(_videoMeta.filePath, SelectedClip.startSec + 1f, 960, _modalCts.Token);
+            // Closed meanwhile, or an earlier opening's capture already set the frame: this one is not kept.
+            if (this == null || _modalCts.IsCancellationRequested || _avatarCropThumbTex != null)
+            {
+                if (thumb != null) Destroy(thumb);
+                return;
+            }
             _avatarCropThumbTex = thumb;
             if (_avatarCropThumbTex != null && _avatarCropThumbImage != null)
             {

@@ -190,7 +190,9 @@ public sealed partial class RM_ClipEditorModal : MonoBehaviour
     /// </summary>
     static void AddLayoutElement(GameObject go, float preferredWidth = -1f, float preferredHeight = -1f, float flexibleWidth = -1f, float flexibleHeight = -1f, float minWidth = -1f, float minHeight = -1f)
     {
-        var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+        // Compared with ==, not ??, so a destroyed or missing component (Unity's fake null) counts as none.
+        var le = go.GetComponent<LayoutElement>();
+        if (le == null) le = go.AddComponent<LayoutElement>();
         if (preferredWidth >= 0) le.preferredWidth = preferredWidth;
         if (preferredHeight >= 0) le.preferredHeight = preferredHeight;
         if (flexibleWidth >= 0) le.flexibleWidth = flexibleWidth;

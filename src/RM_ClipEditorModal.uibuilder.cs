@@ -17,7 +17,11 @@ public sealed partial class RM_ClipEditorModal
         if (_seekPinContainer == null) return;
         ClearChildren(_seekPinContainer);
         var clip = SelectedClip;
-        if (clip == null) return;
+        if (clip == null)
+        {
+            RebuildTimelineTracks(null, null);
+            return;
+        }
 
         var mapper = RM_ClipTimelineMapper.Build(clip);
         void AddPin(float sourceSec, Color col, float heightRatio)
@@ -46,7 +50,11 @@ public sealed partial class RM_ClipEditorModal
 
         // Pins are only drawn when the output is longer than 0.1 s. This also keeps the division
         // in AddPin away from a zero or near-zero total duration.
-        if (mapper.TotalOutputDuration <= 0.1f) return;
+        if (mapper.TotalOutputDuration <= 0.1f)
+        {
+            RebuildTimelineTracks(clip, mapper);
+            return;
+        }
         // Captions in the "normal" style get no pin, matched case-insensitively. Only styled
         // captions are marked.
         if (clip.captions != null)
@@ -58,8 +66,8 @@ public sealed partial class RM_ClipEditorModal
         if (clip.sfx != null)
             foreach (var se in clip.sfx) if (se != null && se.enabled) AddPin(se.atSec, new Color32(246, 184, 30, 250), 1.0f); // Amber
 
-        // The timeline tracks are rebuilt only on this path. When the pin container is missing, no
-        // clip is selected, or the output is 0.1 s or shorter, they are left as they were.
+        // The timeline tracks follow the clip, or are emptied without one. Only when the pin
+        // container is missing are they left as they were.
         RebuildTimelineTracks(clip, mapper);
     }
 

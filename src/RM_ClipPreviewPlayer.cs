@@ -389,8 +389,8 @@ public sealed class RM_ClipPreviewPlayer : MonoBehaviour
                     {
                         _currentSourceSec = seg.SourceStart;
                         _currentOutputSec = seg.OutputStart;
-                        SyncVideoPlayerTimeToCurrentSource();
                         _jetCutSeekCooldown = 0.14f;
+                        SyncVideoPlayerTimeToCurrentSource();
                         foundSegment = true;
                         break;
                     }
@@ -700,6 +700,7 @@ public sealed class RM_ClipPreviewPlayer : MonoBehaviour
                 using var reg = timeoutCts.Token.Register(() => tcs.TrySetResult(false));
 
                 bool ok = await tcs.Task;
+                ct.ThrowIfCancellationRequested();
                 if (ok)
                 {
                     _loadedVideoUrl = uri;

@@ -44,6 +44,7 @@ public sealed class RM_ClipScrollForwarder : MonoBehaviour,
         if (_parentScroll == null)
         {
             _parentScroll = GetComponentInParent<ScrollRect>();
+            _ownInput = GetComponent<TMP_InputField>();
         }
         return _parentScroll;
     }

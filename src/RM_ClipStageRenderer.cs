@@ -1648,7 +1648,9 @@ public sealed class RM_ClipStageRenderer : System.IDisposable
         public Vector2 MeasureRenderedSize(float maxWidth)
         {
             // The face rect is set to maxWidth and the mesh is rebuilt before measuring, so
-            // wrapping and preferred size use that width even while the object is inactive.
+            // wrapping and preferred size use that width even while the object is inactive. Its
+            // size is put back afterwards, so it fills the root as the stroke layers do.
+            Vector2 faceSizeDelta = FaceLayer.rectTransform.sizeDelta;
             FaceLayer.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, maxWidth);
             FaceLayer.ForceMeshUpdate(forceTextReparsing: true, ignoreActiveState: true);
             // Height is bounded at 900 for measuring only. The result is floored at 40 on both
@@ -1656,6 +1658,7 @@ public sealed class RM_ClipStageRenderer : System.IDisposable
             Vector2 pref = FaceLayer.GetPreferredValues(FaceLayer.text, maxWidth, 900f);
             float width = Mathf.Min(maxWidth, Mathf.Max(40f, pref.x));
             float height = Mathf.Max(40f, pref.y);
+            FaceLayer.rectTransform.sizeDelta = faceSizeDelta;
             return new Vector2(width, height);
         }
 

@@ -318,7 +318,7 @@ public static class RM_CloudAituberSetupJobService
             label = RM_Loc.T("背景画像生成"),
             kind = "BackgroundImage",
             backgroundPrompt = backgroundPrompt ?? string.Empty,
-            backgroundReferenceImageDataUri = BuildDataUriFromFile(referenceImagePath),
+            backgroundReferenceImageDataUri = string.IsNullOrWhiteSpace(referenceImagePath) ? string.Empty : BuildDataUriFromFile(referenceImagePath),
             backgroundReferenceMaskDataUri = string.IsNullOrWhiteSpace(referenceMaskPath) ? string.Empty : BuildDataUriFromFile(referenceMaskPath)
         };
         return await CreateSetupJobAsync(apiConfig, request, ct);

@@ -27,6 +27,9 @@ public static class RM_CognitoAuthSession
     /// <summary>ログアウト後に戻ってきたブラウザへ、同じリスナーを使って終了ページを返す待機の上限。</summary>
     private static readonly TimeSpan SignOutResponseTimeout = TimeSpan.FromSeconds(30);
 
+    /// <summary>受け付けた接続がリクエスト行を送ってくるまで待つ上限。何も送らない接続（ブラウザの事前接続など）で次の接続を待てなくならないようにする。</summary>
+    private static readonly TimeSpan RequestLineTimeout = TimeSpan.FromSeconds(5);
+
     private const string RefreshTokenFileName = "cognito_refresh_token";
     private const string SandboxRefreshTokenFileName = "cognito_refresh_token_sandbox";
     private const string CallbackPath = "/callback";
@@ -490,7 +493,7 @@ public static class RM_CognitoAuthSession
                 TcpClient client = await first;
                 using (client)
                 {
-                    string requestLine = await ReadRequestLineAsync(client);
+                    string requestLine = await ReadRequestLineAsync(client, cts.Token);
                     string path = ExtractRequestPath(requestLine);
                     if (!path.StartsWith(CallbackPath, StringComparison.Ordinal))
                     {
@@ -539,11 +542,22 @@ public static class RM_CognitoAuthSession
         }
     }
 
-    private static async UniTask<string> ReadRequestLineAsync(TcpClient client)
+    private static async UniTask<string> ReadRequestLineAsync(TcpClient client, CancellationToken ct)
     {
         var stream = client.GetStream();
         byte[] buffer = new byte[4096];
-        int read = await stream.ReadAsync(buffer, 0, buffer.Length);
+        using var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        readCts.CancelAfter(RequestLineTimeout);
+        int read;
+        try
+        {
+            read = await stream.ReadAsync(buffer, 0, buffer.Length, readCts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            // 上限まで何も届かなかった接続、または待機の中止は空のリクエストとして扱う（404 を返して次へ）。
+            return string.Empty;
+        }
         if (read <= 0)
             return string.Empty;
         string text = Encoding.UTF8.GetString(buffer, 0, read);

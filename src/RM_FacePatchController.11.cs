@@ -390,7 +390,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         ExpressionProcessConfig config = CaptureExpressionProcessConfig();
         if (config.CaptureAlignedDiagnostic && config.AlignExpressionToNeutral && NeutralTexture != null)
         {
-            SaveDiagnosticTexture(CloneReadableTexture(texture), "debug_alignment_input_" + expressionKey);
+            Texture2D alignmentInput = CloneReadableTexture(texture);
+            SaveDiagnosticTexture(alignmentInput, "debug_alignment_input_" + expressionKey);
+            UnityEngine.Object.Destroy(alignmentInput);
         }
 
         Color32[] pixels = texture.GetPixels32();
@@ -414,7 +416,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         ExpressionProcessConfig config = CaptureExpressionProcessConfig();
         if (config.CaptureAlignedDiagnostic && config.AlignExpressionToNeutral && NeutralTexture != null)
         {
-            SaveDiagnosticTexture(CloneReadableTexture(texture), "debug_alignment_input_" + expressionKey);
+            Texture2D alignmentInput = CloneReadableTexture(texture);
+            SaveDiagnosticTexture(alignmentInput, "debug_alignment_input_" + expressionKey);
+            UnityEngine.Object.Destroy(alignmentInput);
         }
 
         Color32[] pixels = texture.GetPixels32();

@@ -331,10 +331,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
                 out wideTargetPreviewMask);
         }
 
-        // Both centres are mapped onto the 32 grid using x-scale only, so the y centre is correct
-        // only for square images.
-        Vector2 neutralCenter = referenceSnapshot.ContentBounds.center * (WideAlignmentCoarseSize / (float)referenceSnapshot.Width);
-        Vector2 targetCenter = targetBounds.center * (WideAlignmentCoarseSize / (float)targetWidth);
+        // Both centres are mapped onto the 32 grid, each axis by its own size.
+        Vector2 neutralCenter = ScaleRect(referenceSnapshot.ContentBounds, WideAlignmentCoarseSize / (float)referenceSnapshot.Width, WideAlignmentCoarseSize / (float)referenceSnapshot.Height).center;
+        Vector2 targetCenter = ScaleRect(targetBounds, WideAlignmentCoarseSize / (float)targetWidth, WideAlignmentCoarseSize / (float)targetHeight).center;
         Vector2 wideCenter = Vector2.one * ((WideAlignmentCoarseSize - 1) * 0.5f);
 
         for (int scaleIndex = 0; scaleIndex <= 20; scaleIndex++)

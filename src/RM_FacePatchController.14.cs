@@ -14,6 +14,8 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
     private readonly struct RM_TempBakedMeshScope : IDisposable
     {
         private readonly Mesh _mesh;
+        // True while _mesh is the copy made here, also when the bake left it empty.
+        private readonly bool _ownsMesh;
 
         public RM_TempBakedMeshScope(SkinnedMeshRenderer renderer)
         {
@@ -22,21 +24,26 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             // destroyed.
             UsedBakedMesh = false;
             _mesh = null;
+            _ownsMesh = false;
             if (renderer == null) return;
             try
             {
                 _mesh = new Mesh { name = "RuntimeFacePatch_Baked" };
+                _ownsMesh = true;
                 // Passing true bakes with the renderer's scale applied, so positions match what is
                 // drawn rather than the raw mesh data.
                 renderer.BakeMesh(_mesh, true);
-                // A bake that yields no vertices counts as unused, so Dispose will not destroy it.
+                // A bake that yields no vertices counts as unused; Dispose still destroys the copy.
                 UsedBakedMesh = _mesh.vertexCount > 0;
             }
             catch
             {
                 // This falls back to the renderer's shared asset, which must never be destroyed,
-                // so UsedBakedMesh is forced to false.
+                // so UsedBakedMesh is forced to false. A copy made before the failure is
+                // destroyed first.
+                if (_ownsMesh) Object.Destroy(_mesh);
                 _mesh = renderer.sharedMesh;   // fallback: direct (possibly skinned) read
+                _ownsMesh = false;
                 UsedBakedMesh = false;
             }
         }
@@ -46,9 +53,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
 
         public void Dispose()
         {
-            // Only destroys the mesh this scope created and kept. Destroying the shared mesh would
-            // break the renderer itself.
-            if (_mesh != null && UsedBakedMesh) Object.Destroy(_mesh);
+            // Only destroys the mesh this scope created. Destroying the shared mesh would break the
+            // renderer itself.
+            if (_mesh != null && _ownsMesh) Object.Destroy(_mesh);
         }
     }
 

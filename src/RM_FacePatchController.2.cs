@@ -230,12 +230,14 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             return false;
         }
 
-        var entry = FindCustomExpressionByPrompt(prompt) ?? UpsertCustomExpressionEntry(preferredLabel, prompt);
+        // Checked before the entry is looked up or added, so a refused request leaves the library as it was.
         if (_isGeneratingExpression)
         {
-            Debug.LogWarning($"[FacePatch] ShowOrCreateCustomExpressionAsync skipped key={entry.key}: expression generation already in progress.");
+            Debug.LogWarning($"[FacePatch] ShowOrCreateCustomExpressionAsync skipped prompt={prompt}: expression generation already in progress.");
             return false;
         }
+
+        var entry = FindCustomExpressionByPrompt(prompt) ?? UpsertCustomExpressionEntry(preferredLabel, prompt);
 
         _isGeneratingExpression = true;
         try
@@ -260,12 +262,12 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             return false;
         }
 
-        var entry = CreateCustomExpressionEntry(preferredLabel, prompt);
         if (_isGeneratingExpression)
         {
-            Debug.LogWarning($"[FacePatch] CreateNewCustomExpressionAsync skipped key={entry.key}: expression generation already in progress.");
+            Debug.LogWarning($"[FacePatch] CreateNewCustomExpressionAsync skipped prompt={prompt}: expression generation already in progress.");
             return false;
         }
+        var entry = CreateCustomExpressionEntry(preferredLabel, prompt);
         _isGeneratingExpression = true;
         try
         {
@@ -547,6 +549,11 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
             return false;
         }
 
+        // A texture cached for this key before the import is replaced, so it is destroyed here.
+        if (_textureCache.TryGetValue(expressionKey, out Texture2D previousTexture) && previousTexture != null && previousTexture != texture)
+        {
+            Destroy(previousTexture);
+        }
         _textureCache[expressionKey] = texture;
         SafeSaveTexture(texture, expressionKey);
         DiscardProjectedTextureCache(expressionKey);

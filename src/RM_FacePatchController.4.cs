@@ -730,14 +730,15 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         }
 
         string path = GetTextureCachePath(key);
-        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+        if (string.IsNullOrWhiteSpace(path))
         {
             return;
         }
 
         try
         {
-            File.Delete(path);
+            // A missing flat png does not stop the projected png below from being deleted.
+            if (File.Exists(path)) File.Delete(path);
         }
         catch
         {

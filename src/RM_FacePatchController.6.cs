@@ -693,7 +693,11 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         _originalProjectionTextureReadable = CloneReadableTexture(_originalProjectionTexture);
         AppendDebugLog($"Projection target materialIndex={_projectionMaterialIndex} material={(_projectionMaterial != null ? _projectionMaterial.name : "<null>")} texture={(_originalProjectionTexture != null ? _originalProjectionTexture.name : "<null>")} readableCopy={(_originalProjectionTextureReadable != null ? $"{_originalProjectionTextureReadable.width}x{_originalProjectionTextureReadable.height}" : "<null>")} uvScale={FormatVector2(_projectionUvScale)} uvOffset={FormatVector2(_projectionUvOffset)} wrapMode={_projectionWrapMode}");
         SaveDiagnosticTexture(_originalProjectionTextureReadable, "original_body_texture");
-        SaveDiagnosticTexture(CloneReadableTexture(GetMaterialMainTexture(_projectionMaterial)), "material_live_texture_before_projection");
+        // The copy is made only when it is saved; SaveDiagnosticTexture destroys it then.
+        if (saveDiagnosticTextures)
+        {
+            SaveDiagnosticTexture(CloneReadableTexture(GetMaterialMainTexture(_projectionMaterial)), "material_live_texture_before_projection");
+        }
     }
 
     /// <summary>

@@ -451,8 +451,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         Color32[] expressionPixels = expressionTexture.GetPixels32();
         Color32[] neutralPixels = NeutralTexture.GetPixels32();
         // NeutralTexture must share the expression texture's dimensions, because pixels are paired
-        // by index.
-        if (expressionPixels == null || neutralPixels == null || expressionPixels.Length != expressionTexture.width * expressionTexture.height)
+        // by index; otherwise no overlay is built.
+        if (expressionPixels == null || neutralPixels == null || expressionPixels.Length != expressionTexture.width * expressionTexture.height
+            || neutralPixels.Length != expressionPixels.Length)
         {
             return null;
         }
@@ -511,7 +512,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         overlayTexture.Apply(updateMipmaps: false, makeNoLongerReadable: false);
         AppendDebugLog(string.Format("BuildFaceShellOverlayTexture key={0} deltaCount={1} useDelta={2}",
             expressionKey, deltaCount, shellUseDeltaOverlay));
-        SaveDiagnosticTexture(CloneReadableTexture(overlayTexture), "debug_shell_overlay_" + expressionKey);
+        Texture2D overlayCopy = CloneReadableTexture(overlayTexture);
+        SaveDiagnosticTexture(overlayCopy, "debug_shell_overlay_" + expressionKey);
+        Destroy(overlayCopy);
         return overlayTexture;
     }
 

@@ -187,7 +187,9 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
 
         if (shellTexture != null)
         {
-            SaveDiagnosticTexture(CloneReadableTexture(shellTexture), "debug_shell_input_" + expressionKey);
+            Texture2D shellCopy = CloneReadableTexture(shellTexture);
+            SaveDiagnosticTexture(shellCopy, "debug_shell_input_" + expressionKey);
+            Destroy(shellCopy);
         }
 
         var go = new GameObject("RuntimeFaceProjectionDiagnosticsCamera");
@@ -310,6 +312,8 @@ public sealed partial class RM_FacePatchController : MonoBehaviour
         tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);
         RenderTexture.active = previousRt;
         SaveDiagnosticTexture(tex, fileStem);
+        // These stems are not owned by SaveDiagnosticTexture, so the readback is destroyed here.
+        Destroy(tex);
     }
 
     private void SaveProjectionDebugImages(

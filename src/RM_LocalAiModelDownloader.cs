@@ -515,8 +515,6 @@ public static class RM_LocalAiModelDownloader
             try
             {
                 CleanDirectory(tmpDir);
-                CleanDirectory(binDir);
-                CleanDirectory(libDir);
 
                 var whisperTar = Path.Combine(tmpDir, "whisper.tar.gz");
                 if (!await DownloadBottleAsync(whisperBottle, whisperTar, settings, ct))
@@ -557,6 +555,9 @@ public static class RM_LocalAiModelDownloader
                     continue;
                 }
 
+                // 入っている bin/・lib/ は 3 つの bottle が揃ってから消すので、DL に失敗しても今の STT は残る。
+                CleanDirectory(binDir);
+                CleanDirectory(libDir);
                 if (!CopyRequired(whisperExtract, "whisper-server", Path.Combine(binDir, "whisper-server")) ||
                     !CopyRequired(whisperExtract, "libwhisper.1.9.1.dylib", Path.Combine(libDir, "libwhisper.1.dylib")) ||
                     !CopyRequired(ggmlExtract, "libggml.0.15.1.dylib", Path.Combine(libDir, "libggml.0.dylib")) ||

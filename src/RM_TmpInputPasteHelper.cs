@@ -38,7 +38,8 @@ public sealed class RM_TmpInputPasteHelper : MonoBehaviour
         {
             return;
         }
-        RM_TmpInputPasteHelper helper = field.GetComponent<RM_TmpInputPasteHelper>() ?? field.gameObject.AddComponent<RM_TmpInputPasteHelper>();
+        RM_TmpInputPasteHelper helper = field.GetComponent<RM_TmpInputPasteHelper>();
+        if (helper == null) helper = field.gameObject.AddComponent<RM_TmpInputPasteHelper>();
         helper._field = field;
         helper._onPaste = onPaste;
     }
@@ -50,7 +51,8 @@ public sealed class RM_TmpInputPasteHelper : MonoBehaviour
         {
             return;
         }
-        RM_TmpInputPasteHelper helper = field.GetComponent<RM_TmpInputPasteHelper>() ?? field.gameObject.AddComponent<RM_TmpInputPasteHelper>();
+        RM_TmpInputPasteHelper helper = field.GetComponent<RM_TmpInputPasteHelper>();
+        if (helper == null) helper = field.gameObject.AddComponent<RM_TmpInputPasteHelper>();
         Button button = RM_RuntimeUiSupport.CreateButton("PasteButton", header, "貼り付け", () => helper.Paste(), localize: true);
         button.GetComponent<LayoutElement>().ignoreLayout = true;
         var rect = (RectTransform)button.transform;

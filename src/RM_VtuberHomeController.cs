@@ -381,7 +381,8 @@ public sealed class RM_VtuberHomeController : MonoBehaviour
                 tmp.textWrappingMode = TextWrappingModes.Normal;
             }
 
-            LayoutElement le = sub.GetComponent<LayoutElement>() ?? sub.gameObject.AddComponent<LayoutElement>();
+            LayoutElement le = sub.GetComponent<LayoutElement>();
+            if (le == null) le = sub.gameObject.AddComponent<LayoutElement>();
             le.minHeight = 44f;
             le.preferredHeight = 44f;
         }
@@ -394,7 +395,8 @@ public sealed class RM_VtuberHomeController : MonoBehaviour
                 continue;
             }
 
-            LayoutElement le = previewT.GetComponent<LayoutElement>() ?? previewT.gameObject.AddComponent<LayoutElement>();
+            LayoutElement le = previewT.GetComponent<LayoutElement>();
+            if (le == null) le = previewT.gameObject.AddComponent<LayoutElement>();
             // A preferred height of -1 means none is set. The preview is then sized by its minimum
             // height and flexible height.
             le.preferredHeight = -1f;

@@ -95,6 +95,9 @@ public class ClipPartsTests
 
             // Source 1–5 s with 2–3 s cut: output 0–1 is source 1–2, output 1–3 is source 3–5.
             var clip = Clip(1f, 5f, 2f, 3f);
+            // A bind the caller cancels ends cancelled and keeps direct play.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => player.BindClipAsync(clip, null, true, new CancellationToken(true)).AsTask());
+            Assert.False(player.UsesSegmentProxy);
             bool ready = await player.BindClipAsync(clip, autoPlay: true, onPrepareProgress: null, token: CancellationToken.None);
             Assert.True(ready);
             Assert.True(player.IsPrepared && player.IsPlaying);
@@ -302,6 +305,8 @@ public class ClipPartsTests
                 string part = style switch { "bubble" => "BubbleTail", "shout" => "ShoutGlow", "tsukkomi" => "CaptionAccent", _ => "ThoughtDots" };
                 Assert.True(Active("CaptionContainer/CaptionCard/" + part), part);
                 Assert.Equal(captionY, Part<RectTransform>("CaptionContainer").anchoredPosition.y);
+                // The face fill wraps at the width of its stroke layers.
+                Assert.Equal(Part<RectTransform>("TitleRoot/TitleText/OuterStroke").rect.width, Part<RectTransform>("TitleRoot/TitleText/FaceFill").rect.width);
             }
 
             // After the caption's end only the title and progress bar stay.

@@ -46,15 +46,35 @@ public class CloudTests
             return job;
         });
 
+    // Before the browser stand-in follows the sign-in page, a connection that sends nothing is opened to the
+    // loopback redirect port (as a browser's preconnect would).
+    sealed class PreconnectWriter : System.IO.TextWriter
+    {
+        readonly System.IO.TextWriter _inner;
+        public readonly List<System.Net.Sockets.TcpClient> Silent = new List<System.Net.Sockets.TcpClient>();
+        public PreconnectWriter(System.IO.TextWriter inner) { _inner = inner; }
+        public override System.Text.Encoding Encoding => _inner.Encoding;
+        public override void WriteLine(string value)
+        {
+            var redirect = System.Text.RegularExpressions.Regex.Match(value ?? "", @"(?i)^\[OpenURL\] .*redirect_uri=http%3a%2f%2flocalhost%3a(\d+)");
+            if (redirect.Success) Silent.Add(new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(redirect.Groups[1].Value)));
+            _inner.WriteLine(value);
+        }
+    }
+
     [Fact]
     public void SignIn_CompletesThroughTheLoopbackRedirect()
     {
         int changes = 0;
         Action onChange = () => changes++;
         RM_CognitoAuthSession.OnAuthStateChanged += onChange;
+        var stdout = Console.Out;
+        var preconnect = new PreconnectWriter(stdout);
+        Console.SetOut(preconnect);
         try
         {
             var config = BackendServer.SignIn();
+            Assert.Single(preconnect.Silent);
             Assert.True(RM_CognitoAuthSession.IsSignedIn);
             Assert.Equal("streamer@example.test", RM_CognitoAuthSession.Email);
             Assert.Equal(RM_CognitoAuthSession.UserId, config.appUserId);
@@ -64,6 +84,8 @@ public class CloudTests
         }
         finally
         {
+            Console.SetOut(stdout);
+            preconnect.Silent.ForEach(c => c.Dispose());
             RM_CognitoAuthSession.OnAuthStateChanged -= onChange;
         }
     }
@@ -195,6 +217,7 @@ public class CloudTests
             ("VoiceChangerTrain", 100, () => RM_CloudAituberSetupJobService.CreateVoiceChangerTrainJobAsync(config, "a1", "setup_1", 0, "明るい声", "声", None)),
             ("VideoRequest", 100, () => RM_CloudAituberSetupJobService.CreateVideoRequestJobAsync(config, "a1", "", "v1", "手を振る", "greeting", "挨拶", "", "やあ", true, "ref", 1f, 1f, 5, image, "", "", "", None)),
             ("BackgroundImage", 10, () => RM_CloudAituberSetupJobService.CreateBackgroundImageJobAsync(config, "a1", "夜の街", None, image)),
+            ("BackgroundImage", 10, () => RM_CloudAituberSetupJobService.CreateBackgroundImageJobAsync(config, "a1", "海辺", None)),
             ("CharacterInputImage", 10, () => RM_CloudAituberSetupJobService.CreateCharacterInputImageJobAsync(config, "a1", "銀髪", None)),
             ("ModelRetexture", 30, () => RM_CloudAituberSetupJobService.CreateModelRetextureJobAsync(config, "a1", None)),
             ("ModelRetextureRevert", 0, () => RM_CloudAituberSetupJobService.CreateModelRetextureRevertJobAsync(config, "a1", None)),

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
@@ -184,6 +185,20 @@ public class FacePatchTests
             Assert.InRange(MaterialTexel(scene.Face, 0.38f, 0.55f).r, 226, 246);
         });
         Assert.Contains("\"jobId\": \"job-1\"", File.ReadAllText(scene.PathOf("expression_sources.json")));
+
+        // With the face shell and its delta overlay on (inspector fields), an image larger than the neutral is shown too.
+        EngineLoop.Invoke(() =>
+        {
+            UnityEngine.Object.Destroy(scene.Face.gameObject);
+            scene.Face = scene.NewController();
+            foreach (var field in new[] { "useFaceShellOverlay", "shellUseDeltaOverlay" })
+                typeof(RM_FacePatchController).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scene.Face, true);
+            Assert.True(scene.Face.Initialize(scene.Model, null, null));
+        });
+        string large = Path.Combine(scene.Dir, "..", "large.png");
+        WritePng(large, Solid(2048, new Color32(200, 100, 80, 255)), 2048);
+        Assert.True(OnMain(() => scene.Face.ImportGeneratedExpressionImageAsync("surprised", "驚き", "surprised", large, CancellationToken.None, true)));
+        Assert.Equal("surprised", scene.Face.CurrentExpressionKey);
     }
 
     [Fact]
